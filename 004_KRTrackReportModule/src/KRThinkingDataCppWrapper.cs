@@ -311,7 +311,7 @@ internal class KRThinkingDataCppWrapper : IDisposable
                 }
                 catch (Exception e)
                 {
-                    Logger.LogError("kill process throw exception, procObj: {procObj}", proc, ex: e);
+                    Logger.LogError("kill process throw exception, procObj: {procObj}", proc, exception: e);
                     success = false;
                 }
             }
@@ -320,7 +320,7 @@ internal class KRThinkingDataCppWrapper : IDisposable
         }
         catch (Exception e)
         {
-            Logger.LogError("kill process failed, procPath: {killProcPath})", procPath, ex: e);
+            Logger.LogError("kill process failed, procPath: {killProcPath})", procPath, exception: e);
             return false;
         }
     }

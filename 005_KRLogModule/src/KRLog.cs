@@ -15,6 +15,8 @@ public readonly record struct KRLogConfig
 {
     private static readonly KRLogger SelfLogger = KRSelfLog.Factory.CreateLogger<KRLogConfig>();
 
+    public KRLogConfig() { }
+
     public required string? LogFileBaseName { get; init; }
     public string? LogDir { get; init; } = string.Empty;
     /// <summary>

@@ -24,7 +24,7 @@ public static class KRLogUtility
     {
         // This is local time, matching File.GetLastWriteTime.
         var outDateTime = DateTime.Now.Subtract(timeSpan);
-        Logger.LogInformation("clear outdated logDir: {logDir}, timeSpan: {timeSpan}, maximumSize: {maximumSize}, outDateTime: {outDateTime}}",
+        Logger.LogInformation("clear outdated logDir: {logDir}, timeSpan: {timeSpan}, maximumSize: {maximumSize}, outDateTime: {outDateTime}",
             [logDir,
             timeSpan,
             maximumSize,

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using KRLogModule.Interface;
 
 namespace KRLogModule.KRDefaultBackend;
 

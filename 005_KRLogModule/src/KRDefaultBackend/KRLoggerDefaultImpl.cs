@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
 using KRLogModule;
-using KRLogModule.Interface;
 
 namespace KRLogModule.KRDefaultBackend;
 
