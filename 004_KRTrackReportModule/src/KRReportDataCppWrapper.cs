@@ -129,11 +129,11 @@ internal class KRReportDataCppWrapper : IDisposable
             }
         }
         
-        // The helper receives the database paths with a trailing backslash added when one is
+        // The helper receives the database paths with a trailing directory separator added when one is
         // missing.
-        if (!databasePath.EndsWith('\\'))
+        if (!databasePath.EndsWith(Path.DirectorySeparatorChar))
         {
-            databasePath += "\\";
+            databasePath += Path.DirectorySeparatorChar;
         }
         
         if (!Directory.Exists(ixvetoDataDatabasePath))
@@ -149,9 +149,9 @@ internal class KRReportDataCppWrapper : IDisposable
             }
         }
 
-        if (!ixvetoDataDatabasePath.EndsWith('\\'))
+        if (!ixvetoDataDatabasePath.EndsWith(Path.DirectorySeparatorChar))
         {
-            ixvetoDataDatabasePath += "\\";
+            ixvetoDataDatabasePath += Path.DirectorySeparatorChar;
         }
 
         s_instance = new KRReportDataCppWrapper(appId, serverUrl, accountId, publicKey, databasePath,
