@@ -42,6 +42,10 @@ public partial class App : Application
         { KRError.DISK_SPACE_INSUFFICIENT, "DiskSpaceInsufficient" },
         { KRError.NETWORK_ERROR, "FetchResFailed" },
         { KRError.UNAUTHORIZED_ACCESS, "UnauthorizedAccess" },
+        { KRError.UNKNOWN, "FetchResFailed" },
+        { KRError.INTERNAL_ERROR, "FetchResFailed" },
+        { KRError.UNSUPPORT_RANGE_DOWNLOAD, "FetchResFailed" },
+        { KRError.FILE_CHECK_LIST_ERROR, "ResVerifyFailedAndRetry" },
     };
 
     /// <summary>
@@ -97,13 +101,13 @@ public partial class App : Application
         if (_appParam?.CrashSightParam != null)
         {
             KRCrashReport.Init(_appParam.CrashSightParam.CrashServerUrl, _appParam.CrashSightParam.AppId, _appParam.CrashSightParam.Version, _appParam.CrashSightParam.UserId, _appParam.CrashSightParam.EnableDebug == "1", _appParam.CrashSightParam.Workspace);
-            KRCrashReport.PrintLog(KRCrashReport.LogSeverity.INFO, "KeyInfo", "App: MineVanUpdate");
-            KRCrashReport.PrintLog(KRCrashReport.LogSeverity.INFO, "KeyInfo", "SessionId: " + KRTrackReportEvent.SessionId);
-            KRCrashReport.PrintLog(KRCrashReport.LogSeverity.INFO, "KeyInfo", "DeviceName: " + KRTrackReportEvent.DeviceName);
-            KRCrashReport.PrintLog(KRCrashReport.LogSeverity.INFO, "KeyInfo", "Did: " + KRTrackReportEvent.Did);
-            KRCrashReport.PrintLog(KRCrashReport.LogSeverity.INFO, "KeyInfo", "Uuid: " + KRTrackReportEvent.Uuid);
-            KRCrashReport.PrintLog(KRCrashReport.LogSeverity.INFO, "KeyInfo", "WinUuid: " + KRTrackReportEvent.WinUuid);
-            KRCrashReport.PrintLog(KRCrashReport.LogSeverity.INFO, "KeyInfo", "FirstDiskSerialNum: " + KRTrackReportEvent.FirstDiskSerialNum);
+            KRCrashReport.PrintLog(KRCrashReport.LogSeverity.Info, "KeyInfo", "App: MineVanUpdate");
+            KRCrashReport.PrintLog(KRCrashReport.LogSeverity.Info, "KeyInfo", "SessionId: " + KRTrackReportEvent.SessionId);
+            KRCrashReport.PrintLog(KRCrashReport.LogSeverity.Info, "KeyInfo", "DeviceName: " + KRTrackReportEvent.DeviceName);
+            KRCrashReport.PrintLog(KRCrashReport.LogSeverity.Info, "KeyInfo", "Did: " + KRTrackReportEvent.Did);
+            KRCrashReport.PrintLog(KRCrashReport.LogSeverity.Info, "KeyInfo", "Uuid: " + KRTrackReportEvent.Uuid);
+            KRCrashReport.PrintLog(KRCrashReport.LogSeverity.Info, "KeyInfo", "WinUuid: " + KRTrackReportEvent.WinUuid);
+            KRCrashReport.PrintLog(KRCrashReport.LogSeverity.Info, "KeyInfo", "FirstDiskSerialNum: " + KRTrackReportEvent.FirstDiskSerialNum);
         }
 
         KRTrackReport.Logger = _logger;
@@ -311,7 +315,7 @@ public partial class App : Application
         if (e.Status == KRUpdateStageStatus.FAILED)
         {
             // prepare 阶段无需上报，由 launcher 统一上报。
-            if (e.Stage != KRUpdateStage.PREPARE)
+            if (e.Stage != KRUpdateStage.PRECHECK)
             {
                 KRTrackReport.Report(new KRTrackReportEvent(40210, "starter_update_exe_fail", new()
                 {
@@ -365,7 +369,7 @@ public partial class App : Application
 
         // A starting stage shows 0 of 1, so the bar is empty instead of carrying the previous
         // stage's values.
-        if (e.Status == KRUpdateStageStatus.STARTING)
+        if (e.Status == KRUpdateStageStatus.PROCESSING)
         {
             data.Total = 1;
             data.Current = 0;
@@ -396,7 +400,7 @@ public partial class App : Application
         }
         // The jumper executable name comes from this exe's metadata and is resolved inside
         // UnzipPath.
-        string launcherJumperExePath = Path.Combine(_appParam.UpdateParam.UnzipPath, jumperAssemblyName);
+        string launcherJumperExePath = Path.Combine(_appParam.UpdateParam.UnzipPath, jumperAssemblyName + ".exe");
 
         // Failing to update the shortcut icon does not stop the launch.
         try

@@ -64,6 +64,49 @@ namespace MineVanUpdater
         }
     }
 
+    /// <summary>
+    /// The "resource" object of --data, with the keys the launcher's KRUpdaterProcessBuilder writes.
+    /// </summary>
+    public class MineVanResourceParam
+    {
+        [JsonPropertyName("path")]
+        public string Path { get; set; } = string.Empty;
+
+        [JsonPropertyName("md5")]
+        public string Md5 { get; set; } = string.Empty;
+
+        /// <summary> filechecklist.json MD5 </summary>
+        [JsonPropertyName("fileCheckListMd5")]
+        public string FileCheckListMd5 { get; set; } = string.Empty;
+
+        [JsonPropertyName("size")]
+        public long Size { get; set; }
+
+        [JsonPropertyName("version")]
+        public string Version { get; set; } = string.Empty;
+
+        public bool IsValid()
+        {
+            return !string.IsNullOrEmpty(Path)
+                   && !string.IsNullOrEmpty(Md5)
+                   && Size > 0
+                   && System.Version.TryParse(Version, out _);
+        }
+    }
+
+    /// <summary>
+    /// The fields of --crashSight; EnableDebug is "1" or "0".
+    /// </summary>
+    public class KRCrashSightParam
+    {
+        public string? CrashServerUrl { get; init; }
+        public string? AppId { get; init; }
+        public string? Version { get; init; }
+        public string? UserId { get; init; }
+        public string? EnableDebug { get; init; }
+        public string? Workspace { get; init; }
+    }
+
     public class KRExperimentParam
     {
         /// <summary>

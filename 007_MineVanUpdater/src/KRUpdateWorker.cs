@@ -76,9 +76,7 @@ internal class KRUpdateWorker
         _experimentParam = experimentParam;
 
         var selfPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
-        // String concatenation with a backslash ties this path to Windows separators.
-        var cacheDir = Path.GetDirectoryName(selfPath) + $@"\UpdaterCache\";
-        _cacheFilePath = cacheDir + ResourceData.Resource.Md5;
+        _cacheFilePath = KRSharedUtils.PathUtils.Combine(Path.GetDirectoryName(selfPath)!, "UpdaterCache", ResourceData.Resource.Md5);
     }
 
     public void Start()
@@ -252,7 +250,7 @@ internal class KRUpdateWorker
         }
 
         // 当前为preCheck阶段：如果preCheck失败时，还需继续后续阶段
-        if (_currStage == KRUpdateStage.PRECHECK && result.Error != KRCommon.KRError.NONE)
+        if (_currStage == KRUpdateStage.PRECHECK && result.Error != KRCommon.KRError.NO_ERROR)
         {
             OnStageStatusChanged(new KRUpdateStageStatusChangedEventArgs
             {
@@ -289,7 +287,7 @@ internal class KRUpdateWorker
     /// </summary>
     private bool WhetherToStop(KRError error)
     {
-        if (_currStage != KRUpdateStage.VERIFICATION && error != KRError.NONE)
+        if (_currStage != KRUpdateStage.VERIFICATION && error != KRError.NO_ERROR)
             return true;
 
         if (error == KRError.FILE_NOT_EXISTS || error == KRError.CHECK_FILE_MD5_FAILED)
@@ -305,7 +303,7 @@ internal class KRUpdateWorker
         {
             case KRUpdateStage.PRECHECK:
                 // preCheck成功时跳到替换阶段，否则跳到下载阶段
-                _currStage = (error == KRError.NONE) ? KRUpdateStage.REPLACE : KRUpdateStage.DOWNLOAD;
+                _currStage = (error == KRError.NO_ERROR) ? KRUpdateStage.REPLACE : KRUpdateStage.DOWNLOAD;
                 break;
             case KRUpdateStage.DOWNLOAD:
                 _currStage = KRUpdateStage.DECOMPRESS;

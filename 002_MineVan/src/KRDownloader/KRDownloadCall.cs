@@ -155,9 +155,8 @@ namespace KRDownloader
             
             // 可用文件范围，是 已经下载的范围
             canUseSize = existLength;
-            // The range end is expectFileSize. This can be -1 when the size check is disabled and
-            // the size was never set.
-            return new(existLength, expectFileSize);
+            // The range end is inclusive, so the last byte is expectFileSize - 1.
+            return new(existLength, expectFileSize - 1);
         }
         
         /// <summary>
@@ -636,6 +635,11 @@ namespace KRDownloader
                             KRDownloadLogger.E(TAG, $"Read NetWork Stream Error, Msg is {ex.Message}");
                             
                             CloseStreams(); 
+                            // A Stop closes the streams, so the read fails: that is a cancel.
+                            if (CheckTaskCancelled())
+                            {
+                                return;
+                            }
                             OnDownloadStateChanged(new(taskId)
                             {
                                 State = KRDownloadState.FAILED,

@@ -379,8 +379,8 @@ namespace KRDownloader
         {
             if (_state == KRDownloadState.PAUSED)
             {
-                _pauseTokenSource.Resume();
                 OnDownloadStateChanged(new KRDownloadStateChangedEventArgs(Id) { State = KRDownloadState.DOWNLOADING, ErrorCode = KRDownloadError.NO_ERROR, ErrorMessage = "" });
+                _pauseTokenSource.Resume();
             }
         }
 

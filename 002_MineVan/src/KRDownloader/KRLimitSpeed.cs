@@ -62,9 +62,9 @@ namespace KRDownloader
                     SetReadBufferSize(_defaultBufferSize);
                     return;
                 }
-                // Low limits get a buffer of budget/1000 bytes, e.g. 0.5 MiB over 0.1 s gives 52;
-                // otherwise the buffer is the default capped at 16 KiB.
-                var predictReadBufferSize = (int)(_limitDownloadBytes / 1000);
+                // Low limits get a buffer of budget/1000 bytes (at least 1), e.g. 0.5 MiB over
+                // 0.1 s gives 52; otherwise the buffer is the default capped at 16 KiB.
+                var predictReadBufferSize = Math.Max(1, (int)(_limitDownloadBytes / 1000));
                 if (predictReadBufferSize < 1024)
                 {
                     SetReadBufferSize(predictReadBufferSize);
@@ -97,9 +97,9 @@ namespace KRDownloader
                 // A read is allowed if one more buffer still fits in the budget and the read count
                 // is under the cap; otherwise the wait is the time left in the window.
                 int sleepTimeMillis = (_currentDownloadBytes + _readBufferSize < _limitDownloadBytes && (_maxReceiveBytesTaskCount == 0 || _receiveBytesTaskCount <= _maxReceiveBytesTaskCount)) ? 0 : (int)(_finishLimitTimeMillis - start);
-                // A wait of 0 or less, or one not shorter than the interval, is not returned; the
-                // code falls through, may start a new window, and returns 0.
-                if (sleepTimeMillis > 0 && sleepTimeMillis < _intervalTimeMillis)
+                // A wait of 0 or less, or one longer than the interval, is not returned; the code
+                // falls through, may start a new window, and returns 0.
+                if (sleepTimeMillis > 0 && sleepTimeMillis <= _intervalTimeMillis)
                 {
                     return sleepTimeMillis;
                 }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
-using KRSharedUtils.impl;
 using KRSharedUtils;
 
 namespace KRDownloader

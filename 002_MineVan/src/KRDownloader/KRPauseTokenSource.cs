@@ -47,7 +47,8 @@ public class KRPauseTokenSource
     {
         // A new source is installed only if none exists, so repeated Pause calls keep the one
         // waiters already hold.
-        Interlocked.CompareExchange(ref _tcsPaused, new TaskCompletionSource<bool>(), null);
+        // Waiters continue on the thread pool, not inside Resume on the caller's thread.
+        Interlocked.CompareExchange(ref _tcsPaused, new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously), null);
     }
 
     /// <summary>

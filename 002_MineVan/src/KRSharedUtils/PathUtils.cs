@@ -1,4 +1,4 @@
-namespace KRUtils;
+namespace KRSharedUtils;
 
 public class PathUtils
 {

@@ -22,4 +22,5 @@ public enum KRError
     UNAUTHORIZED_ACCESS,// 访问受限
     PRE_CHECK_ERROR, // 升级前检查失败
     PARSE_PARAMS_ERROR, // 解析外部参数失败
+    VERIFY_AND_REPLACE_ERROR, // 校验并替换失败
 }

@@ -55,17 +55,16 @@ internal class KRFileDecompressor
                 };
 
             // Entry names ending in a separator are directories. ExtractToFile would fail on them.
-            if (entryPath.EndsWith('\\'))
+            if (Path.EndsInDirectorySeparator(entryPath))
                 Directory.CreateDirectory(entryPath);
             else
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(entryPath)!);
                 entry.ExtractToFile(entryPath, true);
             }
 
 
-            // The count sent is the index before this entry, so the last report is total-1 rather
-            // than total.
-            OnProgressChanged(total, i);
+            OnProgressChanged(total, i + 1);
         }
 
         return new KRResult();

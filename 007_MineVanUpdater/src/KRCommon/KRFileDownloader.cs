@@ -162,9 +162,9 @@ namespace MineVanUpdater.KRCommon
             }
             catch (IOException e)
             {
-                // Only the disk-full HResult maps to NO_DISK_SPACE; every other IOException
-                // becomes a generic file error.
-                KRError error = e.HResult == E_DISK_FULL ? KRError.NO_DISK_SPACE : KRError.FILE_IO_ERROR;
+                // Only the disk-full HResult maps to DISK_SPACE_INSUFFICIENT; every other
+                // IOException counts as a network error.
+                KRError error = e.HResult == E_DISK_FULL ? KRError.DISK_SPACE_INSUFFICIENT : KRError.NETWORK_ERROR;
                 _logger.LogError($"catch IOException", e);
                 return new KRResult()
                 {

@@ -2,7 +2,6 @@ using MineVanUpdater.KRCommon;
 using KRLogModule;
 using KRSharedUtils;
 using KRDownloader;
-using static MineVanUpdater.KRDownload.KRDownloadCommon;
 using System.Timers;
 
 using DownloadError = KRDownloader.KRDownloadError;

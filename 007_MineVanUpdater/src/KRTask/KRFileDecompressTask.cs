@@ -45,7 +45,7 @@ internal class KRFileDecompressTask : KRTaskBase
         {
             // 0x80070070 is the HRESULT for a full disk, so it gets its own error code.
             var error = ioe.HResult == (unchecked((int)0x80070070))
-                ? KRError.INSUFFICIENT_DISK_SPACE
+                ? KRError.DISK_SPACE_INSUFFICIENT
                 : KRError.DECOMPRESS_FILE_ERROR;
             _logger.LogError("catch IOException", exception: ioe);
             var md5 = "";

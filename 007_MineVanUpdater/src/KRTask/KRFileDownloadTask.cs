@@ -19,7 +19,7 @@ internal class KRFileDownloadTask : KRTaskBase
     private readonly string srcFileMd5;
     private readonly long srcFileSize;
 
-    private readonly KRLogger _logger = KRLog.Factory.CreateLogger<KRFileDecompressTask>()!;
+    private readonly KRLogger _logger = KRLog.Factory.CreateLogger<KRFileDownloadTask>()!;
 
     public KRFileDownloadTask(string srcUrl, string downloadPath, string srcFileMd5, long srcFileSize) : base(KRTaskType.DOWNLOAD_FILE_TASK)
     {
@@ -39,7 +39,7 @@ internal class KRFileDownloadTask : KRTaskBase
         task.Wait();
         _pauseEvent.WaitOne();
 
-        if (task.Result.Error != KRError.NONE)
+        if (task.Result.Error != KRError.NO_ERROR)
         {
             // HTTP 416 means the cached partial file no longer matches the requested range.
             // Deleting it lets a retry start from zero.

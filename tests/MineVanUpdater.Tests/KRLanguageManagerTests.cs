@@ -1,0 +1,33 @@
+using System.Globalization;
+
+namespace MineVanUpdater.Tests;
+
+public class KRLanguageManagerTests
+{
+    [Fact]
+    public void ChangeLanguage_ToTheFallbackCulture_GivesItsTable_AndTheKeyForAnUnknownKey()
+    {
+        var uiCulture = CultureInfo.CurrentUICulture;
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            var manager = new KRLanguageManager();
+
+            // zh-Hans is the culture App.SetLanguage falls back to by name.
+            Assert.True(manager.ChangeLanguage(new CultureInfo("zh-Hans")));
+            Assert.Equal("正在下载资源...", manager["ResourceDownloading"]);
+            Assert.Equal("NoSuchKey", manager["NoSuchKey"]);
+        }
+        finally
+        {
+            CultureInfo.CurrentUICulture = uiCulture;
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
+    public void ChangeLanguage_ToACultureWithoutItsOwnTable_IsRefused()
+    {
+        Assert.False(new KRLanguageManager().ChangeLanguage(new CultureInfo("fr-FR")));
+    }
+}
