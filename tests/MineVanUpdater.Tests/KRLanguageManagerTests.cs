@@ -17,6 +17,10 @@ public class KRLanguageManagerTests
             Assert.True(manager.ChangeLanguage(new CultureInfo("zh-Hans")));
             Assert.Equal("正在下载资源...", manager["ResourceDownloading"]);
             Assert.Equal("NoSuchKey", manager["NoSuchKey"]);
+
+            // the launcher passes "en" for English: the neutral table is the English one
+            Assert.True(manager.ChangeLanguage(new CultureInfo("en")));
+            Assert.NotEqual("ResourceDownloading", manager["ResourceDownloading"]);
         }
         finally
         {

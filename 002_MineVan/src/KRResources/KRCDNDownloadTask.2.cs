@@ -1,7 +1,5 @@
 using KRDownloader;
 using MineVan.KRConfig;
-using MineVan.KRLog;
-using MineVan.KRResource;
 using MineVan.KRTrack;
 using KRSharedUtils;
 using KRTrackReportModule;

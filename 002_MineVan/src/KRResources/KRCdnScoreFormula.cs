@@ -388,6 +388,13 @@ public static partial class KRCdnScoreFormula
 
     private sealed partial class FormulaException : Exception
     {
+        public FormulaException(string reason, string? field, string? detail) : base(detail ?? reason)
+        {
+            Reason = reason;
+            Field = field;
+            Detail = detail;
+        }
+
         public string Reason
         {
             get;

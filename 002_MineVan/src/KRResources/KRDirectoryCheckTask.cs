@@ -186,4 +186,15 @@ namespace KRResources
             CheckSuccess,
         }
     }
+
+    /// <summary>
+    /// One folder of the repair's directory check: files with these extensions (all when empty)
+    /// that the index doesn't list are deleted.
+    /// </summary>
+    public class KRDirectoryCheckEntry
+    {
+        [System.Text.Json.Serialization.JsonPropertyName("directory")] public string Directory { get; set; } = "";
+        [System.Text.Json.Serialization.JsonPropertyName("extensions")] public List<string> Extensions { get; set; } = new List<string>();
+        [System.Text.Json.Serialization.JsonPropertyName("recursive")] public bool Recursive { get; set; }
+    }
 }

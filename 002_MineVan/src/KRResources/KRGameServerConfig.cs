@@ -14,9 +14,9 @@ namespace KRResources
         [JsonPropertyName("config")] public KRGameConfigSection? ConfigSection { get; set; }
         [JsonPropertyName("bundles")] public Dictionary<string, KRBundleConfig> Bundles { get; set; } = new();
         [JsonPropertyName("resourcePacks")] public Dictionary<string, KRResourcePackConfig> ResourcePacks { get; set; } = new();
-        [JsonPropertyName("resourcesGray")] public KRResourceGrayConfig? GrayConfig { get; set; }
+        [JsonPropertyName("resourcesGray")] public MineVan.KRConfig.MineVanGrayConfig? GrayConfig { get; set; }
 
-        [JsonPropertyName("predownload")] public KRPreDownloadConfig? PreDownloadConfig { get; set; }
+        [JsonPropertyName("predownload")] public KRGameServerConfig? PreDownloadConfig { get; set; }
 
         public List<MineVan.KRConfig.KRCdnConfig> GetCdnList()
         {
@@ -171,5 +171,81 @@ namespace KRResources
         public static readonly string EXPERIMENT_KEY_GAME_ENABLE_GAME_RESTARTING = "enableGameRestarting";
         public static readonly string EXPERIMENT_KEY_REPAIR_DIRECTORY_INTEGRITY_CHECK_LIST = "directoryIntegrityCheckList";
         public static readonly string EXPERIMENT_KEY_REPAIR_FILE_CHECK_WHITE_LIST_CONFIG = "repairFileCheckWhiteListConfig";
+    }
+    /// <summary>
+    /// A bundle: the resource packs it installs and its own config section.
+    /// </summary>
+    public class KRBundleConfig
+    {
+        [JsonPropertyName("resourcePacks")] public List<string> ResourcePacks { get; set; } = new();
+        [JsonPropertyName("config")] public KRGameConfigSection? Config { get; set; }
+    }
+
+    public class KRResourcePackConfig
+    {
+        [JsonPropertyName("version")] public string Version { get; set; } = "";
+        [JsonPropertyName("indexFile")] public string IndexFile { get; set; } = "";
+        [JsonPropertyName("indexFileMd5")] public string IndexFileMd5 { get; set; } = "";
+        [JsonPropertyName("baseUrl")] public string BaseUrl { get; set; } = "";
+        [JsonPropertyName("folder")] public string Folder { get; set; } = "";
+        [JsonPropertyName("size")] public long Size { get; set; }
+        [JsonPropertyName("unCompressSize")] public long UnCompressSize { get; set; }
+        [JsonPropertyName("patchConfig")] public List<KRPatchConfig>? PatchConfigs { get; set; }
+        [JsonPropertyName("zipConfig")] public KRPatchConfig? ZipConfig { get; set; }
+        [JsonPropertyName("resourcesExcludePath")] public List<string>? ResourcesExcludePath { get; set; }
+        [JsonPropertyName("resourcesExcludePathNeedUpdate")] public List<string>? ResourcesExcludePathNeedUpdate { get; set; }
+    }
+
+    /// <summary>
+    /// A patch from one version (Version is the version it applies to), or a pack's zip; Ext holds
+    /// the optional sizes and apply evaluations as JSON elements.
+    /// </summary>
+    public class KRPatchConfig
+    {
+        [JsonPropertyName("version")] public string Version { get; set; } = "";
+        [JsonPropertyName("indexFile")] public string IndexFile { get; set; } = "";
+        [JsonPropertyName("indexFileMd5")] public string IndexFileMd5 { get; set; } = "";
+        [JsonPropertyName("baseUrl")] public string BaseUrl { get; set; } = "";
+        [JsonPropertyName("folder")] public string Folder { get; set; } = "";
+        [JsonPropertyName("size")] public long Size { get; set; }
+        [JsonPropertyName("unCompressSize")] public long UnCompressSize { get; set; }
+        [JsonPropertyName("ext")] public Dictionary<string, object>? Ext { get; set; }
+    }
+
+    public class KRApplyEval
+    {
+        [JsonPropertyName("name")] public string Name { get; set; } = "";
+        [JsonPropertyName("size")] public long Size { get; set; }
+        [JsonPropertyName("requiredDiskSpace")] public long RequiredDiskSpace { get; set; }
+        [JsonPropertyName("maxFileSize")] public long MaxFileSize { get; set; }
+        [JsonPropertyName("deltaSize")] public long DeltaSize { get; set; }
+    }
+
+    /// <summary>
+    /// Global or per-bundle settings; a null field falls back to the next level (see the getters of
+    /// KRGameServerConfig). Names as in the V1 config.
+    /// </summary>
+    public class KRGameConfigSection
+    {
+        [JsonPropertyName("keyFileCheckSwitch")] public int? KeyFileCheckSwitch { get; set; }
+        [JsonPropertyName("keyFileCheckList")] public List<string>? KeyFileCheckList { get; set; }
+        [JsonPropertyName("RHIOptionSwitch")] public int? RHIOptionSwitch { get; set; }
+        [JsonPropertyName("RHIOptionList")] public List<KRRHIOption>? RHIOptionList { get; set; }
+        [JsonPropertyName("commandSwitch")] public int? ExtendCommandSwitch { get; set; }
+        [JsonPropertyName("commandList")] public List<MineVan.KRExtendCommand.KRExtendCommand>? ExtendCommandList { get; set; }
+        [JsonPropertyName("fileChunkCheckSwitch")] public int? FileChunkCheckSwitch { get; set; }
+        [JsonPropertyName("resValidCheckTimeOut")] public int? ResValidCheckTimeOut { get; set; }
+        [JsonPropertyName("fingerprints")] public List<string>? FingerPrints { get; set; }
+        [JsonPropertyName("experiment")] public Dictionary<string, Dictionary<string, string>>? Experiment { get; set; }
+        [JsonPropertyName("functionCode")] public Dictionary<string, object>? FunctionCode { get; set; }
+    }
+
+    /// <summary>
+    /// V1 "default" / "predownload" node: CDN list and one pack's config.
+    /// </summary>
+    public class KRResUpdateConfig
+    {
+        [JsonPropertyName("cdnList")] public List<MineVan.KRConfig.KRCdnConfig>? CdnList { get; set; }
+        [JsonPropertyName("config")] public KRResourcePackConfig? Config { get; set; }
     }
 }

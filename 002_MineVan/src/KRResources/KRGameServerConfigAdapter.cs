@@ -87,7 +87,7 @@ namespace KRResources
                 var preConfig = v1.PreDownloadConfig.Config;
                 // Predownload is only carried over when its config node exists, mirroring the main
                 // pack and bundle under the same "default" key.
-                v2.PreDownloadConfig = new KRPreDownloadConfig
+                v2.PreDownloadConfig = new KRGameServerConfig
                 {
                     CdnList = v1.PreDownloadConfig.CdnList ?? new List<MineVan.KRConfig.KRCdnConfig>(),
                 };
@@ -186,7 +186,7 @@ namespace KRResources
         [JsonPropertyName("commandList")] public List<MineVan.KRExtendCommand.KRExtendCommand> ExtendCommandList { get; set; } = new();
         [JsonPropertyName("fileChunkCheckSwitch")] public int FileChunkCheckSwitch { get; set; } = 1;
         [JsonPropertyName("resValidCheckTimeOut")] public int ResValidCheckTimeOut { get; set; } = 10;
-        [JsonPropertyName("resourcesGray")] public KRResourceGrayConfig? GrayConfig { get; set; }
+        [JsonPropertyName("resourcesGray")] public MineVan.KRConfig.MineVanGrayConfig? GrayConfig { get; set; }
         [JsonPropertyName("fingerprints")] public List<string> FingerPrints { get; set; } = new();
         [JsonPropertyName("experiment")] public Dictionary<string, Dictionary<string, string>> Experiment { get; set; } = new();
         [JsonPropertyName("functionCode")] public Dictionary<string, object> FunctionCode { get; set; } = new();

@@ -116,7 +116,7 @@ public class KRGameUninstaller
 
             // Individual delete failures do not abort the uninstall. They turn an otherwise clean
             // result into PartialFail, and an earlier error type is kept.
-            if (result.FailedFiles.Count > 0 && result.ErrorType == KRUninstallErrorType.None)
+            if (result.FailedFiles.Count > 0 && result.ErrorType == KRUninstallErrorType.Success)
             {
                 result.ErrorType = KRUninstallErrorType.PartialFail;
                 result.ErrorMessage = $"{result.FailedFiles.Count} file(s) failed to delete";
@@ -388,7 +388,7 @@ public class KRGameUninstaller
 
         // This repeats the check in Execute so the result is already final if this method is
         // reached on its own.
-        if (result.FailedFiles.Count > 0 && result.ErrorType == KRUninstallErrorType.None)
+        if (result.FailedFiles.Count > 0 && result.ErrorType == KRUninstallErrorType.Success)
         {
             result.ErrorType = KRUninstallErrorType.PartialFail;
             result.ErrorMessage = $"{result.FailedFiles.Count} file(s) failed to delete";
@@ -601,7 +601,7 @@ public class KRGameUninstaller
                         // so a late Set would throw.
                         try { done.Set(); } catch (ObjectDisposedException) { /* 超时后回调到达，忽略 */ }
                     }
-                });
+                }, KRApplyType.Default);
 
             // On timeout the result is whatever files held then, usually null, so the pack is
             // skipped.

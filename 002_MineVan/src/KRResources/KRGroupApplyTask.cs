@@ -499,7 +499,7 @@ namespace KRResources
                     bool segSuccess = true;
                     KRResourceHelper.CheckFilesMd5WithProgress(segment.TempDir, segmentDstFiles, (long completedSize, long totalSize) =>
                     {
-                        OnApplyProgressCallback((int)KRUpdateState.State_Checking, segBase + completedSize, totalCheckSize, 0, 0);
+                        OnApplyProgressCallback((int)KRUpdateState.CHECK_MD5, segBase + completedSize, totalCheckSize, 0, 0);
                     }, (bool success, List<KRFileInfo> failFileInfos) =>
                     {
                         segSuccess = success;
@@ -599,7 +599,7 @@ namespace KRResources
                     completedFileSize += partialProgress.fileSize;
                     completedFileCount += partialProgress.fileCount;
                 }
-                OnApplyProgressCallback((int)KRUpdateState.State_Patching, completedFileSize, _totalSize, completedFileCount, _totalCount);
+                OnApplyProgressCallback((int)KRUpdateState.APPLY, completedFileSize, _totalSize, completedFileCount, _totalCount);
             };
 
             patchExecutor.PatchFinished = delegate (int result) {
@@ -633,7 +633,7 @@ namespace KRResources
                     completedFileSize += partialProgress.fileSize;
                     completedFileCount += partialProgress.fileCount;
                 }
-                OnApplyProgressCallback((int)KRUpdateState.State_Patching, completedFileSize, _totalSize, completedFileCount, _totalCount);
+                OnApplyProgressCallback((int)KRUpdateState.APPLY, completedFileSize, _totalSize, completedFileCount, _totalCount);
 
                 try
                 {
@@ -664,7 +664,7 @@ namespace KRResources
                 else
                 {
                     // 所有 segment 全部 patch 完成：将进度条收敛到 _totalSize
-                    OnApplyProgressCallback((int)KRUpdateState.State_Patching, _totalSize, _totalSize, _totalCount, _totalCount);
+                    OnApplyProgressCallback((int)KRUpdateState.APPLY, _totalSize, _totalSize, _totalCount, _totalCount);
                     CheckApplyFiles();
                 }
             };

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using KRLogModule;
-using MineVan.Resources;
 
 namespace KRResources {
     /// <summary>

@@ -9,7 +9,6 @@ using KRResources;
 using KRSharedUtils;
 using KRTrackReportModule;
 using MineVan.KRTrack;
-using MineVan.Resources;
 
 namespace KRResources
 {

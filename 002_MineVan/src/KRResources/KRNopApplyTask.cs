@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using MineVan.SkinRes;
 using KRLogModule;
 using KRSharedUtils;
-using MineVan.Resources;
 
 namespace KRResources {
     public class KRNopApplyTask : KRApplyTask {

@@ -176,7 +176,7 @@ namespace KRResources
                 // info and callbacks given the first time.
                 if (this._prepareTask == null)
                 {
-                    _prepareTask = new KRPrepareTask(_configManager, updateInfo, OnPrepareProgressChanged, OnPrepareCompleted, isPredownload: true);
+                    _prepareTask = new KRPrepareTask(_configManager, updateInfo, OnPrepareProgressChanged, OnPrepareCompleted, isPreDownload: true);
                 }
 
                 _prepareTask.Run();

@@ -1371,7 +1371,7 @@ namespace KRResources
                                     var oldFileInfoMap = KRResourceHelper.TransformFileInfoArrayToMap(oldIndexFile.Resource);
                                     CheckAndMoveReuseFiles(newFileInfoMap, oldFileInfoMap, packReuseDirPath);
                                 }
-                            });
+                            }, KRResourceHelper.GetApplyMethodFeature(_configManager));
                         }
                     }
                 }

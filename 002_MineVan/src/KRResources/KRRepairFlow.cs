@@ -8,7 +8,6 @@ using MineVan.KRTrack;
 using KRDownloader;
 using KRLogModule;
 using KRSharedUtils;
-using KRResources.KRUtils;
 
 namespace KRResources
 {
@@ -113,7 +112,7 @@ namespace KRResources
             }
             catch (Exception e)
             {
-                _repairCompleteCallback?.Invoke(new KRUpdateResult { Success = false, ErrorCode = e.HResult, ErrorMessage = e.Message, State = KRUpdateResult.STATE_MOVE_FILE_FAIL });
+                _repairCompleteCallback?.Invoke(new KRUpdateResult { Success = false, ErrorCode = e.HResult, ErrorMessage = e.Message, State = KRRepairState.FAIL });
                 return;
             }
             // Success is reported before the telemetry event. A caller reacting to completion
@@ -143,7 +142,7 @@ namespace KRResources
             // Only successful check-only and download-and-move results go through the directory
             // check and install-state finalisation. Every failure and every other state is
             // forwarded to the caller unchanged.
-            if (updateResult.Success && (updateResult.State == KRUpdateResult.STATE_CHECK_GAME_RESOURCES || updateResult.State == KRUpdateResult.STATE_UPDATE_RESOURCE_COMPLETE))
+            if (updateResult.Success && (updateResult.State == KRRepairState.COMPLETE_CHECK_ALL_VALID || updateResult.State == KRRepairState.COMPLETE))
             {
                 var dirPath = _configManager.ResDirPath;
                 var dirCheckEntries = KRResourceHelper.GetDirectoryCheckEntries(_configManager);
@@ -156,15 +155,15 @@ namespace KRResources
                         {
                             if (checkState == KRDirectoryCheckTask.CheckState.CheckFailed)
                             {
-                                _repairCompleteCallback?.Invoke(new KRUpdateResult { Success = false, ErrorCode = cSharpErrorCode, State = KRUpdateResult.STATE_MOVE_FILE_FAIL });
+                                _repairCompleteCallback?.Invoke(new KRUpdateResult { Success = false, ErrorCode = cSharpErrorCode, State = KRRepairState.FAIL });
                                 return;
                             }
-                            else if (checkState == KRDirectoryCheckTask.CheckState.ExistAbnormalDir && updateResult.State == KRUpdateResult.STATE_CHECK_GAME_RESOURCES)
+                            else if (checkState == KRDirectoryCheckTask.CheckState.NotNeedCheck && updateResult.State == KRRepairState.COMPLETE_CHECK_ALL_VALID)
                             {
-                                OnPostDirectoryChecked(KRUpdateResult.STATE_CHECK_GAME_RESOURCES);
+                                OnPostDirectoryChecked(KRRepairState.COMPLETE_CHECK_ALL_VALID);
                                 return;
                             }
-                            OnPostDirectoryChecked(KRUpdateResult.STATE_UPDATE_RESOURCE_COMPLETE);
+                            OnPostDirectoryChecked(KRRepairState.COMPLETE);
                         });
                     _checkDirectoryTask.Run();
                 }
@@ -197,7 +196,7 @@ namespace KRResources
                         Success = false,
                         ErrorCode = KRResourceError.UPDATE_FLOW_RES_STATE_EMPTY,
                         ErrorMessage = "KRUpdateFlow.Exec, resStateInfo is empty",
-                        State = KRUpdateResult.STATE_UNKNOWN
+                        State = KRRepairState.FAIL
                     });
                     return;
                 }
@@ -210,7 +209,7 @@ namespace KRResources
                         Success = false, 
                         ErrorCode = KRResourceError.REPAIR_FLOW_WITHOUT_GAME_SERVER_CONFIG, 
                         ErrorMessage = "KRRepairFlow.Exec, null KRGameServerConfig", 
-                        State = KRUpdateResult.STATE_UNKNOWN
+                        State = KRRepairState.FAIL
                     });
                     return;
                 }
@@ -225,7 +224,7 @@ namespace KRResources
                         Success = false,
                         ErrorCode = KRResourceError.REPAIR_FLOW_WITH_WRONG_GAME_SERVER_CONFIG,
                         ErrorMessage = "KRRepairFlow.Exec, KRGameServerConfig wrong",
-                        State = KRUpdateResult.STATE_UNKNOWN
+                        State = KRRepairState.FAIL
                     });
                     return;
                 }
@@ -275,7 +274,7 @@ namespace KRResources
                     {
                         OnRepairCompleteChanged(new KRUpdateResult
                         {
-                            Success = false, ErrorCode = e.HResult, ErrorMessage = e.Message, State = KRUpdateResult.STATE_UNKNOWN
+                            Success = false, ErrorCode = e.HResult, ErrorMessage = e.Message, State = KRRepairState.FAIL
                         });
                         return;
                     }
@@ -299,7 +298,7 @@ namespace KRResources
             }
             catch (Exception e)
             {
-                OnRepairCompleteChanged(new KRUpdateResult{Success = false, ErrorCode = e.HResult, ErrorMessage = e.Message, State = KRUpdateResult.STATE_UNKNOWN});
+                OnRepairCompleteChanged(new KRUpdateResult{Success = false, ErrorCode = e.HResult, ErrorMessage = e.Message, State = KRRepairState.FAIL});
             }
         }
 
@@ -401,7 +400,7 @@ namespace KRResources
                     ErrorCode = errCode, 
                     ErrorMessage = "KRRepairFlow.Exec, Get Origin File Index File Fail", 
                     ErrorType = KRUpdateResult.ERROR_TYPE_GET_INDEX_FILE_ERROR, 
-                    State = KRUpdateResult.STATE_UNKNOWN
+                    State = KRRepairState.FAIL
                 });
                 return;
             }
@@ -582,7 +581,7 @@ namespace KRResources
                     Success = false, 
                     ErrorCode = cSharpCode, 
                     ErrorMessage = "KRRepairFlow.Exec, repair check throw except: " + cSharpCode, 
-                    State = KRUpdateResult.STATE_UNKNOWN
+                    State = KRRepairState.FAIL
                 });
                 return;
             }
@@ -633,7 +632,7 @@ namespace KRResources
             {
                 OnRepairCompleteChanged(new KRUpdateResult
                 {
-                    Success = false, ErrorCode = e.HResult, ErrorMessage = e.Message, State = KRUpdateResult.STATE_UNKNOWN
+                    Success = false, ErrorCode = e.HResult, ErrorMessage = e.Message, State = KRRepairState.FAIL
                 });
                 return;
             }
@@ -643,7 +642,7 @@ namespace KRResources
             if (allFileValid)
             {
                 OnRepairCompleteChanged(new KRUpdateResult {
-                    Success = true, State = KRUpdateResult.STATE_CHECK_GAME_RESOURCES
+                    Success = true, State = KRRepairState.COMPLETE_CHECK_ALL_VALID
                 });
                 return;
             }
@@ -657,7 +656,7 @@ namespace KRResources
                         Success = false, 
                         ErrorCode = KRResourceError.REPAIR_FLOW_UPDATE_INFO_INVALID, 
                         ErrorMessage = "KRRepairFlow.Exec, updateInfo is empty", 
-                        State = KRUpdateResult.STATE_UNKNOWN
+                        State = KRRepairState.FAIL
                     });
                     return;
                 }
@@ -711,7 +710,7 @@ namespace KRResources
                 {
                     OnRepairCompleteChanged(new KRUpdateResult {
                         Success = false, ErrorCode = KRResourceError.UPDATE_FLOW_UPDATE_INFO_INVALID,
-                        ErrorMessage = "PackUpdateInfos is empty (repair)", State = KRUpdateResult.STATE_UNKNOWN });
+                        ErrorMessage = "PackUpdateInfos is empty (repair)", State = KRRepairState.FAIL });
                     return;
                 }
                 _downloadBaseDestPath = _configManager.ResCacheDirPath;
@@ -741,7 +740,7 @@ namespace KRResources
         {
             if (_isResourcesDownloadComplete)
             {
-                OnRepairProgressChanged(KRUpdateResult.STATE_REPAIR_MD5_CHECK, new KRUpdateProgressInfo
+                OnRepairProgressChanged(KRRepairState.CHECK_DOWNLOADED_FILE, new KRUpdateProgressInfo
                 {
                     TotalSize = md5CheckProgressInfo.TotalBytes,
                     CompletedSize = md5CheckProgressInfo.CompletedBytesSize,
@@ -768,7 +767,7 @@ namespace KRResources
                 _isResourcesDownloadComplete = true;
             }
 
-            OnRepairProgressChanged(KRUpdateResult.STATE_REPAIR_DOWNLOAD_FILE, new KRUpdateProgressInfo
+            OnRepairProgressChanged(KRRepairState.DOWNLOADING, new KRUpdateProgressInfo
             {
                 TotalSize = _totalSize,
                 CompletedSize = cSize,
@@ -788,7 +787,7 @@ namespace KRResources
 
                 var failResult = new KRUpdateResult{Success = false, ErrorCode = errorCode, 
                     ErrorType = stateInfo.ErrorCode == KRDownloadError.NETWORK ? KRUpdateResult.ERROR_TYPE_NETWORK : KRUpdateResult.ERROR_TYPE_UNKNOWN,
-                    ErrorMessage = "Download File Fail, Msg: " + stateInfo.ErrorMessage, State = KRUpdateResult.STATE_REPAIR_DOWNLOAD_FILE};
+                    ErrorMessage = "Download File Fail, Msg: " + stateInfo.ErrorMessage, State = KRRepairState.DOWNLOADING};
                 KRResourceHelper.UpdateResultInfoDownloadDiskSizeInfo(failResult, _configManager, _resourcesDownloadTask, 0);
                 OnRepairCompleteChanged(failResult);
             }
@@ -838,7 +837,7 @@ namespace KRResources
                                 // A cleanup failure is only logged and never turns a successful
                                 // repair into a failure.
                                 OnRepairCompleteChanged(new KRUpdateResult {
-                                    Success = true, ErrorCode = 0, ErrorMessage = "", State = KRUpdateResult.STATE_UPDATE_RESOURCE_COMPLETE
+                                    Success = true, ErrorCode = 0, ErrorMessage = "", State = KRRepairState.COMPLETE
                                 });
 
                                 try
@@ -861,12 +860,12 @@ namespace KRResources
                             }
                             else
                             {
-                                OnRepairCompleteChanged(new KRUpdateResult{Success = false, ErrorCode = errCode, ErrorMessage = errMessage, State = KRUpdateResult.STATE_MOVE_FILE_FAIL});
+                                OnRepairCompleteChanged(new KRUpdateResult{Success = false, ErrorCode = errCode, ErrorMessage = errMessage, State = KRRepairState.FAIL});
                             }
                         },
                         (completedSize, totalSize) =>
                         {
-                            OnRepairProgressChanged(KRUpdateResult.STATE_REPAIR_MOVE_FILES, new KRUpdateProgressInfo
+                            OnRepairProgressChanged(KRRepairState.MOVE, new KRUpdateProgressInfo
                             {
                                 CompletedSize = completedSize,
                                 TotalSize = totalSize,

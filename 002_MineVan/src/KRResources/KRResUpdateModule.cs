@@ -5,7 +5,6 @@ using MineVan.KRExtendCommand;
 using MineVan.KRGameProcess;
 using KRLogModule;
 using KRSharedUtils;
-using MineVan.KRResources.Update;
 using MineVan.KRResources.Flow;
 using MineVan.KRUtils;
 using MineVan.KRCps;

@@ -1,8 +1,6 @@
-using MineVan.KRGameInstallPath;
 using MineVan.KRUserPreferenceSettings;
 using KRLogModule;
 using KRSharedUtils;
-using static KRUtils.KRLogToolSw;
 
 namespace KRResources;
 

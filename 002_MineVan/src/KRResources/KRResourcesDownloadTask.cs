@@ -151,9 +151,9 @@ namespace KRResources
             // later Run() only repeats the COMPLETE state.
             if (_isFinished && _task != null)
             {
-                var task = _task;
+                var finishedTask = _task;
                 _logger.LogInformation("resourceDownload task has finished, skip exec it");
-                _stateChanged(task, new KRDownloadStateChangedEventArgs(task.Id)
+                _stateChanged(finishedTask, new KRDownloadStateChangedEventArgs(finishedTask.Id)
                 {
                     State = KRDownloadState.COMPLETE,
                     ErrorCode = KRDownloadError.NO_ERROR,

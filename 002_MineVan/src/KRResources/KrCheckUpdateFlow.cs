@@ -42,7 +42,7 @@ namespace KRResources {
             // Only an explicit GraySwitch of 1 with a URL, and an official version to compare
             // against, starts a request; any other value keeps the official config without network
             // access.
-            if (grayConfig == null || grayConfig.GraySwitch != 1 || string.IsNullOrEmpty(grayConfig.Url) ||
+            if (grayConfig == null || grayConfig.Switch != 1 || string.IsNullOrEmpty(grayConfig.Url) ||
                 version == null) {
                 callback(gameServerConfig);
                 return;

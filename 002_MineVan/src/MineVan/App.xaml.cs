@@ -1,6 +1,6 @@
 using MineVan.KRConfig;
 using MineVan.KRCps;
-using MineVan.KRException;
+using KRException;
 using MineVan.KRLanguageSettings;
 using MineVan.KRResources.Patch;
 using MineVan.KRSelfUpdate;
@@ -611,8 +611,7 @@ namespace MineVan
         public void UpdateWebViewComponent(bool loaded, string webView2Version)
         {
             _logger.LogInformation($"Enter component update flow, loaded:{loaded} webView2Version:{webView2Version}");
-            _webViewComponentUpdateManager = new KRWebViewComponentUpdateManager(Dispatcher, loaded, webView2Version);
-            _webViewComponentUpdateManager.OnWebViewComponentUpdated = OnWebViewComponentUpdated;
+            _webViewComponentUpdateManager = new KRWebViewComponentUpdateManager(Dispatcher, loaded, webView2Version) { OnWebViewComponentUpdated = OnWebViewComponentUpdated };
             _webViewComponentUpdateManager.Start();
         }
 
@@ -687,7 +686,7 @@ namespace MineVan
 
             // 默认游戏ID删除启动项（向前兼容）
             MineVanSettings.MineVanSettings launcherSettingsInstance = MineVanSettings.MineVanSettings.Instance;
-            if (!launcherSettingsInstance.EnableLauncherAutoStart(false, regName))
+            if (!launcherSettingsInstance.EnableLauncherAutoStart(false, regName, "", ""))
             {
                 _logger.LogWarning("Failed to remove platform auto start register");
             }
@@ -701,7 +700,7 @@ namespace MineVan
                 string gameAutoStartRegName = "MineVan_" + gameConfig.GameId + "_" + gameConfig.ResId;
                 if (gameAutoStartRegName != regName)
                 {
-                    launcherSettingsInstance.EnableLauncherAutoStart(false, gameAutoStartRegName);
+                    launcherSettingsInstance.EnableLauncherAutoStart(false, gameAutoStartRegName, "", "");
                 }
             }
         }

@@ -6,7 +6,6 @@ using Microsoft.Win32.SafeHandles;
 using Windows.Win32;
 using Windows.Win32.Foundation;
 using Windows.Win32.System.Diagnostics.ToolHelp;
-using Windows.Win32.System.Threading;
 
 
 namespace MineVan

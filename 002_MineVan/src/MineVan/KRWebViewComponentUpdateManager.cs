@@ -190,7 +190,7 @@ namespace MineVan
                 }
                 return;
             }
-            else if (e.Stage == KRComponentUpdateStage.FETCH && e.Status == KRComponentUpdateStageStatus.START)
+            else if (e.Stage == KRComponentUpdateStage.FETCH && e.Status == KRComponentUpdateStageStatus.PROCESSING)
             {
                 // 显示UpdateWindow
                 _logger.LogInformation($"Component info obtained successfully, UpdateWindow will be displayed, e: {e}");
@@ -261,7 +261,7 @@ namespace MineVan
                 // Only the download stage shows byte sizes and a per-second rate. Other stages
                 // clear both converters and hide the detail view.
                 viewModel.SpeedConverter = SpeedUnitConverter;
-                viewModel.ProgressConverter = KRUtils.ByteConvert;
+                viewModel.ProgressConverter = KRComponentUpdate.KRCommon.KRUtils.ByteConvert;
                 _componentUpdateWindow.ShowProgressDetailView(true);
             }
             else
@@ -274,7 +274,7 @@ namespace MineVan
             }
 
             // 阶段开始时，进度置零
-            if (e.Status == KRComponentUpdateStageStatus.START)
+            if (e.Status == KRComponentUpdateStageStatus.PROCESSING)
             {
                 // At the start of a stage, progress is shown as 0 out of 1 so the bar starts empty
                 // without dividing by a zero total.
@@ -411,7 +411,7 @@ namespace MineVan
         /// </summary>
         private static string SpeedUnitConverter(long speed)
         {
-            return KRUtils.ByteConvert(speed) + "/s";
+            return KRComponentUpdate.KRCommon.KRUtils.ByteConvert(speed) + "/s";
         }
 
         private void OnProgressChanged(object? sender, KRComponentUpdateProgressChangedEventArgs e)

@@ -224,7 +224,7 @@ namespace MineVan.KRComponentUpdate
                 return false;
             }
 
-            if (_currStage == KRUpdateStage.PRECHECK && result.Error != KRError.SUCCESS)
+            if (_currStage == KRUpdateStage.PRECHECK && result.Error != KRError.NO_ERROR)
             {
                 OnStageStatusChanged(new KRUpdateStageStatusChangedEventArgs
                 {
@@ -260,7 +260,7 @@ namespace MineVan.KRComponentUpdate
         {
             // Outside VERIFICATION any error stops the run; in VERIFICATION only missing files and
             // MD5 mismatches stop it, and other errors move on to REPLACE.
-            if (_currStage != KRUpdateStage.VERIFICATION && error != KRError.SUCCESS)
+            if (_currStage != KRUpdateStage.VERIFICATION && error != KRError.NO_ERROR)
             {
                 return true;
             }
@@ -281,7 +281,7 @@ namespace MineVan.KRComponentUpdate
                 case KRUpdateStage.PRECHECK:
                     // A successful precheck means the unpacked files already match, so download,
                     // unpack and verify are skipped.
-                    _currStage = error == KRError.SUCCESS ? KRUpdateStage.REPLACE : KRUpdateStage.DOWNLOAD;
+                    _currStage = error == KRError.NO_ERROR ? KRUpdateStage.REPLACE : KRUpdateStage.DOWNLOAD;
                     break;
                 case KRUpdateStage.DOWNLOAD:
                     _currStage = KRUpdateStage.DECOMPRESS;
@@ -322,7 +322,7 @@ namespace MineVan.KRComponentUpdate
                 return;
             }
 
-            if (_currStage == KRUpdateStage.REPLACE && Result.Error != KRError.PERMISSION_DENIED)
+            if (_currStage == KRUpdateStage.REPLACE && Result.Error != KRError.UNAUTHORIZED_ACCESS)
             {
                 return;
             }
@@ -356,7 +356,7 @@ namespace MineVan.KRComponentUpdate
             try
             {
                 var infoFilePath = System.IO.Path.Combine(path, "filechecklist.json");
-                var md5 = KRUtils.GetFileMD5(infoFilePath);
+                var md5 = KRComponentUpdate.KRCommon.KRUtils.GetFileMD5(infoFilePath);
                 _logger.LogInformation(
                     $"{infoFilePath} md5: {md5}, expected md5: {ResourceData.Resource.FileCheckListMd5}");
                 // Case is ignored because the expected MD5 may be given in upper or lower case
@@ -414,7 +414,7 @@ namespace MineVan.KRComponentUpdate
                 // 当不支持断点续传时 删除缓存文件 重试下载
                 try
                 {
-                    KRUtils.DeleteFile(_cacheFilePath);
+                    KRComponentUpdate.KRCommon.KRUtils.DeleteFile(_cacheFilePath);
                 }
                 catch (Exception e)
                 {
@@ -511,7 +511,7 @@ namespace MineVan.KRComponentUpdate
             {
                 // Deleted only after success; a failed delete is logged and not treated as a
                 // failed update.
-                KRUtils.DeleteFile(_cacheFilePath);
+                KRComponentUpdate.KRCommon.KRUtils.DeleteFile(_cacheFilePath);
             }
             catch (Exception e)
             {

@@ -1,4 +1,3 @@
-using KRCrashReport;
 using MineVan.KRCps;
 using MineVan.KRUserPreferenceSettings;
 using KRLogModule;

@@ -82,7 +82,7 @@ namespace MineVan.KRConfig
 
                 // MD5 相同则跳过
                 if (System.IO.File.Exists(dst)
-                    && KRUtils.GetFileMD5(src) == KRUtils.GetFileMD5(dst))
+                    && KRComponentUpdate.KRCommon.KRUtils.GetFileMD5(src) == KRComponentUpdate.KRCommon.KRUtils.GetFileMD5(dst))
                 {
                     return true;
                 }

@@ -443,7 +443,7 @@ public class MineVanConfig
     {
         if (s_instance == null)
         {
-            throw new KRException.MineVanInvalidException((int)KRException.LauncherInvalidCode.GetNoInitializedConfig, "MineVanAppInfo has not been initialized.");
+            throw new KRException.MineVanInvalidException(MineVanError.KR_APP_CONFIG_NOT_INIT, "MineVanAppInfo has not been initialized.");
         }
         return s_instance;
     }
@@ -464,7 +464,7 @@ public class MineVanConfig
         // before the cache is read.
         if (!File.Exists(adpConfFilePath))
         {
-            throw new KRException.MineVanInvalidException((int)KRException.LauncherInvalidCode.KRConfigNotExist, $"KRApp.conf not exists. ({adpConfFilePath})");
+            throw new KRException.MineVanInvalidException(MineVanError.KR_APP_CONFIG_NOT_EXISTS, $"KRApp.conf not exists. ({adpConfFilePath})");
         }
 
         //缓存目录
@@ -496,7 +496,7 @@ public class MineVanConfig
         {
             // Any failure to read, decode or parse, including missing required fields, is rethrown
             // as InvalidKRConfigFile with the inner exception kept.
-            throw new KRException.MineVanInvalidException((int)KRException.LauncherInvalidCode.InvalidKRConfigFile, $"invalid KRApp.conf, reason: {ex.Message}", ex);
+            throw new KRException.MineVanInvalidException(MineVanError.KR_APP_CONFIG_INVALID, $"invalid KRApp.conf, reason: {ex.Message}", ex);
         }
     }
 

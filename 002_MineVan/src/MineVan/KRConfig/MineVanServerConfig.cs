@@ -5,7 +5,7 @@ namespace MineVan.KRConfig {
 	public class MineVanResource {
 		[JsonPropertyName("cdnList")] public List<KRCdnConfig> CdnList { get; set; } = new();
 
-		[JsonPropertyName("resource")] public MineVanResourceInfo ResourceInfo { get; set; } = new();
+		[JsonPropertyName("resource")] public MineVanComponentResourceInfo ResourceInfo { get; set; } = new();
 
 		[JsonPropertyName("changelog")] public Dictionary<string, string> ChangeLog { get; set; } = new();
 	}
@@ -50,5 +50,17 @@ namespace MineVan.KRConfig {
 		/// Defaults to 1 when the key is absent, while CrashInitSwitch defaults to 0.
 		/// </summary>
 		[JsonPropertyName("nativeUpdateDialogSwitch")] public int NativeUpdateDialogSwitch { get; set; } = 1;
+	}
+
+	/// <summary>
+	/// Response of the gray (trial) config endpoint, shaped as KRGameGrayServerConfig: all three
+	/// members are required.
+	/// </summary>
+	public class MineVanGrayResponse {
+		[JsonPropertyName("code")] public required int Code { get; set; }
+
+		[JsonPropertyName("message")] public required string Msg { get; set; }
+
+		[JsonPropertyName("data")] public required MineVanServerConfig Config { get; set; }
 	}
 }

@@ -169,6 +169,16 @@ public class KRTrackReportEvent:KRTrackReport.TrackReportData
     public string Language { get; }
     #endregion
 
+    public KRTrackReportEvent(int eventId, string eventName, Dictionary<string, object> payload, KRTrackGameContext? gameContext = null)
+        : base(eventId, eventName, SanitizePayload(payload))
+    {
+        _gameContext = gameContext;
+        EventUuid = Guid.NewGuid().ToString();
+        PrimaryScreenDpiScale = DeviceUtils.GetPrimaryScreenDpi()?.ToString() ?? "";
+        PrimaryScreenSize = DeviceUtils.GetPrimaryScreenSize() ?? "";
+        Language = MineVan.KRLanguageSettings.KRLanguage.Instance.getSelLanguageCode();
+    }
+
     /// <summary>
     /// Common fields are written after base.GetData(), so they overwrite any base value under the
     /// same key.

@@ -1,4 +1,4 @@
-namespace MineVan.KRUtils;
+namespace KRSharedUtils;
 
 public class KRByteUtils
 {

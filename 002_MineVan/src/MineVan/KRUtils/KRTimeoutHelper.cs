@@ -1,6 +1,6 @@
 using System.Threading;
 
-namespace MineVan.KRUtils;
+namespace KRSharedUtils;
 
 /// <summary>
 /// One-shot timeout that runs the callback on the creating thread's context, unless Finish was

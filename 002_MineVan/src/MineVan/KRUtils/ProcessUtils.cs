@@ -256,7 +256,7 @@ public class ProcessUtils
 
         // Any other state, including unsigned, ends the check as VerifyInvalid before thumbprints
         // are looked at.
-        if(fileSignatureInfo.State != SignatureState.SignedAndTimeStampValid && fileSignatureInfo.State != SignatureState.SignedAndCatalogSignatureValid)
+        if(fileSignatureInfo.State != SignatureState.SignedAndTrusted)
         {
             _logger.LogInformation("Verify File Cert State Wrong: {FileSigInfoState}", new object[] { fileSignatureInfo.State });
             verifyFileCertResult.VerifyError = VerifyFileCertError.VerifyInvalid;

@@ -1,6 +1,6 @@
 using KRLogModule;
 
-namespace MineVan.KRUtils;
+namespace KRSharedUtils;
 
 public class SystemLanguageUtlis
 {

@@ -7,7 +7,6 @@ using MineVan.KRTrack;
 using MineVan.KRWebView.EventAggregator;
 using MineVan.KRWebView.ViewModel;
 using MineVan.UI;
-using MineVan.Utils;
 using KRLogModule;
 using KRSharedUtils;
 using KRTrackReportModule;
@@ -584,8 +583,7 @@ namespace MineVan.KRWebView
         {
             try
             {
-                _krWebViewJSHandler = new KRWebViewJSHandler();
-                _krWebViewJSHandler._webViewVM = _krWebViewVM;
+                _krWebViewJSHandler = new KRWebViewJSHandler { _webViewVM = _krWebViewVM };
                 // The script below forwards window.kr_webview_client.kr_h5_call_client_async to
                 // this host object. The name "KRWebViewJSHandler" must match on both sides.
                 webView.CoreWebView2.AddHostObjectToScript("KRWebViewJSHandler", _krWebViewJSHandler);

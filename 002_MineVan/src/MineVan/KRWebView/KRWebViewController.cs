@@ -772,13 +772,13 @@ namespace MineVan.KRWebView
         {
             var (gameId, bundleName) = GetGameAndBundleInfo(modelData);
             var taskItem = new KRTaskItem(gameId, bundleName, KRTaskType.UPDATE, modelData,
-                onStart: () =>
+                executeAction: () =>
                 {
                     // The recheck is not forced on a normal start, so a cached, current module
                     // updates directly.
                     StartUpdateWithRecheckGate(gameId, bundleName, modelData, false);
                 },
-                onCancel: () =>
+                stopAction: () =>
                 {
                     // Cancellation only resets the update flow. The page then gets updateState 10
                     // for this bundle.
@@ -790,7 +790,7 @@ namespace MineVan.KRWebView
                     };
                     HandleCallBackDataToH5(0, modelData, "success", cancelData);
                 },
-                onPreempt: () =>
+                resumeAction: () =>
                 {
                     // A task resumed after preemption always rechecks, because server or local
                     // state may have changed while it was paused.
@@ -1000,11 +1000,11 @@ namespace MineVan.KRWebView
         {
             var (gameId, bundleName) = GetGameAndBundleInfo(modelData);
             var taskItem = new KRTaskItem(gameId, bundleName, KRTaskType.REPAIR, modelData,
-                onStart: () =>
+                executeAction: () =>
                 {
                     StartRepairWithRecheckGate(gameId, bundleName, modelData, false);
                 },
-                onCancel: () =>
+                stopAction: () =>
                 {
                     _resUpdateModuleManager.GetResUpdateModule(gameId, bundleName)?.ResetRepairFlow();
                     var cancelData = new Dictionary<string, object>
@@ -1014,7 +1014,7 @@ namespace MineVan.KRWebView
                     };
                     HandleCallBackDataToH5(0, modelData, "success", cancelData);
                 },
-                onPreempt: () =>
+                resumeAction: () =>
                 {
                     StartRepairWithRecheckGate(gameId, bundleName, modelData, true);
                 });
@@ -1294,11 +1294,11 @@ namespace MineVan.KRWebView
         {
             var (gameId, bundleName) = GetGameAndBundleInfo(modelData);
             var taskItem = new KRTaskItem(gameId, bundleName, KRTaskType.PREDOWNLOAD, modelData,
-                onStart: () =>
+                executeAction: () =>
                 {
                     StartPreDownloadWithRecheckGate(gameId, bundleName, modelData, false);
                 },
-                onCancel: () =>
+                stopAction: () =>
                 {
                     _resUpdateModuleManager.GetResUpdateModule(gameId, bundleName)?.ResetPredownloadFlow();
                     var cancelData = new Dictionary<string, object>
@@ -1308,7 +1308,7 @@ namespace MineVan.KRWebView
                     };
                     HandleCallBackDataToH5(0, modelData, "success", cancelData);
                 },
-                onPreempt: () =>
+                resumeAction: () =>
                 {
                     StartPreDownloadWithRecheckGate(gameId, bundleName, modelData, true);
                 });
@@ -1480,7 +1480,7 @@ namespace MineVan.KRWebView
                     KRTaskStack.Instance.GetCurrentTask(),
                     modelData,
                     KRResourceError.PREDOWNLOAD_FLOW_NEED_UPDATE,
-                    (int)KRResState.FlowErr,
+                    KRUpdateState.FAIL,
                     "predownload aborted: predownload disabled");
                 return;
             }
@@ -1543,7 +1543,7 @@ namespace MineVan.KRWebView
 
             if (resUpdateModule == null)
             {
-                FinishResumeWithError(taskItem, modelData, KRResourceError.UNKNOWN_ERROR, (int)KRResState.FlowErr, "ResumeUpdate: module null");
+                FinishResumeWithError(taskItem, modelData, KRResourceError.UNKNOWN_ERROR, KRUpdateState.FAIL, "ResumeUpdate: module null");
                 return;
             }
 
@@ -1558,39 +1558,39 @@ namespace MineVan.KRWebView
                     _logger.LogInformation($"ResumeUpdate CheckUpdate Succ:{result.Succ}, state:{state}");
                     if (!result.Succ)
                     {
-                        FinishResumeWithError(taskItem, modelData, result.ErrorCode, (int)KRResState.FlowErr, result.ErrorMessage ?? "ResumeUpdate check fail");
+                        FinishResumeWithError(taskItem, modelData, result.ErrorCode, KRUpdateState.FAIL, result.ErrorMessage ?? "ResumeUpdate check fail");
                         return;
                     }
 
                     // These three states mean there is still work to download or verify, so the
                     // update proceeds.
-                    if (state == (int)KRResState.NeedUpdateDiskSpace
-                        || state == (int)KRResState.NeedRemote
-                        || state == (int)KRResState.NeedCheckLocal)
+                    if (state == KRResState.UPDATE
+                        || state == KRResState.DOWNLOAD
+                        || state == KRResState.CONTINUE_DOWNLOAD)
                     {
                         ExecuteUpdate(gameId, bundleName, modelData);
                     }
-                    else if (state == (int)KRResState.NeedRepair)
+                    else if (state == KRResState.REPAIR)
                     {
                         // A module that now needs repair is not updated. The task ends with the
                         // file-missing code so that the page can offer repair.
-                        FinishResumeWithError(taskItem, modelData, KRUpdateResult.ERROR_CODE_FILE_MISSING, (int)KRResState.FlowErr, "resume update recheck requires repair");
+                        FinishResumeWithError(taskItem, modelData, KRUpdateResult.ERROR_CODE_FILE_MISSING, KRUpdateState.FAIL, "resume update recheck requires repair");
                     }
-                    else if (state == (int)KRResState.UpToDate || state == (int)KRResState.PredownloadComplete)
+                    else if (state == KRResState.ENTER_GAME || state == KRResState.ONLY_ENTER_GAME)
                     {
                         // Nothing is left to download, so the task is reported as finished with
                         // state UpdateComplete without running Update.
-                        FinishResumeWithSuccess(taskItem, modelData, (int)KRResState.UpdateComplete);
+                        FinishResumeWithSuccess(taskItem, modelData, KRUpdateState.COMPLETE);
                     }
                     else
                     {
-                        FinishResumeWithError(taskItem, modelData, KRResourceError.UNKNOWN_ERROR, (int)KRResState.FlowErr, $"ResumeUpdate unexpected check state: {state}");
+                        FinishResumeWithError(taskItem, modelData, KRResourceError.UNKNOWN_ERROR, KRUpdateState.FAIL, $"ResumeUpdate unexpected check state: {state}");
                     }
                 }
                 catch (Exception ex)
                 {
                     _logger.LogError($"ResumeUpdate exception {ex}");
-                    FinishResumeWithError(taskItem, modelData, KRResourceError.UNKNOWN_ERROR, (int)KRResState.FlowErr, ex.Message);
+                    FinishResumeWithError(taskItem, modelData, KRResourceError.UNKNOWN_ERROR, KRUpdateState.FAIL, ex.Message);
                 }
             });
         }
@@ -1608,7 +1608,7 @@ namespace MineVan.KRWebView
 
             if (resUpdateModule == null)
             {
-                FinishResumeWithError(taskItem, modelData, KRResourceError.UNKNOWN_ERROR, (int)KRResState.FlowErr, "ResumeRepair: module null");
+                FinishResumeWithError(taskItem, modelData, KRResourceError.UNKNOWN_ERROR, KRUpdateState.FAIL, "ResumeRepair: module null");
                 return;
             }
 
@@ -1620,18 +1620,18 @@ namespace MineVan.KRWebView
                     _logger.LogInformation($"ResumeRepair CheckUpdate Succ:{result.Succ}, state:{state}");
                     if (!result.Succ)
                     {
-                        FinishResumeWithError(taskItem, modelData, result.ErrorCode, (int)KRResState.FlowErr, result.ErrorMessage ?? "ResumeRepair check fail");
+                        FinishResumeWithError(taskItem, modelData, result.ErrorCode, KRUpdateState.FAIL, result.ErrorMessage ?? "ResumeRepair check fail");
                         return;
                     }
 
                     // Repair is dropped when the recheck finds a pending update, because repairing
                     // to the old version would be undone by the update.
-                    if (state == (int)KRResState.NeedUpdateDiskSpace
-                        || state == (int)KRResState.NeedRemote
-                        || state == (int)KRResState.NeedCheckLocal)
+                    if (state == KRResState.UPDATE
+                        || state == KRResState.DOWNLOAD
+                        || state == KRResState.CONTINUE_DOWNLOAD)
                     {
                         _logger.LogInformation("ResumeRepair found new update, abort repair, return REPAIR_FLOW_HAS_NEW_UPDATE");
-                        FinishResumeWithError(taskItem, modelData, KRResourceError.REPAIR_FLOW_HAS_NEW_UPDATE, (int)KRResState.FlowErr, "repair aborted: new update available");
+                        FinishResumeWithError(taskItem, modelData, KRResourceError.REPAIR_FLOW_HAS_NEW_UPDATE, KRUpdateState.FAIL, "repair aborted: new update available");
                     }
                     else
                     {
@@ -1641,7 +1641,7 @@ namespace MineVan.KRWebView
                 catch (Exception ex)
                 {
                     _logger.LogError($"ResumeRepair exception {ex}");
-                    FinishResumeWithError(taskItem, modelData, KRResourceError.UNKNOWN_ERROR, (int)KRResState.FlowErr, ex.Message);
+                    FinishResumeWithError(taskItem, modelData, KRResourceError.UNKNOWN_ERROR, KRUpdateState.FAIL, ex.Message);
                 }
             });
         }
@@ -1659,7 +1659,7 @@ namespace MineVan.KRWebView
 
             if (resUpdateModule == null)
             {
-                FinishResumeWithError(taskItem, modelData, KRResourceError.UNKNOWN_ERROR, (int)KRResState.FlowErr, "ResumePreDownload: module null");
+                FinishResumeWithError(taskItem, modelData, KRResourceError.UNKNOWN_ERROR, KRUpdateState.FAIL, "ResumePreDownload: module null");
                 return;
             }
 
@@ -1673,27 +1673,27 @@ namespace MineVan.KRWebView
                     _logger.LogInformation($"ResumePreDownload CheckUpdate Succ:{result.Succ}, state:{state}, enablePreDownload:{enablePreDownload}");
                     if (!result.Succ)
                     {
-                        FinishResumeWithError(taskItem, modelData, result.ErrorCode, (int)KRResState.FlowErr, result.ErrorMessage ?? "ResumePreDownload check fail");
+                        FinishResumeWithError(taskItem, modelData, result.ErrorCode, KRUpdateState.FAIL, result.ErrorMessage ?? "ResumePreDownload check fail");
                         return;
                     }
 
                     // Predownload continues only from a stable installed state with predownload
                     // still enabled. Every other state ends the task with
                     // PREDOWNLOAD_FLOW_NEED_UPDATE.
-                    if ((state == (int)KRResState.PredownloadComplete || state == (int)KRResState.UpToDate) && enablePreDownload)
+                    if ((state == KRResState.ONLY_ENTER_GAME || state == KRResState.ENTER_GAME) && enablePreDownload)
                     {
                         ExecutePreDownload(gameId, bundleName, modelData);
                     }
                     else
                     {
                         _logger.LogInformation("ResumePreDownload no longer eligible, return PREDOWNLOAD_FLOW_NEED_UPDATE");
-                        FinishResumeWithError(taskItem, modelData, KRResourceError.PREDOWNLOAD_FLOW_NEED_UPDATE, (int)KRResState.FlowErr, "predownload aborted: need manual update");
+                        FinishResumeWithError(taskItem, modelData, KRResourceError.PREDOWNLOAD_FLOW_NEED_UPDATE, KRUpdateState.FAIL, "predownload aborted: need manual update");
                     }
                 }
                 catch (Exception ex)
                 {
                     _logger.LogError($"ResumePreDownload exception {ex}");
-                    FinishResumeWithError(taskItem, modelData, KRResourceError.UNKNOWN_ERROR, (int)KRResState.FlowErr, ex.Message);
+                    FinishResumeWithError(taskItem, modelData, KRResourceError.UNKNOWN_ERROR, KRUpdateState.FAIL, ex.Message);
                 }
             });
         }
@@ -1801,7 +1801,7 @@ namespace MineVan.KRWebView
                         currentTask,
                         currentTask!.ModelData,
                         KRResourceError.PREDOWNLOAD_FLOW_NEED_UPDATE,
-                        (int)KRResState.FlowErr,
+                        KRUpdateState.FAIL,
                         "predownload aborted: predownload disabled");
                 }
                 else if (bResumeCurrentPredownload && (bPredownloadSwitchChanged || bPackVersionBehindArchive))

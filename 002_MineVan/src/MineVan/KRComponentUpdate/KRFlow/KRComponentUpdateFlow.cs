@@ -421,7 +421,7 @@ namespace MineVan.KRComponentUpdate.KRFlow
 
             try
             {
-                String fileCheckListMd5 = KRUtils.GetFileMD5(fileCheckListPath);
+                String fileCheckListMd5 = KRComponentUpdate.KRCommon.KRUtils.GetFileMD5(fileCheckListPath);
                 long fileCheckListSize = new FileInfo(fileCheckListPath).Length;
                 // The component's own checksum list is recorded under the same prefixed key scheme
                 // as its entries.

@@ -104,7 +104,7 @@ namespace MineVan.KRComponentUpdate.KRTask
                         };
                     }
 
-                    string md5ofFile = KRUtils.GetFileMD5(path);
+                    string md5ofFile = KRComponentUpdate.KRCommon.KRUtils.GetFileMD5(path);
                     string md5Expected = innerElement.GetProperty("md5").ToString();
                     _logger.LogTrace($"{path}, size: {sizeOfFile}, expected size: {sizeExpected}, md5: {md5ofFile}, expected md5: {md5Expected}");
                     // Case is ignored, so the checklist may hold upper- or lower-case hex.

@@ -41,7 +41,7 @@ namespace MineVan.KRComponentUpdate.KRTask
             _pauseEvent.WaitOne();
 
 
-            if (job.Result.Error != KRError.NONE)
+            if (job.Result.Error != KRError.NO_ERROR)
             {
                 // A 416 response means the partial file no longer matches what the server can
                 // resume from. Deleting it makes the next retry start from zero.
@@ -66,7 +66,7 @@ namespace MineVan.KRComponentUpdate.KRTask
 			string localFileMd5;
 			try
             {
-                localFileMd5 = KRUtils.GetFileMD5(downloadPath);
+                localFileMd5 = KRComponentUpdate.KRCommon.KRUtils.GetFileMD5(downloadPath);
 
             }
             catch(Exception e)

@@ -5,7 +5,6 @@ using System.Collections.Concurrent;
 using MineVan.KRWebView.Model;
 using System.IO.Compression;
 using ICSharpCode.SharpZipLib.Zip;
-using HandyControl.Properties.Langs;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Encodings.Web;
@@ -107,8 +106,8 @@ namespace MineVan.KRWebView.ViewModel
                                             // The page still gets a reply with code -1 for an
                                             // unregistered event_id, so it does not wait forever
                                             // on that callback.
-                                            _ = KRWebViewController.Instance.HandleCallBackDataToH5(
-                                                -1, curModelData, "unknown event_id");
+                                            KRWebViewController.Instance.HandleCallBackDataToH5(
+                                                -1, curModelData, "unknown event_id", new());
                                         }
                                     }
                                 }
@@ -151,16 +150,16 @@ namespace MineVan.KRWebView.ViewModel
                 switch (level)
                 {
                     case KR_LOG_LEVEL.DEBUG:
-                        alm.LogDebug(message, logKey: tag);
+                        alm.LogDebug(message, tag: tag);
                         break;
                     case KR_LOG_LEVEL.INFO:
-                        alm.LogInformation(message, logKey: tag);
+                        alm.LogInformation(message, tag: tag);
                         break;
                     case KR_LOG_LEVEL.WARN:
-                        alm.LogWarning(message, logKey: tag);
+                        alm.LogWarning(message, tag: tag);
                         break;
                     case KR_LOG_LEVEL.ERROR:
-                        alm.LogError(message, logKey: tag);
+                        alm.LogError(message, tag: tag);
                         break;
                 }
             }

@@ -1,0 +1,98 @@
+using System.Text.Json.Nodes;
+using MineVan.KRConfig;
+
+namespace MineVan.Tests;
+
+/// <summary>
+/// Starts the launcher's config once per test process, the way App_Startup does: a launcher root
+/// folder with the plain kr_game_cache/KRConfig.json, and the Assets/KRApp.conf that must exist
+/// beside the process (its content is never read while the plain config is there). The first Init
+/// is given a config without "appId"; its error is kept for the test, then the full config loads.
+/// </summary>
+internal static class KRTestLauncher
+{
+    public static string RootDir { get; } = Path.Combine(Path.GetTempPath(), "minevan-root-" + Guid.NewGuid().ToString("N"));
+
+    public static Exception? InitErrorWithoutAppId { get; }
+
+    static KRTestLauncher()
+    {
+        var assetsDir = Path.Combine(Path.GetDirectoryName(Environment.ProcessPath)!, "Assets");
+        var appConfPath = Path.Combine(assetsDir, "KRApp.conf");
+        if (!File.Exists(appConfPath))
+        {
+            bool createdDir = !Directory.Exists(assetsDir);
+            Directory.CreateDirectory(assetsDir);
+            File.WriteAllText(appConfPath, "");
+            AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+            {
+                File.Delete(appConfPath);
+                if (createdDir)
+                {
+                    Directory.Delete(assetsDir);
+                }
+            };
+        }
+
+        var cacheConfigPath = Path.Combine(RootDir, "kr_game_cache", "KRConfig.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(cacheConfigPath)!);
+        MineVanAppInfo.Init(RootDir);
+
+        var config = Config();
+        config.Remove("appId");
+        File.WriteAllText(cacheConfigPath, config.ToJsonString());
+        try
+        {
+            MineVanConfig.Init();
+        }
+        catch (Exception ex)
+        {
+            InitErrorWithoutAppId = ex;
+        }
+
+        File.WriteAllText(cacheConfigPath, Config().ToJsonString());
+        MineVanConfig.Init();
+    }
+
+    public static void EnsureInit()
+    {
+    }
+
+    /// <summary>
+    /// Every required field of the launcher config; its URLs point at this machine.
+    /// </summary>
+    public static JsonObject Config()
+    {
+        return new JsonObject
+        {
+            ["appId"] = "10001",
+            ["test_appId"] = "20002",
+            ["appKey"] = "test-key",
+            ["launcherName"] = new JsonObject { ["en"] = "MineVan" },
+            ["feappMD5"] = "",
+            ["launcherConfigUrl"] = "http://127.0.0.1:1/launcher.json",
+            ["launcherBackUpConfigUrl"] = "http://127.0.0.1:1/launcher-backup.json",
+            ["launcherSingleInstanceKey"] = "MineVanTests",
+            ["exitAfterGameStarted"] = "0",
+            ["showStartupOption"] = "1",
+            ["hideLauncherOptionVisible"] = "1",
+            ["enableDetectRuntimeEnvironment"] = "0",
+            ["enableReportAdParameters"] = "0",
+            ["launcherAutoStartRegName"] = "MineVanTests",
+            ["uninstallRegName"] = "MineVanTests",
+            ["supportLanguageArrays"] = new JsonArray("en"),
+            ["defaultLanguage"] = "en",
+            ["termsOfServiceUrl"] = new JsonObject { ["en"] = "http://127.0.0.1:1/terms" },
+            ["privacyUrl"] = new JsonObject { ["en"] = "http://127.0.0.1:1/privacy" },
+            ["games"] = new JsonArray(),
+            ["crashSightAppId"] = "",
+            ["crashSightServerUrl"] = "",
+            ["shushuAppId"] = "",
+            ["shushuServerUrl"] = "",
+            ["shushuPublicKey"] = "",
+            ["ixvetoDataAppId"] = "",
+            ["ixvetoDataServerUrl"] = "",
+            ["ixvetoDataPublicKey"] = "",
+        };
+    }
+}
