@@ -84,7 +84,7 @@ internal static class KRTestLauncher
             ["defaultLanguage"] = "en",
             ["termsOfServiceUrl"] = new JsonObject { ["en"] = KRTestServer.Url("terms") },
             ["privacyUrl"] = new JsonObject { ["en"] = KRTestServer.Url("privacy") },
-            ["games"] = new JsonArray(),
+            ["games"] = KRTestGames.All(),
             ["crashSightAppId"] = "",
             ["crashSightServerUrl"] = "",
             ["shushuAppId"] = "",
@@ -95,4 +95,26 @@ internal static class KRTestLauncher
             ["ixvetoDataPublicKey"] = "",
         };
     }
+}
+
+/// <summary>
+/// The games of the test launcher config, which loads once per process: each test file that needs
+/// games of its own adds them in its part of this class.
+/// </summary>
+internal static partial class KRTestGames
+{
+    public static JsonArray All()
+    {
+        var games = new JsonArray();
+        AddUpdateGames(games);
+        AddRepairGames(games);
+        AddLauncherGames(games);
+        return games;
+    }
+
+    static partial void AddUpdateGames(JsonArray games);
+
+    static partial void AddRepairGames(JsonArray games);
+
+    static partial void AddLauncherGames(JsonArray games);
 }
