@@ -5,9 +5,10 @@ namespace MineVan.Tests;
 
 /// <summary>
 /// Starts the launcher's config once per test process, the way App_Startup does: a launcher root
-/// folder with the plain kr_game_cache/KRConfig.json, and the Assets/KRApp.conf that must exist
-/// beside the process (its content is never read while the plain config is there). The first Init
-/// is given a config without "appId"; its error is kept for the test, then the full config loads.
+/// folder with the plain kr_game_cache/KRConfig.json, and the shipped Assets/KRApp.conf copied
+/// beside the process, where it must exist (its content is never read while the plain config is
+/// there). The first Init is given a config without "appId"; its error is kept for the test,
+/// then the full config loads.
 /// </summary>
 internal static class KRTestLauncher
 {
@@ -23,7 +24,6 @@ internal static class KRTestLauncher
         {
             bool createdDir = !Directory.Exists(assetsDir);
             Directory.CreateDirectory(assetsDir);
-            File.WriteAllText(appConfPath, "");
             AppDomain.CurrentDomain.ProcessExit += (_, _) =>
             {
                 File.Delete(appConfPath);
@@ -33,6 +33,8 @@ internal static class KRTestLauncher
                 }
             };
         }
+        // The shipped file, also over one that another test run left there.
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Assets", "KRApp.conf"), appConfPath, true);
 
         var cacheConfigPath = Path.Combine(RootDir, "kr_game_cache", "KRConfig.json");
         Directory.CreateDirectory(Path.GetDirectoryName(cacheConfigPath)!);
