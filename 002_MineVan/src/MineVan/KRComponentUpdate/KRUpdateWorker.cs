@@ -48,7 +48,7 @@ namespace MineVan.KRComponentUpdate
 
             // The cache file is named by the package MD5, so a partial download of the same
             // package is found again after a restart and can be resumed.
-            _cacheFilePath = Path.GetDirectoryName(curAssembly) + @"\UpdaterCache\" + ResourceData!.Resource.Md5;
+            _cacheFilePath = KRSharedUtils.PathUtils.Combine(Path.GetDirectoryName(curAssembly)!, "UpdaterCache", ResourceData!.Resource.Md5);
         }
 
         public Action? StartedAction;

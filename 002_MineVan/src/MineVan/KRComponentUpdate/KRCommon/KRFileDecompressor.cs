@@ -54,18 +54,17 @@ namespace MineVan.KRComponentUpdate.KRCommon
                     {
                         throw new IOException($"Archive entry is outside the extraction directory: {entry.FullName}");
                     }
-                    // Directory entries are recognised only by a trailing backslash.
-                    if (path.EndsWith('\\'))
+                    // Directory entries are recognised by a trailing separator.
+                    if (Path.EndsInDirectorySeparator(path))
                     {
                         Directory.CreateDirectory(path);
                     }
                     else
                     {
+                        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                         entry.ExtractToFile(path, true);
                     }
-                    // Reports the index before the increment, so the last report is total-1 of
-                    // total, never total of total.
-                    OnProgressChanged(total, i);
+                    OnProgressChanged(total, i + 1);
                 }
             }
 

@@ -17,7 +17,7 @@ namespace MineVan.KRComponentUpdate.KRTask
        private readonly string downloadPath;
        private readonly string srcFileMd5;
        private readonly long srcFileSize;
-       private readonly KRLogModule.KRLogger _logger = KRLogModule.KRLog.Factory.CreateLogger<KRFileDecompressTask>();
+       private readonly KRLogModule.KRLogger _logger = KRLogModule.KRLog.Factory.CreateLogger<KRFileDownloadTask>();
 
         public KRFileDownloadTask(string srcUrl, string downloadPath, string srcFileMd5, long srcFileSize)
             :base(KRTaskType.DOWNLOAD_FILE_TASK)
