@@ -42,9 +42,10 @@ public class KRComponentUpdateFlowTests
 
     /// <summary>
     /// Zips the runtime files with a check list (one explicit folder entry, the other folders
-    /// only in entry names) and serves it with an experiment config naming it.
+    /// only in entry names) and serves it with an experiment config naming it; returns the
+    /// download cache path, where half the package already lies.
     /// </summary>
-    private static (string Md5, string CachePath) ServePackage(Dictionary<string, string> checkList, string? md5 = null)
+    private static string ServePackage(Dictionary<string, string> checkList, string? md5 = null)
     {
         var checkListJson = new JsonObject();
         foreach (var (name, text) in checkList)
@@ -96,7 +97,7 @@ public class KRComponentUpdateFlowTests
         Directory.CreateDirectory(Path.GetDirectoryName(cachePath)!);
         // A download cut short earlier: the worker resumes it.
         File.WriteAllBytes(cachePath, package[..(package.Length / 2)]);
-        return (md5, cachePath);
+        return cachePath;
     }
 
     private static Run StartRun(bool loaded = false, string webView2Version = "")
@@ -134,7 +135,7 @@ public class KRComponentUpdateFlowTests
     public void Update_DownloadsUnzipsVerifiesAndMergesTheCheckList_ThenPrecheckFindsItDone()
     {
         ResetInstall();
-        var (_, cachePath) = ServePackage(s_runtimeFiles);
+        var cachePath = ServePackage(s_runtimeFiles);
 
         var run = StartRun();
 

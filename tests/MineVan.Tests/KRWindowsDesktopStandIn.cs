@@ -7,20 +7,18 @@ using System.Runtime.Loader;
 namespace MineVan.Tests;
 
 /// <summary>
-/// Stands in for the Windows desktop framework, which Linux lacks: the launcher's track events read
-/// the primary screen (DeviceUtils.GetPrimaryScreenDpi / GetPrimaryScreenSize, WinForms Screen and
-/// WPF SystemParameters), and the missing assemblies would fail those methods before their own
-/// catch. Here the process has no screen: Screen.PrimaryScreen is null.
+/// Stands in for the two Windows desktop framework types that the launcher's track events read
+/// (DeviceUtils.GetPrimaryScreenDpi / GetPrimaryScreenSize: WinForms Screen, WPF SystemParameters).
+/// The test process runs without the desktop framework (Linux has none), and a missing assembly
+/// fails those methods before their own catch; the real packs' assemblies don't load on Linux.
+/// Only asked for when the framework's own assembly can't be found. Here there is no screen:
+/// Screen.PrimaryScreen is null.
 /// </summary>
 internal static class KRWindowsDesktopStandIn
 {
     [ModuleInitializer]
     internal static void Init()
     {
-        if (OperatingSystem.IsWindows())
-        {
-            return;
-        }
         AssemblyLoadContext.Default.Resolving += (_, name) => name.Name switch
         {
             "System.Windows.Forms" => Define(name.Name, "System.Windows.Forms.Screen", ("PrimaryScreen", null, true), ("Bounds", typeof(Rectangle), false)),
