@@ -34,6 +34,10 @@ internal static class KRTestLauncher
             };
         }
 
+        // The launcher keeps its per-user files under the roaming application data folder, which
+        // is $XDG_CONFIG_HOME on Linux: it is pointed under the temp root for the run.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(RootDir, "appdata")).FullName);
+
         var cacheConfigPath = Path.Combine(RootDir, "kr_game_cache", "KRConfig.json");
         Directory.CreateDirectory(Path.GetDirectoryName(cacheConfigPath)!);
         MineVanAppInfo.Init(RootDir);
@@ -78,6 +82,10 @@ internal static class KRTestLauncher
             ["hideLauncherOptionVisible"] = "1",
             ["enableDetectRuntimeEnvironment"] = "0",
             ["enableReportAdParameters"] = "0",
+            ["isCPSPackage"] = "1",
+            ["enableSourceCpsConfig"] = "1",
+            ["gameId"] = "110003",
+            ["pkgId"] = "launcher-pkg",
             ["launcherAutoStartRegName"] = "MineVanTests",
             ["uninstallRegName"] = "MineVanTests",
             ["supportLanguageArrays"] = new JsonArray("en"),

@@ -369,6 +369,7 @@ namespace MineVan
             KRLog.GlobalLogger = KRLog.Factory.CreateLogger("Global");
             KRLogUtility.Logger = KRLog.Factory.CreateLogger("KRLogUtility");
             KRCrashReport.SetLogger(KRLog.Factory.CreateLogger("KRCrashReport"));
+            KRGameProcess.KRProcessScan.SetLogger(KRLog.Factory.CreateLogger("KRProcessScan"));
 
             Task.Run(() =>
             {

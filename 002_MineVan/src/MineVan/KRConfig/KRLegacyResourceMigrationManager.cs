@@ -8,11 +8,11 @@ namespace MineVan.KRConfig
     internal sealed class KRLegacyResourceMigrationTarget
     {
         /// <summary>
-        /// Empty string when unset; nothing here checks that it is non-empty.
+        /// Unset, the target is the default bundle with the default pack.
         /// </summary>
-        public string BundleName { get; init; } = "";
+        public string BundleName { get; init; } = "default";
 
-        public List<string> ResourcePacks { get; init; } = new();
+        public List<string> ResourcePacks { get; init; } = new() { "default" };
     }
 
     /// <summary>

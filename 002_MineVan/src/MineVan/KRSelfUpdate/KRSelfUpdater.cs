@@ -58,7 +58,7 @@ public class KRSelfUpdater
             // 因此，统一只能在此时进行
             if (serverConfig?.CrashInitSwitch == 1)
             {
-                ((App)System.Windows.Application.Current).InitCrashSight();
+                InitCrashSight();
             }
 
             // The gray channel is consulted only when its config exists, its switch is non-zero
@@ -93,6 +93,15 @@ public class KRSelfUpdater
             // Equal versions also reach here, so the gray resource wins ties.
             CheckUpdateImpl(grayResource, callback);
         });
+    }
+
+    /// <summary>
+    /// Crash reporting is started by the WPF App; the call has a method of its own so that the
+    /// check above needs WPF only when the switch is on.
+    /// </summary>
+    private static void InitCrashSight()
+    {
+        ((App)System.Windows.Application.Current).InitCrashSight();
     }
 
     private MineVanServerConfig? CheckGrayResource(string grayUrl)

@@ -174,8 +174,9 @@ public class KRTrackReportEvent:KRTrackReport.TrackReportData
     {
         _gameContext = gameContext;
         EventUuid = Guid.NewGuid().ToString();
-        PrimaryScreenDpiScale = DeviceUtils.GetPrimaryScreenDpi()?.ToString() ?? "";
-        PrimaryScreenSize = DeviceUtils.GetPrimaryScreenSize() ?? "";
+        // The screen is read through WinForms and WPF, which exist only on Windows.
+        PrimaryScreenDpiScale = OperatingSystem.IsWindows() ? DeviceUtils.GetPrimaryScreenDpi()?.ToString() ?? "" : "";
+        PrimaryScreenSize = OperatingSystem.IsWindows() ? DeviceUtils.GetPrimaryScreenSize() ?? "" : "";
         Language = MineVan.KRLanguageSettings.KRLanguage.Instance.getSelLanguageCode();
     }
 

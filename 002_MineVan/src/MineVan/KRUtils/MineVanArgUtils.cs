@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MineVan.KRConfig;
 
 namespace MineVan.KRUtils
 {
@@ -23,15 +24,21 @@ namespace MineVan.KRUtils
                 return commandLineArgs;
             }
             var result = new List<string>();
+            // The link that opened the launcher, e.g. "IxvetoLauncher.10001://open?game=x".
+            string deeplinkPrefix = MineVanDeeplinkHelper.BuildProtocolScheme(MineVanConfig.Get()) + ":";
             for (int i = 0; i < commandLineArgs.Count; i++)
             {
-                // These two flags each take one value; skipping i as well drops that value. For
+                // These flags each take one value; skipping i as well drops that value. For
                 // "--updateFrom x -a" the result is ["-a"].
-                if (commandLineArgs[i] == "--LauncherRootDir" || commandLineArgs[i] == "--updateFrom")
+                if (commandLineArgs[i] == "--LauncherRootDir" || commandLineArgs[i] == "--updateFrom" || commandLineArgs[i] == "--game")
                 {
                     // A flag given as the last argument simply ends the loop, since there is no
                     // value after it.
                     i++;
+                    continue;
+                }
+                if (commandLineArgs[i].Trim('"').StartsWith(deeplinkPrefix, StringComparison.OrdinalIgnoreCase))
+                {
                     continue;
                 }
                 result.Add(commandLineArgs[i]);
