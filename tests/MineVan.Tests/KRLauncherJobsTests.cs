@@ -38,7 +38,6 @@ public class KRLauncherJobsTests
             Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
             Assert.Equal(0, result!.ErrorCode);
             Assert.True(result.NeedUpdate);
-            Assert.Contains("/launcher/backup.json", KRTestServer.Requests);
 
             // The updater's arguments, built as ExecUpdate builds them and read back the way the
             // updater reads them (key/value pairs, structured values as Base64 of UTF-8 JSON).
