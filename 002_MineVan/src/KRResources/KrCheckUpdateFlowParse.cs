@@ -209,19 +209,15 @@ namespace KRResources {
 
                 // No WPF application (Current is null) or already on the UI thread: call directly.
                 // Otherwise the result is marshalled to the UI thread without waiting for it.
-                Dispatcher dispatcher = Application.Current?.Dispatcher;
-                if (dispatcher == null || dispatcher.CheckAccess()) {
-                    safeCallback(callbackResult);
-                    return;
-                }
-
                 try {
-                    dispatcher.InvokeAsync(() => safeCallback(callbackResult));
+                    if (TryPostToDispatcher(() => safeCallback(callbackResult))) {
+                        return;
+                    }
                 } catch (Exception dispatchEx) {
-                    // Dispatcher 抛异常时（例如进程末尾），退化为同步调用，确保最终回调一定执行
+                    // Dispatcher 抛异常时（例如进程末尾，或进程里没有 WPF），退化为同步调用，确保最终回调一定执行
                     _logger.LogWarning("CheckUpdateState: dispatcher unavailable, invoke callback inline. ErrorMessage=" + dispatchEx.Message);
-                    safeCallback(callbackResult);
                 }
+                safeCallback(callbackResult);
             };
 
             // Runs on the thread pool so the synchronous index downloads and file reads inside
@@ -241,6 +237,19 @@ namespace KRResources {
                     });
                 }
             });
+        }
+
+        /// <summary>
+        /// False without a WPF application or on its UI thread. The WPF types stay in this method, so
+        /// in a process without WPF only this call throws.
+        /// </summary>
+        private static bool TryPostToDispatcher(Action action) {
+            Dispatcher dispatcher = Application.Current?.Dispatcher;
+            if (dispatcher == null || dispatcher.CheckAccess()) {
+                return false;
+            }
+            dispatcher.InvokeAsync(action);
+            return true;
         }
 
         /// <summary>

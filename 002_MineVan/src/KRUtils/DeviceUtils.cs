@@ -358,6 +358,18 @@ namespace KRUtils
         {
             try
             {
+                return ScreenDpi();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError("GetPrimaryScreenDpi throw exception", null, null, ex);
+            }
+            return null;
+
+            // The WinForms and WPF types stay in this function, so where they are missing only the
+            // call above throws.
+            static double? ScreenDpi()
+            {
                 var pScreen = System.Windows.Forms.Screen.PrimaryScreen;
                 if (pScreen == null)
                 {
@@ -365,11 +377,6 @@ namespace KRUtils
                 }
                 return 1.0 * pScreen.Bounds.Width / SystemParameters.PrimaryScreenWidth;
             }
-            catch (Exception ex)
-            {
-                _logger.LogError("GetPrimaryScreenDpi throw exception", null, null, ex);
-            }
-            return null;
         }
 
         /// <summary>
@@ -379,6 +386,16 @@ namespace KRUtils
         {
             try
             {
+                return ScreenSize();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError("GetPrimaryScreenSize throw exception", null, null, ex);
+            }
+            return null;
+
+            static string ScreenSize()
+            {
                 var pScreen = System.Windows.Forms.Screen.PrimaryScreen;
                 if (pScreen == null)
                 {
@@ -386,11 +403,6 @@ namespace KRUtils
                 }
                 return $"{pScreen.Bounds.Width}x{pScreen.Bounds.Height}";
             }
-            catch (Exception ex)
-            {
-                _logger.LogError("GetPrimaryScreenSize throw exception", null, null, ex);
-            }
-            return null;
         }
 
         public static string? GetDeviceName()

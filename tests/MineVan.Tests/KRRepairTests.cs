@@ -1,0 +1,78 @@
+using System.Text.Json.Nodes;
+using KRResources;
+
+namespace MineVan.Tests;
+
+internal static partial class KRTestGames
+{
+    static partial void AddRepairGames(JsonArray games)
+    {
+        foreach (var game in KRRepairGames.All)
+        {
+            games.Add(game.LauncherEntry());
+        }
+    }
+}
+
+/// <summary>
+/// The games of the repair tests, in the launcher config from the start of the process.
+/// </summary>
+internal static class KRRepairGames
+{
+    // Repair also deletes .pak files under data/ that the index doesn't list.
+    public static readonly KRTestInstalledGame Repair = new("g10-repair", new()
+    {
+        ["data/a.pak"] = "alpha alpha alpha",
+        ["data/b.pak"] = "bravo bravo",
+        ["c.txt"] = "charlie",
+    })
+    {
+        Experiment = """{"repair": {"directoryIntegrityCheckList": "[{\"directory\": \"data\", \"extensions\": [\"pak\"], \"recursive\": true}]"}}""",
+    };
+
+    public static KRTestInstalledGame[] All => [Repair];
+}
+
+public class KRRepairTests
+{
+    private static (List<int> States, KRUpdateResult Result) RunRepair(KRResUpdateModule module)
+    {
+        var states = new List<int>();
+        var result = KRTestInstalledGame.Wait<KRUpdateResult>(done => module.Repair((state, _) =>
+        {
+            lock (states)
+            {
+                states.Add(state);
+            }
+        }, r => done(r)));
+        return (states, result);
+    }
+
+    [Fact]
+    public void Repair_RestoresAChangedAndAMissingFileFromTheCdn_ThenFindsAllValid()
+    {
+        var game = KRRepairGames.Repair;
+        game.Serve();
+        game.Install(game.DefaultInstallDir);
+        File.WriteAllText(Path.Combine(game.DefaultInstallDir, "data/a.pak"), "alpha alpha ALPHA");
+        File.Delete(Path.Combine(game.DefaultInstallDir, "c.txt"));
+        File.WriteAllText(Path.Combine(game.DefaultInstallDir, "data/stray.pak"), "stray");
+        File.WriteAllText(Path.Combine(game.DefaultInstallDir, "data/notes.txt"), "kept");
+
+        var module = game.CheckedModule(new KRResUpdateModuleManager());
+        var (states, result) = RunRepair(module);
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal(KRRepairState.COMPLETE, result.State);
+        Assert.Equal("alpha alpha alpha", File.ReadAllText(Path.Combine(game.DefaultInstallDir, "data/a.pak")));
+        Assert.Equal("charlie", File.ReadAllText(Path.Combine(game.DefaultInstallDir, "c.txt")));
+        Assert.False(File.Exists(Path.Combine(game.DefaultInstallDir, "data/stray.pak")));
+        Assert.True(File.Exists(Path.Combine(game.DefaultInstallDir, "data/notes.txt")));
+        Assert.Contains(KRRepairState.DOWNLOADING, states);
+
+        module.ResetRepairFlow();
+        (_, result) = RunRepair(module);
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal(KRRepairState.COMPLETE_CHECK_ALL_VALID, result.State);
+    }
+}
