@@ -30,7 +30,16 @@ internal static class KRRepairGames
         Experiment = """{"repair": {"directoryIntegrityCheckList": "[{\"directory\": \"data\", \"extensions\": [\"pak\"], \"recursive\": true}]"}}""",
     };
 
-    public static KRTestInstalledGame[] All => [Repair];
+    // The pre-launch check runs on bundle "hd", whose pack is not the config's first.
+    public static readonly KRTestInstalledGame Check = new("g10-check", new() { ["main.pak"] = "main pack" })
+    {
+        Bundles =
+        {
+            ["hd"] = ("hd", "2.0.0", "g10-check-hd", new() { ["hd/t1.pak"] = "texture one", ["hd/t2.pak"] = "texture two" }),
+        },
+    };
+
+    public static KRTestInstalledGame[] All => [Repair, Check];
 }
 
 public class KRRepairTests

@@ -23,11 +23,17 @@ namespace KRResources
             return CdnList;
         }
 
-        public string? GetPrimaryVersion()
+        public string? GetPrimaryVersion(string? bundleName = null)
         {
-            // Takes the version of the first pack in dictionary enumeration order, so with several
+            // A known bundle gives its first pack's version, the one its install record keeps.
+            // Otherwise the first pack in dictionary enumeration order gives it, so with several
             // packs the result depends on insertion order from deserialization; null when there
             // are no packs.
+            if (bundleName != null && Bundles.TryGetValue(bundleName, out var bundle) && bundle.ResourcePacks?.Count > 0
+                && ResourcePacks.TryGetValue(bundle.ResourcePacks[0], out var bundlePack))
+            {
+                return bundlePack.Version;
+            }
             return ResourcePacks?.Values.FirstOrDefault()?.Version;
         }
 

@@ -84,7 +84,7 @@ namespace KRResources
                     OnResultCallback(true, KRResourceError.NO_ERROR, "Skip Res Check, Because Get Server Config Fail",
                         null);
                 }
-                else if (gameServerConfig.GetPrimaryVersion() == bundleInstalledInfo.Version)
+                else if (gameServerConfig.GetPrimaryVersion(_configManager.BundleName) == bundleInstalledInfo.Version)
                 {
                     int resCheckSwitch = gameServerConfig.GetKeyFileCheckSwitch(_configManager.BundleName);
                     List<string> packInstalledFileChunkCheckList =
@@ -266,8 +266,9 @@ namespace KRResources
 
             // packIndex is declared inside the loop, so each fetch callback captures its own slot
             // in results.
-            for (int packIndex = 0; packIndex < packs.Count; packIndex++)
+            for (int i = 0; i < packs.Count; i++)
             {
+                int packIndex = i;
                 var packInfo = packs[packIndex];
                 // The first CDN is the primary URL and the rest are passed as fallbacks, so the
                 // order of CdnList decides which host is tried first.
