@@ -39,7 +39,14 @@ internal static class KRRepairGames
         },
     };
 
-    public static KRTestInstalledGame[] All => [Repair, Check];
+    public static readonly KRTestInstalledGame Locate = new("g10-locate", new() { ["bin/game.dat"] = "game data" })
+    {
+        Bundles = { ["hd"] = ("hd", "1.0.0", "g10-locate-hd", new() { ["hd/t.pak"] = "texture" }) },
+    };
+
+    public static readonly KRTestInstalledGame SetDir = new("g10-setdir", new() { ["bin/game.dat"] = "game data" });
+
+    public static KRTestInstalledGame[] All => [Repair, Check, Locate, SetDir];
 }
 
 public class KRRepairTests

@@ -1,0 +1,25 @@
+using KRResources;
+
+namespace MineVan.Tests;
+
+public class KRSetResDirTests
+{
+    [Fact]
+    public void SetResDirPath_SavesTheFolder_AndTheNextCheckUsesIt()
+    {
+        var game = KRRepairGames.SetDir;
+        game.Serve();
+        var module = game.CheckedModule(new KRResUpdateModuleManager());
+        var state = KRTestInstalledGame.Wait<KRCheckUpdateResult>(done => module.CheckUpdate(r => done(r))).StateInfo!.State;
+        Assert.Equal(KRResState.DOWNLOAD, state);
+
+        var moved = Path.Combine(KRTestLauncher.RootDir, "g10-setdir-moved");
+        game.Install(moved);
+        module.SetResDirPath(moved);
+
+        state = KRTestInstalledGame.Wait<KRCheckUpdateResult>(done => module.CheckUpdate(r => done(r))).StateInfo!.State;
+        Assert.Equal(KRResState.ENTER_GAME, state);
+        // A module made later, as after a restart, starts from the saved folder.
+        Assert.Equal(moved, new KRResUpdateModuleManager().CreateResUpdateModule(game.GameId).GetGameDirPath());
+    }
+}
