@@ -46,22 +46,42 @@ internal static class KRRepairGames
 
     public static readonly KRTestInstalledGame SetDir = new("g10-setdir", new() { ["bin/game.dat"] = "game data" });
 
-    public static KRTestInstalledGame[] All => [Repair, Check, Locate, SetDir];
+    // Bundle "hd" shares the default bundle's folder.
+    public static readonly KRTestInstalledGame Uninstall = new("g10-uninstall", new() { ["bin/game.dat"] = "game data", ["paks/base.pak"] = "base" })
+    {
+        Bundles = { ["hd"] = ("hd", "1.0.0", "g10-uninstall-dir", new() { ["paks/hd/t1.pak"] = "texture one", ["paks/hd/t2.pak"] = "texture two" }) },
+    };
+
+    // The index tags base/ as the "min" tier.
+    public static readonly KRTestInstalledGame PackageType = new("g10-pkgtype", new() { ["base/core.pak"] = "core core core", ["hd/t.pak"] = "hd texture" })
+    {
+        PackageStatePath = "Saved/package_state.json",
+        TagPrefixes = { ["min"] = ["base/"] },
+    };
+
+    public static KRTestInstalledGame[] All => [Repair, Check, Locate, SetDir, Uninstall, PackageType];
 }
 
 public class KRRepairTests
 {
-    private static (List<int> States, KRUpdateResult Result) RunRepair(KRResUpdateModule module)
+    /// <summary>
+    /// Runs a repair as the controller does (on a reset repair flow); gives the states reported,
+    /// the total size the file check reported, and the result.
+    /// </summary>
+    internal static (List<int> States, long CheckedSize, KRUpdateResult Result) RunRepair(KRResUpdateModule module)
     {
         var states = new List<int>();
-        var result = KRTestInstalledGame.Wait<KRUpdateResult>(done => module.Repair((state, _) =>
+        long checkedSize = 0;
+        module.ResetRepairFlow();
+        var result = KRTestInstalledGame.Wait<KRUpdateResult>(done => module.Repair((state, progress) =>
         {
             lock (states)
             {
                 states.Add(state);
+                checkedSize = state == KRRepairState.CHECK ? progress.TotalSize : checkedSize;
             }
         }, r => done(r)));
-        return (states, result);
+        return (states, checkedSize, result);
     }
 
     [Fact]
@@ -76,7 +96,7 @@ public class KRRepairTests
         File.WriteAllText(Path.Combine(game.DefaultInstallDir, "data/notes.txt"), "kept");
 
         var module = game.CheckedModule(new KRResUpdateModuleManager());
-        var (states, result) = RunRepair(module);
+        var (states, _, result) = RunRepair(module);
 
         Assert.True(result.Success, result.ErrorMessage);
         Assert.Equal(KRRepairState.COMPLETE, result.State);
@@ -86,8 +106,7 @@ public class KRRepairTests
         Assert.True(File.Exists(Path.Combine(game.DefaultInstallDir, "data/notes.txt")));
         Assert.Contains(KRRepairState.DOWNLOADING, states);
 
-        module.ResetRepairFlow();
-        (_, result) = RunRepair(module);
+        (_, _, result) = RunRepair(module);
         Assert.True(result.Success, result.ErrorMessage);
         Assert.Equal(KRRepairState.COMPLETE_CHECK_ALL_VALID, result.State);
     }
