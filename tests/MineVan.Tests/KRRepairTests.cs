@@ -59,7 +59,15 @@ internal static class KRRepairGames
         TagPrefixes = { ["min"] = ["base/"] },
     };
 
-    public static KRTestInstalledGame[] All => [Repair, Check, Locate, SetDir, Uninstall, PackageType];
+    // Three CDNs scored by a formula from the experiment config: alive ones first, by weight.
+    public static readonly KRTestInstalledGame Cdn = new("g10-cdn", new() { ["big.pak"] = string.Concat(Enumerable.Repeat("0123456789abcdef", 4096)) })
+    {
+        Experiment = """
+            {"download": {"downloadCdnSelectTestDuration": "300", "CdnScoreCfg": "{\"UsedCandidate\": \"alive-by-weight\", \"Candidates\": [{\"Name\": \"alive-by-weight\", \"Order\": \"desc\", \"Output\": \"score\", \"Steps\": [{\"Let\": \"alive\", \"Op\": \"gt\", \"A\": \"speed\", \"B\": 0}, {\"Let\": \"boost\", \"Op\": \"mul\", \"A\": \"alive\", \"B\": 1000}, {\"Let\": \"score\", \"Op\": \"add\", \"A\": \"boost\", \"B\": \"weight\"}]}]}"}}
+            """,
+    };
+
+    public static KRTestInstalledGame[] All => [Repair, Check, Locate, SetDir, Uninstall, PackageType, Cdn];
 }
 
 public class KRRepairTests

@@ -82,9 +82,10 @@ internal sealed class KRTestInstalledGame
     }
 
     /// <summary>
-    /// Writes the server config, each pack's index and files under the test server.
+    /// Writes the server config, each pack's index and files under the test server; the CDN list
+    /// is CdnUrl alone unless given (url and weight "P" of each).
     /// </summary>
-    public void Serve(params string[] cdnUrls)
+    public void Serve(params (string Url, int Weight)[] cdns)
     {
         var packs = new JsonObject();
         var bundles = new JsonObject();
@@ -109,9 +110,9 @@ internal sealed class KRTestInstalledGame
             bundles[name] = new JsonObject { ["resourcePacks"] = new JsonArray(bundle.Pack) };
         }
         var cdnList = new JsonArray();
-        foreach (var url in cdnUrls.Length > 0 ? cdnUrls : [CdnUrl])
+        foreach (var (url, weight) in cdns.Length > 0 ? cdns : [(CdnUrl, 10)])
         {
-            cdnList.Add(new JsonObject { ["url"] = url, ["K1"] = 1, ["K2"] = 1, ["P"] = 10 });
+            cdnList.Add(new JsonObject { ["url"] = url, ["K1"] = 1, ["K2"] = 1, ["P"] = weight });
         }
         var config = new JsonObject
         {
