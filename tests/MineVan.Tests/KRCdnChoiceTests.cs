@@ -12,7 +12,7 @@ public class KRCdnChoiceTests
     /// it trickles the range out until the client hangs up (a CDN under speed test, which the test
     /// duration cuts short).
     /// </summary>
-    private static Func<HttpContext, Task> Mirror(string name, byte[] content, ConcurrentQueue<string> log, Func<int, (bool Dead, bool Stall)> nth)
+    internal static Func<HttpContext, Task> Mirror(string name, byte[] content, ConcurrentQueue<string> log, Func<int, (bool Dead, bool Stall)> nth)
     {
         int count = 0;
         return async context =>

@@ -67,7 +67,18 @@ internal static class KRRepairGames
             """,
     };
 
-    public static KRTestInstalledGame[] All => [Repair, Check, Locate, SetDir, Uninstall, PackageType, Cdn];
+    // Offers version 1.1.0 for predownload.
+    public static readonly KRTestInstalledGame Predownload = new("g10-predownload", new() { ["bin/game.dat"] = "game data" })
+    {
+        Predownload = ("1.1.0", new() { ["bin/game.dat"] = "game data 1.1" }),
+    };
+
+    public static readonly KRTestInstalledGame PausedPredownload = new("g10-predownload-paused", new() { ["bin/game.dat"] = "game data" })
+    {
+        Predownload = ("1.1.0", new() { ["bin/game.dat"] = string.Concat(Enumerable.Repeat("game data 1.1 ", 4096)) }),
+    };
+
+    public static KRTestInstalledGame[] All => [Repair, Check, Locate, SetDir, Uninstall, PackageType, Cdn, Predownload, PausedPredownload];
 }
 
 public class KRRepairTests
@@ -116,6 +127,57 @@ public class KRRepairTests
 
         (_, _, result) = RunRepair(module);
         Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal(KRRepairState.COMPLETE_CHECK_ALL_VALID, result.State);
+    }
+
+    [Fact]
+    public void Repair_WhileAPredownloadPrepares_StartsOnceThePredownloadStops()
+    {
+        var game = KRRepairGames.Predownload;
+        game.Serve();
+        game.Install(game.DefaultInstallDir);
+        var module = game.CheckedModule(new KRResUpdateModuleManager());
+        // The predownload's index, cached by the check, is fetched again and held on the server.
+        File.Delete(Path.Combine(game.DefaultInstallDir, "launcherDownload/main/1.1.0", KRResourceConfig.INDEX_FILE_NAME));
+        var fetched = new ManualResetEventSlim();
+        var release = new TaskCompletionSource();
+        KRTestServer.Handlers["/" + game.ServerPath("cdn/main/1.1.0/index.json")] = async context =>
+        {
+            fetched.Set();
+            await release.Task;
+            context.Response.StatusCode = 503;
+        };
+        try
+        {
+            module.PreDownload((_, _) => { }, _ => { });
+            Assert.True(fetched.Wait(TimeSpan.FromSeconds(10)));
+
+            var (_, _, result) = RunRepair(module);
+            Assert.Equal(KRRepairState.COMPLETE_CHECK_ALL_VALID, result.State);
+        }
+        finally
+        {
+            release.SetResult();
+        }
+    }
+
+    [Fact]
+    public void Repair_AfterAPredownloadPausedInItsCdnTest_StartsOnceThePredownloadStops()
+    {
+        var game = KRRepairGames.PausedPredownload;
+        game.Serve();
+        game.Install(game.DefaultInstallDir);
+        var module = game.CheckedModule(new KRResUpdateModuleManager());
+        var content = System.Text.Encoding.UTF8.GetBytes(game.Predownload!.Value.Files["bin/game.dat"]);
+        var requests = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        // The predownload's file trickles in, so its CDN speed test is running when paused.
+        KRTestServer.Handlers["/" + game.ServerPath("cdn/main/1.1.0/files/bin/game.dat")] = KRCdnChoiceTests.Mirror("cdn", content, requests, _ => (false, true));
+
+        module.PreDownload((_, _) => { }, _ => { });
+        Assert.True(SpinWait.SpinUntil(() => !requests.IsEmpty, TimeSpan.FromSeconds(10)));
+        module.PausePreDownload();
+
+        var (_, _, result) = RunRepair(module);
         Assert.Equal(KRRepairState.COMPLETE_CHECK_ALL_VALID, result.State);
     }
 }

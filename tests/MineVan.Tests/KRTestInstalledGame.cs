@@ -27,6 +27,11 @@ internal sealed class KRTestInstalledGame
     public Dictionary<string, (string Pack, string Version, string DirName, Dictionary<string, string> Files)> Bundles { get; } = new();
 
     /// <summary>
+    /// A newer version of the default bundle's pack offered for predownload, if any.
+    /// </summary>
+    public (string Version, Dictionary<string, string> Files)? Predownload { get; init; }
+
+    /// <summary>
     /// Tag → path prefixes of the index's tagGroups; empty for an index without tags.
     /// </summary>
     public Dictionary<string, string[]> TagPrefixes { get; init; } = new();
@@ -91,22 +96,7 @@ internal sealed class KRTestInstalledGame
         var bundles = new JsonObject();
         foreach (var (name, bundle) in Bundles)
         {
-            string index = IndexJson(bundle.Files);
-            KRTestServer.Put(ServerPath($"cdn/{bundle.Pack}/{bundle.Version}/index.json"), index);
-            foreach (var (path, content) in bundle.Files)
-            {
-                KRTestServer.Put(ServerPath($"cdn/{bundle.Pack}/{bundle.Version}/files/{path}"), content);
-            }
-            packs[bundle.Pack] = new JsonObject
-            {
-                ["version"] = bundle.Version,
-                ["indexFile"] = $"{bundle.Pack}/{bundle.Version}/index.json",
-                ["indexFileMd5"] = Md5(index),
-                ["baseUrl"] = $"{bundle.Pack}/{bundle.Version}",
-                ["folder"] = "files",
-                ["size"] = bundle.Files.Values.Sum(c => (long)Encoding.UTF8.GetByteCount(c)),
-                ["unCompressSize"] = bundle.Files.Values.Sum(c => (long)Encoding.UTF8.GetByteCount(c)),
-            };
+            packs[bundle.Pack] = PackConfig(bundle.Pack, bundle.Version, bundle.Files);
             bundles[name] = new JsonObject { ["resourcePacks"] = new JsonArray(bundle.Pack) };
         }
         var cdnList = new JsonArray();
@@ -121,11 +111,44 @@ internal sealed class KRTestInstalledGame
             ["resourcePacks"] = packs,
             ["config"] = new JsonObject { ["keyFileCheckSwitch"] = 0 },
         };
+        if (Predownload is var (version, files))
+        {
+            var pack = Bundles["default"].Pack;
+            config["predownload"] = new JsonObject
+            {
+                ["bundles"] = new JsonObject { ["default"] = new JsonObject { ["resourcePacks"] = new JsonArray(pack) } },
+                ["resourcePacks"] = new JsonObject { [pack] = PackConfig(pack, version, files) },
+            };
+        }
         if (Experiment != "")
         {
             config["config"]!["experiment"] = JsonNode.Parse(Experiment);
         }
         KRTestServer.Put(ServerPath("config.json"), config.ToJsonString());
+    }
+
+    /// <summary>
+    /// Serves a pack's index and files at cdn/&lt;pack&gt;/&lt;version&gt;/ and gives its config entry.
+    /// </summary>
+    private JsonObject PackConfig(string pack, string version, Dictionary<string, string> files)
+    {
+        string index = IndexJson(files);
+        KRTestServer.Put(ServerPath($"cdn/{pack}/{version}/index.json"), index);
+        foreach (var (path, content) in files)
+        {
+            KRTestServer.Put(ServerPath($"cdn/{pack}/{version}/files/{path}"), content);
+        }
+        long size = files.Values.Sum(c => (long)Encoding.UTF8.GetByteCount(c));
+        return new JsonObject
+        {
+            ["version"] = version,
+            ["indexFile"] = $"{pack}/{version}/index.json",
+            ["indexFileMd5"] = Md5(index),
+            ["baseUrl"] = $"{pack}/{version}",
+            ["folder"] = "files",
+            ["size"] = size,
+            ["unCompressSize"] = size,
+        };
     }
 
     private string IndexJson(Dictionary<string, string> files)

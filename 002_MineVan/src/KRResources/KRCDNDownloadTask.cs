@@ -584,6 +584,10 @@ namespace KRResources
             {
                 this._selectCdnState = STATE_SELECT_CDN_CANCELLED;
             }
+            if (this._multiDownloadTask == null)
+            {
+                callback.Invoke();
+            }
             this._multiDownloadTask?.Stop(() =>
             {
                 callback.Invoke();

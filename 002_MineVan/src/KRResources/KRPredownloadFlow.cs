@@ -411,8 +411,12 @@ namespace KRResources
             // 更新线程退出
             _logger.LogInformation("Try Call ResourceDownloadTask Stop");
             // The running flag is cleared at once, without waiting for the task to stop. If no
-            // download task exists, the callback is never invoked.
+            // download task exists yet, nothing downloads and the callback runs at once.
             PredownloadRunning = false;
+            if (_resourcesDownloadTask == null)
+            {
+                callback?.Invoke();
+            }
             _resourcesDownloadTask?.Stop(() =>
             {
                 callback?.Invoke();

@@ -252,6 +252,10 @@ namespace KRResources
             {
                 _logger.LogInformation("taskId: " + _task.Id + " Stop");
             }
+            if (_task == null)
+            {
+                callback?.Invoke();
+            }
             _task?.Stop(() =>
             {
                 callback?.Invoke();
