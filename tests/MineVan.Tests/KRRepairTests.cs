@@ -78,7 +78,12 @@ internal static class KRRepairGames
         Predownload = ("1.1.0", new() { ["bin/game.dat"] = string.Concat(Enumerable.Repeat("game data 1.1 ", 4096)) }),
     };
 
-    public static KRTestInstalledGame[] All => [Repair, Check, Locate, SetDir, Uninstall, PackageType, Cdn, Predownload, PausedPredownload];
+    public static readonly KRTestInstalledGame PausedRepair = new("g10-repair-pause", new() { ["big.pak"] = string.Concat(Enumerable.Repeat("0123456789abcdef", 4096)) })
+    {
+        Experiment = """{"download": {"downloadCdnSelectTestDuration": "300"}}""",
+    };
+
+    public static KRTestInstalledGame[] All => [Repair, Check, Locate, SetDir, Uninstall, PackageType, Cdn, Predownload, PausedPredownload, PausedRepair];
 }
 
 public class KRRepairTests
@@ -179,5 +184,50 @@ public class KRRepairTests
 
         var (_, _, result) = RunRepair(module);
         Assert.Equal(KRRepairState.COMPLETE_CHECK_ALL_VALID, result.State);
+    }
+
+    [Fact]
+    public void Repair_PausedInItsDownload_WaitsUntilResumed_AndAStoppedOneReportsNothing()
+    {
+        var game = KRRepairGames.PausedRepair;
+        game.Serve();
+        game.Install(game.DefaultInstallDir);
+        var file = Path.Combine(game.DefaultInstallDir, "big.pak");
+        File.Delete(file);
+        var content = File.ReadAllBytes(Path.Combine(KRTestServer.Root, game.ServerPath("cdn/main/1.0.0/files/big.pak")));
+        var requests = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        bool trickle = true;
+        KRTestServer.Handlers["/" + game.ServerPath("cdn/main/1.0.0/files/big.pak")] = KRCdnChoiceTests.Mirror("cdn", content, requests, _ => (false, Volatile.Read(ref trickle)));
+        var module = game.CheckedModule(new KRResUpdateModuleManager());
+
+        Task<KRUpdateResult> StartRepair()
+        {
+            var done = new TaskCompletionSource<KRUpdateResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+            module.ResetRepairFlow();
+            module.Repair((_, _) => { }, r => done.TrySetResult(r));
+            return done.Task;
+        }
+
+        // Paused while its download trickles in, it goes no further once the CDN serves in full.
+        var repair = StartRepair();
+        Assert.True(SpinWait.SpinUntil(() => requests.Count == 1, TimeSpan.FromSeconds(10)));
+        module.PauseRepair();
+        Volatile.Write(ref trickle, false);
+        Assert.False(repair.Wait(TimeSpan.FromSeconds(1)));
+        module.ResumeRepair();
+        Assert.True(repair.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal(KRRepairState.COMPLETE, repair.Result.State);
+        Assert.Equal(content, File.ReadAllBytes(file));
+
+        // Stopped (as the page's stop_repair does) while its download trickles in, it ends silently.
+        File.Delete(file);
+        Volatile.Write(ref trickle, true);
+        int before = requests.Count;
+        repair = StartRepair();
+        Assert.True(SpinWait.SpinUntil(() => requests.Count > before, TimeSpan.FromSeconds(10)));
+        module.ResetRepairFlow();
+        Volatile.Write(ref trickle, false);
+        Assert.False(repair.Wait(TimeSpan.FromSeconds(1)));
+        Assert.False(File.Exists(file));
     }
 }
