@@ -122,8 +122,9 @@ public class KRRepairTests
         var module = game.CheckedModule(new KRResUpdateModuleManager());
         var (states, _, result) = RunRepair(module);
 
+        // KRWebViewController reads state 6 as "repaired" (and toasts it), 8 as "all files valid".
         Assert.True(result.Success, result.ErrorMessage);
-        Assert.Equal(KRRepairState.COMPLETE, result.State);
+        Assert.Equal(6, result.State);
         Assert.Equal("alpha alpha alpha", File.ReadAllText(Path.Combine(game.DefaultInstallDir, "data/a.pak")));
         Assert.Equal("charlie", File.ReadAllText(Path.Combine(game.DefaultInstallDir, "c.txt")));
         Assert.False(File.Exists(Path.Combine(game.DefaultInstallDir, "data/stray.pak")));
@@ -132,7 +133,7 @@ public class KRRepairTests
 
         (_, _, result) = RunRepair(module);
         Assert.True(result.Success, result.ErrorMessage);
-        Assert.Equal(KRRepairState.COMPLETE_CHECK_ALL_VALID, result.State);
+        Assert.Equal(8, result.State);
     }
 
     [Fact]

@@ -10,15 +10,13 @@ public class KRSetResDirTests
         var game = KRRepairGames.SetDir;
         game.Serve();
         var module = game.CheckedModule(new KRResUpdateModuleManager());
-        var state = KRTestInstalledGame.Wait<KRCheckUpdateResult>(done => module.CheckUpdate(r => done(r))).StateInfo!.State;
-        Assert.Equal(KRResState.DOWNLOAD, state);
+        Assert.Equal(KRResState.DOWNLOAD, KRTestInstalledGame.CheckUpdate(module));
 
         var moved = Path.Combine(KRTestLauncher.RootDir, "g10-setdir-moved");
         game.Install(moved);
         module.SetResDirPath(moved);
 
-        state = KRTestInstalledGame.Wait<KRCheckUpdateResult>(done => module.CheckUpdate(r => done(r))).StateInfo!.State;
-        Assert.Equal(KRResState.ENTER_GAME, state);
+        Assert.Equal(KRResState.ENTER_GAME, KRTestInstalledGame.CheckUpdate(module));
         // A module made later, as after a restart, starts from the saved folder.
         Assert.Equal(moved, new KRResUpdateModuleManager().CreateResUpdateModule(game.GameId).GetGameDirPath());
     }

@@ -210,10 +210,19 @@ internal sealed class KRTestInstalledGame
     {
         KRTestLauncher.EnsureInit();
         var module = manager.CreateResUpdateModule(GameId, bundleName);
-        var result = Wait<KRCheckUpdateResult>(done => module.CheckUpdate(r => done(r)));
-        Assert.True(result.Succ, result.ErrorMessage);
+        CheckUpdate(module);
         manager.SetResUpdateModule(GameId, bundleName, module);
         return module;
+    }
+
+    /// <summary>
+    /// The state a check for update gives (KRResState).
+    /// </summary>
+    public static int CheckUpdate(KRResUpdateModule module)
+    {
+        var result = Wait<KRCheckUpdateResult>(done => module.CheckUpdate(r => done(r)));
+        Assert.True(result.Succ, result.ErrorMessage);
+        return result.StateInfo!.State;
     }
 
     /// <summary>
