@@ -4,7 +4,8 @@ namespace MineVan.Tests;
 
 /// <summary>
 /// Locating an install behind the folder picker and the game exe's certificate check, which need
-/// Windows (the certificate check is what refuses a folder without the game exe).
+/// Windows. That check is what refuses an empty folder (code 2); past it, a folder without an
+/// install record is taken for a repair.
 /// </summary>
 public class KRLocateTests
 {
@@ -22,6 +23,11 @@ public class KRLocateTests
         Assert.Equal("default", result.DetectedBundle);
         Assert.Equal(["main"], result.ReusablePacks);
         Assert.Equal(KRResUpdateModule.REDIRECT_GAME_DIR_NO_ERROR, KRResUpdateModule.MapLocateErrorCode(result.ErrorType));
+
+        var empty = Directory.CreateDirectory(Path.Combine(KRTestLauncher.RootDir, "g10-locate-empty")).FullName;
+        result = module.MigrateLocateGameDir(empty);
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal(KRLocateProtocolType.UnknownMetadata, result.ProtocolType);
 
         var other = Path.Combine(KRTestLauncher.RootDir, "g10-locate-other");
         game.Install(other, "hd");
