@@ -207,21 +207,15 @@ namespace KRResources {
                     return;
                 }
 
-                // No WPF application (Current is null) or already on the UI thread: call directly.
-                // Otherwise the result is marshalled to the UI thread without waiting for it.
-                Dispatcher dispatcher = Application.Current?.Dispatcher;
-                if (dispatcher == null || dispatcher.CheckAccess()) {
-                    safeCallback(callbackResult);
-                    return;
-                }
-
                 try {
-                    dispatcher.InvokeAsync(() => safeCallback(callbackResult));
+                    if (InvokeOnDispatcher(() => safeCallback(callbackResult))) {
+                        return;
+                    }
                 } catch (Exception dispatchEx) {
-                    // Dispatcher 抛异常时（例如进程末尾），退化为同步调用，确保最终回调一定执行
+                    // Dispatcher 抛异常时（例如进程末尾，或宿主没有 WPF），退化为同步调用，确保最终回调一定执行
                     _logger.LogWarning("CheckUpdateState: dispatcher unavailable, invoke callback inline. ErrorMessage=" + dispatchEx.Message);
-                    safeCallback(callbackResult);
                 }
+                safeCallback(callbackResult);
             };
 
             // Runs on the thread pool so the synchronous index downloads and file reads inside
@@ -241,6 +235,21 @@ namespace KRResources {
                     });
                 }
             });
+        }
+
+        /// <summary>
+        /// No WPF application (Current is null) or already on the UI thread: false, the caller calls
+        /// directly. Otherwise the action is marshalled to the UI thread without waiting for it.
+        /// Kept out of the caller so that a host without the WPF assemblies fails inside its try.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static bool InvokeOnDispatcher(Action action) {
+            Dispatcher dispatcher = Application.Current?.Dispatcher;
+            if (dispatcher == null || dispatcher.CheckAccess()) {
+                return false;
+            }
+            dispatcher.InvokeAsync(action);
+            return true;
         }
 
         /// <summary>

@@ -358,6 +358,18 @@ namespace KRUtils
         {
             try
             {
+                return ReadPrimaryScreenDpi();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError("GetPrimaryScreenDpi throw exception", null, null, ex);
+            }
+            return null;
+
+            // A method of its own, so that a host without WinForms and WPF fails inside the try.
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            static double? ReadPrimaryScreenDpi()
+            {
                 var pScreen = System.Windows.Forms.Screen.PrimaryScreen;
                 if (pScreen == null)
                 {
@@ -365,11 +377,6 @@ namespace KRUtils
                 }
                 return 1.0 * pScreen.Bounds.Width / SystemParameters.PrimaryScreenWidth;
             }
-            catch (Exception ex)
-            {
-                _logger.LogError("GetPrimaryScreenDpi throw exception", null, null, ex);
-            }
-            return null;
         }
 
         /// <summary>
@@ -379,6 +386,18 @@ namespace KRUtils
         {
             try
             {
+                return ReadPrimaryScreenSize();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError("GetPrimaryScreenSize throw exception", null, null, ex);
+            }
+            return null;
+
+            // A method of its own, so that a host without WinForms fails inside the try.
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            static string ReadPrimaryScreenSize()
+            {
                 var pScreen = System.Windows.Forms.Screen.PrimaryScreen;
                 if (pScreen == null)
                 {
@@ -386,11 +405,6 @@ namespace KRUtils
                 }
                 return $"{pScreen.Bounds.Width}x{pScreen.Bounds.Height}";
             }
-            catch (Exception ex)
-            {
-                _logger.LogError("GetPrimaryScreenSize throw exception", null, null, ex);
-            }
-            return null;
         }
 
         public static string? GetDeviceName()
