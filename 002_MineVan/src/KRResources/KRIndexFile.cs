@@ -84,6 +84,7 @@ namespace KRResources
 
         [JsonIgnore] public string ApplyTypeForFilter => _targetApplyType;
 
+        [JsonIgnore]
         public List<KRFileInfo>? Resource
         {
             get

@@ -86,6 +86,7 @@ namespace KRResources {
                         callback(gameServerConfig);
                         return;
                     }
+                    callback(gameServerConfig);
                 } else {
                     _logger.LogError($"Gray Config Request Fail, Url: {url}, ErrorCode: {response.ErrorCode}, ErrorMessage: {response.ErrorMessage}");
                     callback(gameServerConfig);

@@ -18,7 +18,7 @@ namespace MineVan.KRConfig
         {
             KRLegacyResourceMigrationConfig? configured = game.LegacyResourceMigration;
             if (configured == null)
-                return new KRLegacyResourceMigrationTarget();
+                return DefaultTarget();
 
             string bundleName = configured.BundleName?.Trim() ?? "";
             // Packs are trimmed, blank entries are dropped and duplicates are removed ignoring
@@ -49,7 +49,7 @@ namespace MineVan.KRConfig
                         bundleName,
                         string.Join(",", resourcePacks)
                     });
-                return new KRLegacyResourceMigrationTarget();
+                return DefaultTarget();
             }
 
             return new KRLegacyResourceMigrationTarget
@@ -58,6 +58,12 @@ namespace MineVan.KRConfig
                 ResourcePacks = resourcePacks
             };
         }
+
+        private static KRLegacyResourceMigrationTarget DefaultTarget() => new KRLegacyResourceMigrationTarget
+        {
+            BundleName = DefaultBundleName,
+            ResourcePacks = new List<string> { DefaultResourcePackName }
+        };
 
         internal static KRLegacyResourceMigrationResult MigrateDirectory(
             KRGameConfig game,

@@ -478,7 +478,12 @@ namespace MineVan.KRWebView
             }
 
             KRResUpdateModule? resModule = _resUpdateModuleManager.GetResUpdateModule(gameId, bundleName);
-            return resModule ?? _resUpdateModuleManager.CreateResUpdateModule(gameId, bundleName);
+            if (resModule == null)
+            {
+                resModule = _resUpdateModuleManager.CreateResUpdateModule(gameId, bundleName);
+                _resUpdateModuleManager.SetResUpdateModule(gameId, bundleName, resModule);
+            }
+            return resModule;
         }
 
         /// <summary>
@@ -660,16 +665,17 @@ namespace MineVan.KRWebView
                         }
                         var previousResUpdateModule = _resUpdateModuleManager.GetResUpdateModule(gameId, bundleName);
                         // Install new module as shared cache when needed:
-                        // - No existing module; or
+                        // - No existing module, or one that never checked; or
                         // - Error state 3 (need update direct download); or
                         // - First pre-download with pre-download enabled
                         if (kRResInfo.Succ)
                         {
                             var stateInfo = kRResInfo.StateInfo;
-                            // The fresh module replaces the cache when there was none, when the
+                            // The fresh module replaces the cache when there was none (or only one
+                            // registered by GetOrCreateResUpdateModule before any check), when the
                             // state is 3, or on the first predownload with predownload enabled. In
                             // every other case the cached module and its flow state are kept.
-                            if (stateInfo != null && (previousResUpdateModule == null || stateInfo.State == 3 || (stateInfo.IsFirstPreDownload && stateInfo.EnablePreDownload)))
+                            if (stateInfo != null && (previousResUpdateModule?.GetGameServerConfig() == null || stateInfo.State == 3 || (stateInfo.IsFirstPreDownload && stateInfo.EnablePreDownload)))
                             {
                                 // The replaced module's flows are reset before the swap, so no
                                 // flow keeps running on a module that is no longer reachable.
