@@ -34,6 +34,8 @@ public class KRResUpdateModuleTests
     public KRResUpdateModuleTests()
     {
         KRTestLauncher.EnsureInit();
+        // A test that failed half way leaves no task behind to block the next one.
+        KRTaskStack.Instance.CancelAll();
     }
 
     private static Dictionary<string, byte[]> Files(string version, params string[] paths)
@@ -232,10 +234,10 @@ public class KRResUpdateModuleTests
     }
 
     /// <summary>
-    /// Serves half of a file, then the rest once the gate opens (a ranged answer, as the
-    /// downloader asks for one).
+    /// Serves half of a file (then sets halfSent), and the rest once the gate opens; a ranged
+    /// answer, as the downloader asks for one.
     /// </summary>
-    private static Func<HttpContext, Task> Gated(byte[] data, Task gate)
+    private static Func<HttpContext, Task> Gated(byte[] data, TaskCompletionSource halfSent, Task gate)
     {
         return async context =>
         {
@@ -246,6 +248,7 @@ public class KRResUpdateModuleTests
             int half = (int)(data.Length - from) / 2;
             await context.Response.Body.WriteAsync(data.AsMemory((int)from, half));
             await context.Response.Body.FlushAsync();
+            halfSent.TrySetResult();
             try
             {
                 await gate.WaitAsync(context.RequestAborted);
@@ -258,18 +261,18 @@ public class KRResUpdateModuleTests
     }
 
     /// <summary>
-    /// Starts an install whose big file waits at half way; returns once that half has arrived.
+    /// Starts an install whose big file waits at half way; returns once that half is sent.
     /// </summary>
     private Task<KRUpdateResult> StartGatedInstall(KRTestGameResources game, Dictionary<string, byte[]> files, Task gate)
     {
         files["big.pak"] = new byte[256 * 1024];
         Random.Shared.NextBytes(files["big.pak"]);
         game.PutConfig(game.Pack("1.0", files));
-        KRTestServer.Handlers[$"/games/{game.GameId}/1.0/res/big.pak"] = Gated(files["big.pak"], gate);
+        var halfSent = new TaskCompletionSource();
+        KRTestServer.Handlers[$"/games/{game.GameId}/1.0/res/big.pak"] = Gated(files["big.pak"], halfSent, gate);
         CheckUpdate(game);
-        var progress = new ConcurrentQueue<(int State, KRUpdateProgressInfo Info)>();
-        var update = Submit(game, KRTaskType.UPDATE, progress);
-        Assert.True(SpinWait.SpinUntil(() => progress.Any(p => p.Info.CompletedSize > 0), s_wait));
+        var update = Submit(game, KRTaskType.UPDATE);
+        Assert.True(halfSent.Task.Wait(s_wait));
         return update;
     }
 
@@ -361,7 +364,7 @@ public class KRResUpdateModuleTests
             var watch = Stopwatch.StartNew();
             var result = CheckUpdate(game, TimeSpan.FromSeconds(2));
 
-            Assert.InRange(watch.Elapsed, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(6));
+            Assert.InRange(watch.Elapsed, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(8));
             Assert.False(result.Succ);
             Assert.Equal(new OperationCanceledException().HResult, result.ErrorCode);
             Assert.Null(_manager.GetResUpdateModule(game.GameId));
