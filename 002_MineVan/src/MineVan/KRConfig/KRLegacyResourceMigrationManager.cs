@@ -8,11 +8,11 @@ namespace MineVan.KRConfig
     internal sealed class KRLegacyResourceMigrationTarget
     {
         /// <summary>
-        /// Unset, the target is the default bundle with the default pack.
+        /// Empty string when unset; nothing here checks that it is non-empty.
         /// </summary>
-        public string BundleName { get; init; } = "default";
+        public string BundleName { get; init; } = "";
 
-        public List<string> ResourcePacks { get; init; } = new() { "default" };
+        public List<string> ResourcePacks { get; init; } = new();
     }
 
     /// <summary>
