@@ -2,7 +2,7 @@
 // (Microsoft.Windows.CsWin32) would generate from the Windows SDK metadata for the launcher's
 // KRProcessScan: PInvoke.CreateToolhelp32Snapshot_SafeHandle, Process32FirstW, Process32NextW,
 // PROCESSENTRY32W and CREATE_TOOLHELP_SNAPSHOT_FLAGS. Real P/Invoke declarations into KERNEL32.dll
-// (Windows only), with the generator's SafeHandle and ref overloads.
+// (Windows only), in the SafeHandle and ref forms the caller uses.
 using System;
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
@@ -13,59 +13,14 @@ namespace Windows.Win32
 {
     internal static partial class PInvoke
     {
-        [DllImport("KERNEL32.dll", ExactSpelling = true, SetLastError = true)]
-        private static extern nint CreateToolhelp32Snapshot(CREATE_TOOLHELP_SNAPSHOT_FLAGS dwFlags, uint th32ProcessID);
+        [DllImport("KERNEL32.dll", EntryPoint = "CreateToolhelp32Snapshot", ExactSpelling = true, SetLastError = true)]
+        internal static extern SafeFileHandle CreateToolhelp32Snapshot_SafeHandle(CREATE_TOOLHELP_SNAPSHOT_FLAGS dwFlags, uint th32ProcessID);
 
         [DllImport("KERNEL32.dll", ExactSpelling = true, SetLastError = true)]
-        private static extern unsafe BOOL Process32FirstW(nint hSnapshot, PROCESSENTRY32W* lppe);
+        internal static extern BOOL Process32FirstW(SafeHandle hSnapshot, ref PROCESSENTRY32W lppe);
 
         [DllImport("KERNEL32.dll", ExactSpelling = true, SetLastError = true)]
-        private static extern unsafe BOOL Process32NextW(nint hSnapshot, PROCESSENTRY32W* lppe);
-
-        internal static SafeFileHandle CreateToolhelp32Snapshot_SafeHandle(CREATE_TOOLHELP_SNAPSHOT_FLAGS dwFlags, uint th32ProcessID)
-        {
-            return new SafeFileHandle(CreateToolhelp32Snapshot(dwFlags, th32ProcessID), true);
-        }
-
-        internal static unsafe BOOL Process32FirstW(SafeHandle hSnapshot, ref PROCESSENTRY32W lppe)
-        {
-            bool added = false;
-            try
-            {
-                hSnapshot.DangerousAddRef(ref added);
-                fixed (PROCESSENTRY32W* p = &lppe)
-                {
-                    return Process32FirstW(hSnapshot.DangerousGetHandle(), p);
-                }
-            }
-            finally
-            {
-                if (added)
-                {
-                    hSnapshot.DangerousRelease();
-                }
-            }
-        }
-
-        internal static unsafe BOOL Process32NextW(SafeHandle hSnapshot, ref PROCESSENTRY32W lppe)
-        {
-            bool added = false;
-            try
-            {
-                hSnapshot.DangerousAddRef(ref added);
-                fixed (PROCESSENTRY32W* p = &lppe)
-                {
-                    return Process32NextW(hSnapshot.DangerousGetHandle(), p);
-                }
-            }
-            finally
-            {
-                if (added)
-                {
-                    hSnapshot.DangerousRelease();
-                }
-            }
-        }
+        internal static extern BOOL Process32NextW(SafeHandle hSnapshot, ref PROCESSENTRY32W lppe);
     }
 }
 

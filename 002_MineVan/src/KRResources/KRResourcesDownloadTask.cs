@@ -252,7 +252,7 @@ namespace KRResources
             {
                 _logger.LogInformation("taskId: " + _task.Id + " Stop");
             }
-            if (_task == null)
+            else
             {
                 callback?.Invoke();
             }

@@ -24,7 +24,7 @@ namespace MineVan.KRUtils
                 return commandLineArgs;
             }
             var result = new List<string>();
-            // The link that opened the launcher, e.g. "IxvetoLauncher.10001://open?game=x".
+            // The link that opened the launcher, e.g. "<protocolName>.<appId>://open?game=x".
             string deeplinkPrefix = MineVanDeeplinkHelper.BuildProtocolScheme(MineVanConfig.Get()) + ":";
             for (int i = 0; i < commandLineArgs.Count; i++)
             {
