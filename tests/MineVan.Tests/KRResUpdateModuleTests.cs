@@ -364,7 +364,8 @@ public class KRResUpdateModuleTests
             var watch = Stopwatch.StartNew();
             var result = CheckUpdate(game, TimeSpan.FromSeconds(2));
 
-            Assert.InRange(watch.Elapsed, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(8));
+            // The runtime's timers may fire a little before the 2 s.
+            Assert.InRange(watch.Elapsed, TimeSpan.FromSeconds(1.5), TimeSpan.FromSeconds(8));
             Assert.False(result.Succ);
             Assert.Equal(new OperationCanceledException().HResult, result.ErrorCode);
             Assert.Null(_manager.GetResUpdateModule(game.GameId));
