@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 namespace KRLogModule;
 
 /// <summary>
-/// 日志对象: the backends implement IsEnabled and Log; the level helpers take the forms the callers use.
+/// 日志对象: a backend implements IsEnabled and Log; the level helpers hand each call on to Log at their level.
 /// </summary>
 public abstract class KRLogger
 {
@@ -13,50 +13,29 @@ public abstract class KRLogger
         [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0);
 
     [OverloadResolutionPriority(1)]
-    public void LogTrace(string message, object?[]? args = null, string? tag = null, Exception? ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
-        => Log(KRLogLevel.Trace, message, args!, tag, ex, memberName, filePath, lineNumber);
-    public void LogTrace(string message, Exception? exception, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
-        => Log(KRLogLevel.Trace, message, null, null, exception, memberName, filePath, lineNumber);
+    public void LogTrace(string message, object?[]? args = null, string? logKey = null, Exception? ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
+        => Log(KRLogLevel.Trace, message, args!, logKey, ex, memberName, filePath, lineNumber);
     public void LogTrace(string message, object? arg0, Exception? exception = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
         => Log(KRLogLevel.Trace, message, [arg0], null, exception, memberName, filePath, lineNumber);
-    public void LogTrace(string message, object? arg0, object? arg1, Exception? exception = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
-        => Log(KRLogLevel.Trace, message, [arg0, arg1], null, exception, memberName, filePath, lineNumber);
     public void LogTrace(string message, params object?[] args)
         => Log(KRLogLevel.Trace, message, args!);
-    public void LogTrace(Exception? exception, string message, params object?[] args)
-        => Log(KRLogLevel.Trace, message, args!, null, exception);
+
+    public void LogDebug(string message, object?[]? args = null, string? logKey = null, Exception? ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
+        => Log(KRLogLevel.Debug, message, args!, logKey, ex, memberName, filePath, lineNumber);
 
     [OverloadResolutionPriority(1)]
-    public void LogDebug(string message, object?[]? args = null, string? tag = null, Exception? ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
-        => Log(KRLogLevel.Debug, message, args!, tag, ex, memberName, filePath, lineNumber);
-    public void LogDebug(string message, Exception? exception, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
-        => Log(KRLogLevel.Debug, message, null, null, exception, memberName, filePath, lineNumber);
-    public void LogDebug(string message, object? arg0, Exception? exception = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
-        => Log(KRLogLevel.Debug, message, [arg0], null, exception, memberName, filePath, lineNumber);
-    public void LogDebug(string message, object? arg0, object? arg1, Exception? exception = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
-        => Log(KRLogLevel.Debug, message, [arg0, arg1], null, exception, memberName, filePath, lineNumber);
-    public void LogDebug(string message, params object?[] args)
-        => Log(KRLogLevel.Debug, message, args!);
-    public void LogDebug(Exception? exception, string message, params object?[] args)
-        => Log(KRLogLevel.Debug, message, args!, null, exception);
-
-    [OverloadResolutionPriority(1)]
-    public void LogInformation(string message, object?[]? args = null, string? tag = null, Exception? ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
-        => Log(KRLogLevel.Information, message, args!, tag, ex, memberName, filePath, lineNumber);
-    public void LogInformation(string message, Exception? exception, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
-        => Log(KRLogLevel.Information, message, null, null, exception, memberName, filePath, lineNumber);
+    public void LogInformation(string message, object?[]? args = null, string? logKey = null, Exception? ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
+        => Log(KRLogLevel.Information, message, args!, logKey, ex, memberName, filePath, lineNumber);
     public void LogInformation(string message, object? arg0, Exception? exception = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
         => Log(KRLogLevel.Information, message, [arg0], null, exception, memberName, filePath, lineNumber);
     public void LogInformation(string message, object? arg0, object? arg1, Exception? exception = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
         => Log(KRLogLevel.Information, message, [arg0, arg1], null, exception, memberName, filePath, lineNumber);
     public void LogInformation(string message, params object?[] args)
         => Log(KRLogLevel.Information, message, args!);
-    public void LogInformation(Exception? exception, string message, params object?[] args)
-        => Log(KRLogLevel.Information, message, args!, null, exception);
 
     [OverloadResolutionPriority(1)]
-    public void LogWarning(string message, object?[]? args = null, string? tag = null, Exception? ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
-        => Log(KRLogLevel.Warning, message, args!, tag, ex, memberName, filePath, lineNumber);
+    public void LogWarning(string message, object?[]? args = null, string? logKey = null, Exception? ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
+        => Log(KRLogLevel.Warning, message, args!, logKey, ex, memberName, filePath, lineNumber);
     public void LogWarning(string message, Exception? exception, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
         => Log(KRLogLevel.Warning, message, null, null, exception, memberName, filePath, lineNumber);
     public void LogWarning(string message, object? arg0, Exception? exception = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
@@ -69,32 +48,17 @@ public abstract class KRLogger
         => Log(KRLogLevel.Warning, message, args!, null, exception);
 
     [OverloadResolutionPriority(1)]
-    public void LogError(string message, object?[]? args = null, string? tag = null, Exception? ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
-        => Log(KRLogLevel.Error, message, args!, tag, ex, memberName, filePath, lineNumber);
+    public void LogError(string message, object?[]? args = null, string? logKey = null, Exception? ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
+        => Log(KRLogLevel.Error, message, args!, logKey, ex, memberName, filePath, lineNumber);
     public void LogError(string message, Exception? exception, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
         => Log(KRLogLevel.Error, message, null, null, exception, memberName, filePath, lineNumber);
     public void LogError(string message, object? arg0, Exception? exception = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
         => Log(KRLogLevel.Error, message, [arg0], null, exception, memberName, filePath, lineNumber);
     public void LogError(string message, object? arg0, object? arg1, Exception? exception = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
         => Log(KRLogLevel.Error, message, [arg0, arg1], null, exception, memberName, filePath, lineNumber);
-    public void LogError(string message, params object?[] args)
-        => Log(KRLogLevel.Error, message, args!);
-    public void LogError(Exception? exception, string message, params object?[] args)
-        => Log(KRLogLevel.Error, message, args!, null, exception);
 
-    [OverloadResolutionPriority(1)]
-    public void LogCritical(string message, object?[]? args = null, string? tag = null, Exception? ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
-        => Log(KRLogLevel.Critical, message, args!, tag, ex, memberName, filePath, lineNumber);
-    public void LogCritical(string message, Exception? exception, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
-        => Log(KRLogLevel.Critical, message, null, null, exception, memberName, filePath, lineNumber);
-    public void LogCritical(string message, object? arg0, Exception? exception = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
-        => Log(KRLogLevel.Critical, message, [arg0], null, exception, memberName, filePath, lineNumber);
-    public void LogCritical(string message, object? arg0, object? arg1, Exception? exception = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
-        => Log(KRLogLevel.Critical, message, [arg0, arg1], null, exception, memberName, filePath, lineNumber);
-    public void LogCritical(string message, params object?[] args)
-        => Log(KRLogLevel.Critical, message, args!);
-    public void LogCritical(Exception? exception, string message, params object?[] args)
-        => Log(KRLogLevel.Critical, message, args!, null, exception);
+    public void LogCritical(string message, object?[]? args = null, string? logKey = null, Exception? ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
+        => Log(KRLogLevel.Critical, message, args!, logKey, ex, memberName, filePath, lineNumber);
 }
 
 /// <summary>

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the native CrashSight64 crash-report SDK (CrashSight64.dll) that 003_KRCrashReportModule calls
  * through DllImport("CrashSight64") (KRCrashSight); built as libCrashSight64.so on Linux. It exports the functions
- * KRCrashSight declares, with its arguments (UTF-8 strings, UTF-16 for the ...W paths, 4-byte BOOLs). In place of
+ * of KRCrashSight that the module calls, with their arguments (UTF-8 strings, UTF-16 for the ...W paths, 4-byte BOOLs). In place of
  * uploading to the crash server, once initialised it writes each reported exception to
  * <workspace>/CrashSight/report_<time>_<n>.txt and appends each printed log line to
  * <workspace>/CrashSight/CrashSight.log (the current folder stands for an unset workspace); in debug mode it also
@@ -18,7 +18,7 @@
 
 static pthread_mutex_t s_lock = PTHREAD_MUTEX_INITIALIZER;
 static char s_serverUrl[TEXT_SIZE], s_appId[256], s_userId[256], s_version[256];
-static char s_workspace[TEXT_SIZE] = ".", s_logFiles[TEXT_SIZE], s_attachDirs[TEXT_SIZE];
+static char s_workspace[TEXT_SIZE] = ".", s_logFiles[TEXT_SIZE];
 static int s_debug, s_logLevel, s_reportCount;
 
 static void set_text(char *dest, size_t size, const char *value)
@@ -70,13 +70,6 @@ static FILE *open_output(const char *name, const char *mode)
     return f;
 }
 
-void CS_InitContext(const char *userId, const char *version, const char *key)
-{
-    set_text(s_userId, sizeof(s_userId), userId);
-    set_text(s_version, sizeof(s_version), version);
-    set_text(s_appId, sizeof(s_appId), key);
-}
-
 void CS_ConfigCrashServerUrl(const char *crashServerUrl)
 {
     set_text(s_serverUrl, sizeof(s_serverUrl), crashServerUrl);
@@ -112,11 +105,6 @@ void CS_SetCustomLogDirW(const uint16_t *logPaths)
     set_text_w(s_logFiles, sizeof(s_logFiles), logPaths);
 }
 
-void CS_SetCustomAttachDirW(const uint16_t *attachPaths)
-{
-    set_text_w(s_attachDirs, sizeof(s_attachDirs), attachPaths);
-}
-
 void CS_ConfigCrashReporter(int logLevel)
 {
     s_logLevel = logLevel;
@@ -134,8 +122,8 @@ void CS_ReportExceptionW(int type, const char *name, const char *message, const 
     {
         fprintf(f, "app_id: %s\nversion: %s\nuser_id: %s\nserver_url: %s\ntype: %d\nasync: %d\n",
             s_appId, s_version, s_userId, s_serverUrl, type, isAsync != 0);
-        fprintf(f, "name: %s\nmessage: %s\nextras: %s\nattach: %s\nlog_files: %s\nattach_dirs: %s\nstack:\n%s\n",
-            name, message, extras, attach, s_logFiles, s_attachDirs, stackTrace);
+        fprintf(f, "name: %s\nmessage: %s\nextras: %s\nattach: %s\nlog_files: %s\nstack:\n%s\n",
+            name, message, extras, attach, s_logFiles, stackTrace);
         fclose(f);
         if (s_debug)
         {

@@ -86,7 +86,6 @@ namespace KRResources {
                         callback(gameServerConfig);
                         return;
                     }
-                    callback(gameServerConfig);
                 } else {
                     _logger.LogError($"Gray Config Request Fail, Url: {url}, ErrorCode: {response.ErrorCode}, ErrorMessage: {response.ErrorMessage}");
                     callback(gameServerConfig);

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Management;
 using System.Threading.Tasks;
+using KRLogModule;
 
 namespace KRUtils
 {
@@ -13,7 +14,7 @@ namespace KRUtils
     /// </summary>
     public static class KRDiskUtils
     {
-        static readonly KRLogModule.KRLogger _logger = KRLogModule.KRLog.Factory.CreateLogger(nameof(KRDiskUtils));
+        private static readonly KRLogger _logger = KRLog.Factory.CreateLogger(nameof(KRDiskUtils));
 
         public class DriveDetail
         {

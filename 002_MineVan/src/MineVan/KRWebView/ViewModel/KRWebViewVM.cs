@@ -150,16 +150,16 @@ namespace MineVan.KRWebView.ViewModel
                 switch (level)
                 {
                     case KR_LOG_LEVEL.DEBUG:
-                        alm.LogDebug(message, tag: tag);
+                        alm.LogDebug(message, logKey: tag);
                         break;
                     case KR_LOG_LEVEL.INFO:
-                        alm.LogInformation(message, tag: tag);
+                        alm.LogInformation(message, logKey: tag);
                         break;
                     case KR_LOG_LEVEL.WARN:
-                        alm.LogWarning(message, tag: tag);
+                        alm.LogWarning(message, logKey: tag);
                         break;
                     case KR_LOG_LEVEL.ERROR:
-                        alm.LogError(message, tag: tag);
+                        alm.LogError(message, logKey: tag);
                         break;
                 }
             }
