@@ -1075,6 +1075,14 @@ namespace KRDownloader
                     {
                         try
                         {
+                            targetFileStream?.Close();
+                        }
+                        catch (Exception closeEx)
+                        {
+                            KRDownloadLogger.W(TAG, $"Merge File Fail, Close Merging File Fail, ErrorCode: {closeEx.HResult}, ErrorMessage: {closeEx.Message}");
+                        }
+                        try
+                        {
                             KRDownloadLogger.W(TAG, "Merge File Fail, Try Delete Merging File");
                             FileUtils.DeleteFile(FilePath);
                         }
@@ -1083,6 +1091,16 @@ namespace KRDownloader
                             KRDownloadLogger.W(TAG, $"Merge File Fail, Try Delete Merging File Fail, ErrorCode: {exception.HResult}, ErrorMessage: {exception.Message}");
                         }
                         KRDownloadLogger.E(TAG, "merge chunk fail, errMsg: " + e.ToString());
+                        // A cancel closes the merge streams, so the read or write throws; the task
+                        // then ends as CANCELED, as it does when the loop sees the cancel.
+                        if (_cancellationTokenSource.IsCancellationRequested)
+                        {
+                            OnDownloadStateChanged(new KRDownloadStateChangedEventArgs(Id)
+                            {
+                                State = KRDownloadState.CANCELED, ErrorCode = KRDownloadError.NO_ERROR, ErrorMessage = ""
+                            });
+                            return;
+                        }
                         // The merge is retried only for errors that KRRetryHelper considers
                         // transient, such as a chunk file held by another process, and only while
                         // retries remain.
