@@ -145,7 +145,18 @@ namespace KRDownloader
                                 // Runs outside the lock. The method takes the lock again itself,
                                 // so it does not nest.
                                 ProcessReadyCallQueue();
-                            }), call.GetCancelToken());
+                            }), call.GetCancelToken())
+                            .ContinueWith(t =>
+                            {
+                                // 任务在开始前被取消，退出该 Call 并通知
+                                lock (_lockObject)
+                                {
+                                    _runningCallQueue.Remove(call);
+                                }
+
+                                call.NotifyCancalEvent();
+                                ProcessReadyCallQueue();
+                            }, TaskContinuationOptions.OnlyOnCanceled);
 
                         // 达到最大并行数，退出
                         if (_runningCallQueue.Count >= _maxParallelRunningCount)
