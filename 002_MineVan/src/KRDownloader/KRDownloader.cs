@@ -192,7 +192,7 @@ namespace KRDownloader
             _configuration.TimeOut = timeOut;
             // Changing HttpClient.Timeout after the client has sent its first request throws
             // InvalidOperationException.
-            _httpClient.Timeout = TimeSpan.FromSeconds((double)_configuration.TimeOut);
+            _httpClient = BuildHttpClient();
         }
 
         /// <summary>
