@@ -109,7 +109,7 @@ public sealed class KRDownloaderTests : IClassFixture<KRTestServer>, IDisposable
     }
 
     [Fact]
-    public void Batch_DownloadsFromBackupBaseUrl_WhenBaseUrlFails()
+    public void Batch_DownloadsFromBackupBaseUrl_WhenBaseUrlFails_AndStaysCompleteWhenStoppedAfter()
     {
         var a = _server.AddFile("batch/pack/a.bin", 50_000);
         var b = _server.AddFile("batch/pack/sub/b.bin", 70_000);
@@ -136,6 +136,12 @@ public sealed class KRDownloaderTests : IClassFixture<KRTestServer>, IDisposable
         Assert.Equal(b, File.ReadAllBytes(Path.Combine(_dest, "sub", "b.bin")));
         Assert.Contains(_server.Requests, r => r.Path == "/gone/pack/sub/b.bin");
         Assert.Equal(a.Length + b.Length, recorder.Progress.Last().ReceivedBytesSize);
+
+        // a stop after the end calls back and leaves the batch COMPLETE
+        var stopped = new ManualResetEventSlim();
+        task.Stop(() => stopped.Set());
+        Assert.True(stopped.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal(KRDownloadState.COMPLETE, recorder.States.Last());
     }
 
     [Fact]
@@ -200,11 +206,11 @@ public sealed class KRDownloaderTests : IClassFixture<KRTestServer>, IDisposable
         // The server sends no more bytes: the download waits inside its next read, which fails
         // when the server drops the connection after the stop.
         Thread.Sleep(200);
-        var stopped = false;
+        var stopped = new ManualResetEventSlim();
 
-        task.Stop(() => stopped = true);
+        task.Stop(() => stopped.Set());
 
-        Assert.True(stopped);
+        Assert.True(stopped.Wait(TimeSpan.FromSeconds(10)));
         Assert.Equal(KRDownloadState.CANCELED, recorder.WaitFinal().State);
         Thread.Sleep(2000);
         Assert.Equal(new[] { KRDownloadState.DOWNLOADING, KRDownloadState.CANCELED }, recorder.States);

@@ -503,13 +503,16 @@ namespace KRDownloader
                     // the DOWNLOADING report below is skipped.
                     RefreshAndNotifyDownloadProgressInfo();
 
-                    if (_state != KRDownloadState.COMPLETE)
+                    lock (_lockObject)
                     {
-                        OnDownloadStateChanged(new KRDownloadStateChangedEventArgs(Id) {
-                            State = KRDownloadState.DOWNLOADING,
-                            ErrorCode = KRDownloadError.NO_ERROR,
-                            ErrorMessage = ""
-                        });
+                        if (_state == KRDownloadState.WAITTING)
+                        {
+                            OnDownloadStateChanged(new KRDownloadStateChangedEventArgs(Id) {
+                                State = KRDownloadState.DOWNLOADING,
+                                ErrorCode = KRDownloadError.NO_ERROR,
+                                ErrorMessage = ""
+                            });
+                        }
                     }
                 }
                 else
@@ -628,16 +631,16 @@ namespace KRDownloader
                 // SetCancelled goes first so a build still running on the worker sees _cancelled
                 // and reports CANCELED instead of starting sub-tasks.
                 SetCancelled();
-                InnerStop();
-                OnDownloadStateChanged(new KRDownloadStateChangedEventArgs(Id) {
-                    State = KRDownloadState.CANCELED,
-                    ErrorCode = KRDownloadError.NO_ERROR,
-                    ErrorMessage = ""
-                });
-                if (_syncContext != null)
+                if (InnerStop())
                 {
-                    // The stop callback is posted to the captured context when there is one, so it
-                    // runs after the CANCELED state event that was posted just before.
+                    // CANCELED and the stop callbacks are sent once every sub-task has stopped.
+                    _stopCallback += stopCallback;
+                    RefreshAndNotifyDownloadStateInfo(null);
+                }
+                else if (_syncContext != null)
+                {
+                    // The batch has already ended; the stop callback is posted to the captured
+                    // context when there is one.
                     _syncContext?.Post((o) => { stopCallback?.Invoke(); }, null);
                 }
                 else
@@ -726,30 +729,33 @@ namespace KRDownloader
                     }
                 }
 
-                if (stopNum == _singleDownloadStateList.Count && _state != KRDownloadState.FAILED && _state != KRDownloadState.CANCELED)
+                if (stopNum == _singleDownloadStateList.Count)
                 {
-                    if (_stopCallback != null)
+                    if (_state != KRDownloadState.FAILED && _state != KRDownloadState.CANCELED && _state != KRDownloadState.COMPLETE)
+                    {
+                        OnDownloadStateChanged(new KRDownloadStateChangedEventArgs(Id) {
+                            State = KRDownloadState.CANCELED,
+                            ErrorCode = KRDownloadError.NO_ERROR,
+                            ErrorMessage = ""
+                        });
+                    }
+                    // _stopCallback is cleared before dispatch so it runs at most once.
+                    CallbackDelegate stopCallback = _stopCallback;
+                    _stopCallback = null;
+                    if (stopCallback != null)
                     {
                         if (_syncContext != null)
                         {
                             _syncContext?.Post(o => {
-                                _stopCallback?.Invoke();
-                                // _stopCallback is cleared after invoking so it runs at most once.
-                                _stopCallback = null;
+                                stopCallback.Invoke();
                             }, null);
                             
                         }
                         else
                         {
-                            _stopCallback?.Invoke();
-                            _stopCallback = null;
+                            stopCallback.Invoke();
                         }
                     }
-                    OnDownloadStateChanged(new KRDownloadStateChangedEventArgs(Id) {
-                        State = KRDownloadState.CANCELED,
-                        ErrorCode = KRDownloadError.NO_ERROR,
-                        ErrorMessage = ""
-                    });
                 }
             }
         }
@@ -931,6 +937,11 @@ namespace KRDownloader
                             ErrorMessage = "notify state fail, errMsg: " + e.ToString()
                         });
                     }
+                }
+
+                if (_cancelled)
+                {
+                    RefreshAndNotifyDownloadStateInfo(stateInfo);
                 }
             }
         }
