@@ -262,7 +262,7 @@ namespace KRResources
 
                         var trackParams = new Dictionary<string, object>
                         {
-                            { "download_type", _trackExtInfos["download_type"] ?? "" },
+                            { "download_type", GetTrackExtInfo("download_type", "") },
                             { "cdn_list", cdnList },
                             { "choose_cdn", bestUrl }
                         };
@@ -278,6 +278,13 @@ namespace KRResources
                     StartFormalDownload(bestUrl, backUpUrls, false);
                 }
             };
+
+            if (cdnCount == 0)
+            {
+                _selectCdnState = STATE_SELECT_CDN_COMPLETE;
+                StartFormalDownload(null, new List<string>(), false);
+                return;
+            }
 
             _selectCdnState = STATE_SELECT_CDN_TESTING;
             // Only the first test checks disk space. That check stays in effect for the whole
@@ -451,7 +458,7 @@ namespace KRResources
                 _logger.LogInformation("CDN Test Download State Changed: " + stateInfo.State + ", Id: " + stateInfo.TaskId + ", isDownloadFinished: " + isDownloadFinished);
                 if (state == KRDownloadState.COMPLETE)
                 {
-                    if (!isDownloadFinished)
+                    if (!isDownloadFinished && this._multiDownloadTask == multiDownloadTask)
                     {
                         isDownloadFinished = true;
                         long diffTime = DateTimeOffset.Now.ToUnixTimeMilliseconds() - currentTimeMillis;
@@ -465,7 +472,7 @@ namespace KRResources
                 else if (state == KRDownloadState.FAILED || state == KRDownloadState.CANCELED)
                 {
                     // 禁止取消测速到触发这里
-                    if (!isDownloadFinished)
+                    if (!isDownloadFinished && this._multiDownloadTask == multiDownloadTask)
                     {
                         isDownloadFinished = true;
                         // 磁盘满时处理
@@ -498,7 +505,7 @@ namespace KRResources
                 {
                     _logger.LogError($"Stop Timer Fail, ErrorCode: {ex.HResult}, ErrorMessage: {ex.Message}");
                 }
-                if (!isDownloadFinished)
+                if (!isDownloadFinished && this._multiDownloadTask == multiDownloadTask)
                 {
                     long diffTime = DateTimeOffset.Now.ToUnixTimeMilliseconds() - currentTimeMillis;
                     _logger.LogInformation("Timer TimeOut, Stop CDN Test Download");
@@ -506,7 +513,7 @@ namespace KRResources
                     {
                         // The flag is checked again inside the stop callback, because the task may
                         // have completed or failed while the stop was running.
-                        if (!isDownloadFinished)
+                        if (!isDownloadFinished && this._multiDownloadTask == multiDownloadTask)
                         {
                             isDownloadFinished = true;
                             var downloadBytes = progressInfo == null ? 0 : progressInfo.DownloadedBytesSizeThisTime;
