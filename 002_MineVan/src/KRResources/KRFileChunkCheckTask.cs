@@ -253,6 +253,7 @@ namespace KRResources
                             if (!String.Equals(curMd5, keyFileInfo.Md5, StringComparison.OrdinalIgnoreCase))
                             {
                                 SafeStopTimer(countdownTimer);
+                                cts.Cancel();
 
                                 OnResultCallback(false, KRResourceError.CHUNK_CHECK_ERROR_FILE_MD5_NOT_MATCH, "File Md5 Not Match", keyFileInfo.Path);
                                 return;
@@ -348,7 +349,19 @@ namespace KRResources
                                 // the chunks it did not pick.
                                 int checkChunkIndex = new Random().Next(0, chunkCount);
                                 KRFileChunkInfo fileChunkInfo = targetFileInfo.ChunkInfos[checkChunkIndex];
-                                string fileChunkMd5 = KRSharedUtils.MD5Util.GetFileChunkMd5(filePath, fileChunkInfo.Start, fileChunkInfo.End);
+                                string fileChunkMd5 = "";
+                                try
+                                {
+                                    fileChunkMd5 = KRSharedUtils.MD5Util.GetFileChunkMd5(filePath, fileChunkInfo.Start, fileChunkInfo.End);
+                                }
+                                catch (Exception e)
+                                {
+                                    SafeStopTimer(countdownTimer);
+                                    cts.Cancel();
+
+                                    OnResultCallback(false, e.HResult, "Get File Chunk Md5 Fail", targetFileInfo.Path);
+                                    return;
+                                }
                                 if (!String.Equals(fileChunkMd5, fileChunkInfo.Md5, StringComparison.OrdinalIgnoreCase))
                                 {
                                     _logger.LogError("Check File Chunk Md5 Fail, Path is " + targetFileInfo.Path + " ChunkIndex: " + checkChunkIndex +
