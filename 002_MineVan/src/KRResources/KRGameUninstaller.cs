@@ -438,6 +438,7 @@ public class KRGameUninstaller
         catch (Exception e)
         {
             s_logger.LogWarning($"BuildReferrers scan installed failed: {e.Message}");
+            throw;
         }
         return map.Values.ToList();
     }
