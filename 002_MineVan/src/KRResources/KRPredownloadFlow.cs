@@ -120,6 +120,7 @@ namespace KRResources
                 }
 
                 // 更新检测成功，写入下载版本信息配置
+                KRUpdateInfo previousUpdateInfo = _updateInfo;
                 _updateInfo = updateInfo;
                 // A missing or unreadable config file yields a fresh config for this resource id
                 // instead of an error.
@@ -172,11 +173,15 @@ namespace KRResources
                 mineVanDownloadTaskInfo.SyncBundleToTopLevel(updateInfo.BundleName);
                 MineVanDownloadConfig.Save(mineVanDownloadTaskInfo, _configManager.ResDownloadingConfigFilePath);
 
-                // The prepare task is created only once. Later Exec calls rerun it with the update
-                // info and callbacks given the first time.
-                if (this._prepareTask == null)
+                // The prepare and download tasks are created once per target version. Later Exec
+                // calls with the same version rerun them with the update info and callbacks given
+                // the first time.
+                if (this._prepareTask == null || previousUpdateInfo == null
+                    || KRSharedUtils.VersionUtils.Compare(previousUpdateInfo.Version, updateInfo.Version) != 0)
                 {
                     _prepareTask = new KRPrepareTask(_configManager, updateInfo, OnPrepareProgressChanged, OnPrepareCompleted, isPreDownload: true);
+                    this._resourcesDownloadTask?.Stop(null);
+                    this._resourcesDownloadTask = null;
                 }
 
                 _prepareTask.Run();
@@ -216,9 +221,9 @@ namespace KRResources
                 return;
             }
 
-            // The download task is likewise built once. On a second prepare completion the
-            // existing task is rerun with its original file list and paths, and the size baseline
-            // is not refreshed.
+            // The download task is likewise built once per target version. On a second prepare
+            // completion for that version the existing task is rerun with its original file list
+            // and paths, and the size baseline is not refreshed.
             if (this._resourcesDownloadTask == null)
             {
                 // 获取增量 文件集合 和 大小
