@@ -375,8 +375,8 @@ namespace KRResources
                 // The download URL comes from the first pack that has an update, or from the first
                 // pack if none has one. Files of other packs are expected to carry their own
                 // routing in the download list.
-                KRPackUpdateInfo? packUpdateInfo = _updateInfo.PackUpdateInfos
-                    .FirstOrDefault(p => p.HasNewUpdate) ?? _updateInfo.PackUpdateInfos.FirstOrDefault();
+                KRPackUpdateInfo? packUpdateInfo = _updateInfo.PackUpdateInfos?
+                    .FirstOrDefault(p => p.HasNewUpdate) ?? _updateInfo.PackUpdateInfos?.FirstOrDefault();
                 if (packUpdateInfo == null)
                 {
                     var updateResult = new KRUpdateResult
