@@ -144,6 +144,10 @@ namespace KRResources
 
                 }, _cts.Token);
             }
+            if (hasFailed)
+            {
+                return;
+            }
             // The count is passed as both size and total so the bar shows 100% whatever the byte
             // totals were.
             OnApplyProgressCallback(2,
