@@ -12,9 +12,13 @@ public class KRLanguageManagerTests
         try
         {
             var manager = new KRLanguageManager();
+            var changed = new List<string?>();
+            manager.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
 
             // zh-Hans is the code SystemLanguageUtlis names for a Simplified Chinese system.
             Assert.True(manager.ChangeLanguage(new CultureInfo("zh-Hans")));
+            // bound texts refresh only for the indexer name WPF bindings use (Binding.IndexerName)
+            Assert.Contains("Item[]", changed);
             Assert.Equal("游戏更新完成。", manager["GameUpdateCompleted"]);
             Assert.Equal("NoSuchKey", manager["NoSuchKey"]);
 

@@ -59,7 +59,7 @@ namespace MineVan
             CultureInfo.CurrentUICulture = cultureInfo;
             // Raised only after both cultures are set, so bindings that re-read the indexer get
             // text in the new language.
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("item[]"));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
             return true;
         }
 
