@@ -168,6 +168,8 @@ namespace MineVan.KRResources.Patch
             {
                 if (!_process.Start())
                 {
+                    _process.Dispose();
+                    _process = null;
                     _sharedMemory.Dispose();
                     _sharedMemory = null;
                     _logger.LogError("Failed to start hpatchz");
@@ -183,6 +185,8 @@ namespace MineVan.KRResources.Patch
             }
             catch (Exception e)
             {
+                _process.Dispose();
+                _process = null;
                 _sharedMemory.Dispose();
                 _sharedMemory = null;
                 _logger.LogError("Failed to start hpatchz process", exception: e);
@@ -283,8 +287,16 @@ namespace MineVan.KRResources.Patch
 
         private void StopReportProgress()
         {
-            _timer?.Dispose();
+            Timer? timer = _timer;
             _timer = null;
+            if (timer != null)
+            {
+                using ManualResetEvent stopped = new ManualResetEvent(false);
+                if (timer.Dispose(stopped))
+                {
+                    stopped.WaitOne();
+                }
+            }
         }
 
         /// <summary>
