@@ -74,10 +74,17 @@ public class ProcessUtils
             var multiExpProcess = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(procPath));
             multiExpProcess = multiExpProcess.Where((proc) =>
             {
-                // Reading MainModule can throw for processes this one cannot inspect. That
-                // exception is not caught in the filter, so it aborts the whole call through the
-                // outer catch.
-                return proc.MainModule?.FileName == procPath;
+                // Reading MainModule can throw for processes this one cannot inspect. Such
+                // processes are skipped as non-matching.
+                try
+                {
+                    return proc.MainModule?.FileName == procPath;
+                }
+                catch (Exception)
+                {
+                    _logger.LogError("unaccess MainModule");
+                    return false;
+                }
             }).ToArray();
             
             if (multiExpProcess.Length == 0)
