@@ -72,8 +72,8 @@ namespace MineVan.KRWebView.ViewModel
                     while (_sMsgQueue.TryTake(out var eventData, -1))
                     {
                         var curModelData = eventData;
-                        // Each command is posted to the UI dispatcher through a separate task, so
-                        // the order in which commands run is not guaranteed to match arrival
+                        // Each command is posted to the UI dispatcher through a separate task,
+                        // which is waited on before the next is taken, so commands run in arrival
                         // order.
                         Task.Factory.StartNew(() =>
                         {
@@ -116,7 +116,7 @@ namespace MineVan.KRWebView.ViewModel
                                     _logger.LogError("KRWebViewVM exception", ex);
                                 }
                             });
-                        });
+                        }).Wait();
                     }
                 }
                 catch (Exception ex)
