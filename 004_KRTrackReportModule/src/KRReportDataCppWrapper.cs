@@ -319,8 +319,10 @@ internal class KRReportDataCppWrapper : IDisposable
             // check once the stopwatch exceeds its limit.
             _process.Exited += (sender, e) =>
             {
+                var exitedProcess = sender as Process;
+                if (exitedProcess == null || !ReferenceEquals(exitedProcess, _process)) return;
                 Interlocked.Exchange(ref _isRunning, 0);
-                Logger.LogInformation("external process exit with code: {exitCode}", _process.ExitCode);
+                Logger.LogInformation("external process exit with code: {exitCode}", exitedProcess.ExitCode);
             };
             
             if (!_process.Start())
