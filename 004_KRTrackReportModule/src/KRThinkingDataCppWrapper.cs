@@ -239,8 +239,10 @@ internal class KRThinkingDataCppWrapper : IDisposable
             // heartbeat, not from this event.
             _process.Exited += (sender, e) =>
             {
+                var exitedProcess = sender as Process;
+                if (exitedProcess == null || !ReferenceEquals(exitedProcess, _process)) return;
                 Interlocked.Exchange(ref _isRunning, 0);
-                Logger.LogInformation("external process exit with code: {exitCode}", _process.ExitCode);
+                Logger.LogInformation("external process exit with code: {exitCode}", exitedProcess.ExitCode);
             };
 
             if (!_process.Start())
