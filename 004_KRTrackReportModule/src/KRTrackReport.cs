@@ -16,16 +16,16 @@ public static class KRTrackReport
 
         public virtual Dictionary<string, object> GetData()
         {
-            // The sign is taken from Offset.Hours, so an offset such as -00:30 has hours 0 and is
-            // written with '+'.
-            var tzSignChar = CurrentTime.Offset.Hours >= 0 ? '+' : '-';
+            // The sign is taken from the whole offset, so an offset such as -00:30 is
+            // written with '-'.
+            var tzSignChar = CurrentTime.Offset >= TimeSpan.Zero ? '+' : '-';
             var data = new Dictionary<string, object>
             {
                 {"event_id", EventId},
                 {"event_name", EventName},
                 {"event_time_ms", CurrentTime.ToUnixTimeMilliseconds()},
                 {"local_time", CurrentTime.ToString("yyyy-MM-dd HH:mm:ss")},
-                {"timezone", $"GMT{tzSignChar}{Math.Abs(CurrentTime.Offset.Hours):D2}:00"},
+                {"timezone", $"GMT{tzSignChar}{Math.Abs(CurrentTime.Offset.Hours):D2}:{Math.Abs(CurrentTime.Offset.Minutes):D2}"},
             };
             
             return data;
