@@ -43,7 +43,7 @@ public readonly record struct KRLogConfig
                 throw new ArgumentException(errors.Last(), nameof(LogFileBaseName));
             }
         }
-        if (LogDir is not null)
+        if (!string.IsNullOrEmpty(LogDir))
         {
             if (string.IsNullOrWhiteSpace(LogDir))
             {
