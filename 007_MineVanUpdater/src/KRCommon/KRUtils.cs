@@ -118,7 +118,7 @@ internal static class KRUtils
     public static DriveInfo? GetDriveInfo(string path)
     {
         var driveRoot = System.IO.Path.GetPathRoot(path);
-        if (driveRoot is null)
+        if (string.IsNullOrEmpty(driveRoot))
         {
             return null;
         }
