@@ -238,6 +238,7 @@ namespace MineVanUpdater.KRDownload
                 }
             };
 
+            _progressInfo = null;
             _startTestTimestamp = DateTimeOffset.Now.ToUnixTimeMilliseconds();
             _multiDownloadTask.Enqueue(OnProgressChanged, stateCallback);
         }
