@@ -64,7 +64,7 @@ internal class KRLanguageManager : INotifyPropertyChanged
         CultureInfo.CurrentCulture = cultureInfo;
         CultureInfo.CurrentUICulture = cultureInfo;
 
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("item[]"));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
 
         return true;
     }

@@ -12,9 +12,13 @@ public class KRLanguageManagerTests
         try
         {
             var manager = new KRLanguageManager();
+            var changed = new List<string?>();
+            manager.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
 
             // zh-Hans is the culture App.SetLanguage falls back to by name.
             Assert.True(manager.ChangeLanguage(new CultureInfo("zh-Hans")));
+            // bound texts refresh only for the indexer name WPF bindings use (Binding.IndexerName)
+            Assert.Contains("Item[]", changed);
             Assert.Equal("正在下载资源...", manager["ResourceDownloading"]);
             Assert.Equal("NoSuchKey", manager["NoSuchKey"]);
 
