@@ -167,7 +167,7 @@ internal class KRReportDataCppWrapper : IDisposable
         s_instance = null;
     }
 
-    public static void Track(string e, Dictionary<string, object> data)
+    public static void Track(string eventName, Dictionary<string, object> data)
     {
         if (s_instance == null)
         {
@@ -179,9 +179,9 @@ internal class KRReportDataCppWrapper : IDisposable
             var msg = JsonSerializer.Serialize(data);
             s_instance?.PushMsg(MSG_REPORT_ALL_DATA, Encoding.UTF8.GetBytes(msg));
         }
-        catch (Exception e1)
+        catch (Exception ex)
         {
-            Logger.LogWarning("serialize track data exception", exception: e1);
+            Logger.LogWarning("serialize track data exception", exception: ex);
         }
     }
 
@@ -195,7 +195,7 @@ internal class KRReportDataCppWrapper : IDisposable
     /// Once 1000 messages are waiting, new messages, heartbeats included, are dropped without a log
     /// entry.
     /// </summary>
-    private const int MSG_WITE_QUEUE_MAX_COUNT = 1000;
+    private const int MSG_WAIT_QUEUE_MAX_COUNT = 1000;
     
     private KRReportDataCppWrapper(string appId, string serverUrl, string accountId, string publicKey, string databasePath,
         string ixvetoDataAppId, string ixvetoDataServerUrl, string ixvetoDataAccountId, string ixvetoDataPublicKey, string ixvetoDataDatabasePath,
@@ -408,7 +408,7 @@ internal class KRReportDataCppWrapper : IDisposable
 
         // Count and Enqueue are separate steps, so concurrent callers can push the queue slightly
         // past the limit.
-        if (_msgQueue.Count < MSG_WITE_QUEUE_MAX_COUNT)
+        if (_msgQueue.Count < MSG_WAIT_QUEUE_MAX_COUNT)
         {
             _msgQueue.Enqueue((msgId, payload));
         }

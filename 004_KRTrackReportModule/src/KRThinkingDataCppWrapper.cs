@@ -9,8 +9,6 @@ using KRLogModule;
 
 namespace KRTrackReportModule;
 
-using ProcessTimer = System.Timers.Timer;
-
 internal class KRThinkingDataCppWrapper : IDisposable
 {
     private readonly ConcurrentQueue<(ulong, byte[])> _msgQueue = new();
@@ -48,7 +46,7 @@ internal class KRThinkingDataCppWrapper : IDisposable
     private Process? _process;
     private SynchronizationContext? _callContext;
     private readonly Thread _sendThread;
-    private readonly ProcessTimer _heartBeatTimer;
+    private readonly System.Timers.Timer _heartBeatTimer;
     private readonly Thread _receiveThread;
 
     private static readonly TimeSpan keepAliveUnResponseTimeSpan =
@@ -144,7 +142,7 @@ internal class KRThinkingDataCppWrapper : IDisposable
     /// <summary>
     /// Events are queued, not sent; serialisation failures are logged and the event is dropped.
     /// </summary>
-    public static void Track(string e, Dictionary<string, object> data)
+    public static void Track(string eventName, Dictionary<string, object> data)
     {
         if (s_instance == null) return;
 
@@ -404,12 +402,11 @@ internal class KRThinkingDataCppWrapper : IDisposable
 
     private void SendHeartBeatMsg(object? sender, ElapsedEventArgs e)
     {
-        var heartbeatDataJObj = new JsonObject
+        var payload = new JsonObject
         {
             ["msg"] = "heartbeat",
             ["code"] = 0,
-        };
-        var payload = heartbeatDataJObj.ToJsonString();
+        }.ToJsonString();
 
         PushMsg(MSG_EXTERNAL_HEARTBEAT_DATA, Encoding.UTF8.GetBytes(payload));
     }

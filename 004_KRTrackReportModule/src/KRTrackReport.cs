@@ -19,7 +19,7 @@ public static class KRTrackReport
             // The sign is taken from the whole offset, so an offset such as -00:30 is
             // written with '-'.
             var tzSignChar = CurrentTime.Offset >= TimeSpan.Zero ? '+' : '-';
-            var data = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 {"event_id", EventId},
                 {"event_name", EventName},
@@ -27,8 +27,6 @@ public static class KRTrackReport
                 {"local_time", CurrentTime.ToString("yyyy-MM-dd HH:mm:ss")},
                 {"timezone", $"GMT{tzSignChar}{Math.Abs(CurrentTime.Offset.Hours):D2}:{Math.Abs(CurrentTime.Offset.Minutes):D2}"},
             };
-            
-            return data;
         }
 
         public override string ToString()

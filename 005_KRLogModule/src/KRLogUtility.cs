@@ -37,7 +37,7 @@ public static class KRLogUtility
         // 获取所有log文件的创建时间, 提前清理超时的日志，并记录所有日志的创建时间， 单个最大值
         try
         {
-            var logs = new List<(string log, DateTime create, long size)>();
+            var logs = new List<(string log, DateTime lastWrite, long size)>();
             // Enumeration is lazy, so access errors can surface mid-loop. Only the three exception
             // types caught below are handled; others reach the caller.
             foreach (var file in System.IO.Directory.EnumerateFiles(logDir, searchPattern, System.IO.SearchOption.AllDirectories))
@@ -46,15 +46,15 @@ public static class KRLogUtility
                 {
                     // Age is measured by last write time, so a file still being appended counts as
                     // fresh.
-                    var creationTime = System.IO.File.GetLastWriteTime(file);
-                    var totalSize = new System.IO.FileInfo(file).Length;
-                    if (creationTime < outDateTime)
+                    var lastWriteTime = System.IO.File.GetLastWriteTime(file);
+                    var fileSize = new System.IO.FileInfo(file).Length;
+                    if (lastWriteTime < outDateTime)
                     {
                         Logger.LogDebug("clear file: {clearLogFile}", [file]);
                         System.IO.File.Delete(file);
                         continue;
                     }
-                    logs.Add((file, creationTime, totalSize));
+                    logs.Add((file, lastWriteTime, fileSize));
                 }
                 catch (Exception ex)
                 {
@@ -66,7 +66,7 @@ public static class KRLogUtility
             // Sorted oldest first, so taking from the end keeps the newest files. Example: with
             // maximumSize 25 and sizes 10, 10, 10 from newest to oldest, the totals are 10, 20,
             // 30, and the oldest file is deleted.
-            logs.Sort((a, b) => a.create.CompareTo(b.create));
+            logs.Sort((a, b) => a.lastWrite.CompareTo(b.lastWrite));
             while (logs.Count > 0)
             {
                 var last = logs[^1];

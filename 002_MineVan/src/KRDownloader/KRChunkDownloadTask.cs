@@ -223,9 +223,9 @@ namespace KRDownloader
                 _mergingChunkFileStream?.Close();
                 _innerMd5CheckFileStream?.Close();
             }
-            catch (Exception filterEx)
+            catch (Exception ex)
             {
-                KRDownloadLogger.W(TAG, $"TryDispose FileStream Fail, ErrorCode: {filterEx.HResult}, ErrorMessage: {filterEx.Message}");
+                KRDownloadLogger.W(TAG, $"TryDispose FileStream Fail, ErrorCode: {ex.HResult}, ErrorMessage: {ex.Message}");
             }
         }
         
@@ -356,10 +356,10 @@ namespace KRDownloader
                 long size = 0;
                 for (var i = 0; i < ChunkInfoList.Count; i++)
                 {
-                    var chunkInfo = new FileInfo(Path.Combine(chunkDirPath, "chunk_" + i));
-                    if (chunkInfo.Exists)
+                    var chunkFile = new FileInfo(Path.Combine(chunkDirPath, "chunk_" + i));
+                    if (chunkFile.Exists)
                     {
-                        size += chunkInfo.Length;
+                        size += chunkFile.Length;
                     }
                 }
 
@@ -401,8 +401,7 @@ namespace KRDownloader
 
         private bool IsChunkDownloadDirPathExist()
         {
-            var chunkFileDirPath = FilePath + "_Chunks";
-            return Directory.Exists(chunkFileDirPath);
+            return Directory.Exists(FilePath + "_Chunks");
         }
         
         #region 初始化
@@ -1258,8 +1257,7 @@ namespace KRDownloader
         /// </summary>
         private string GenerateTaskId()
         {
-            var filePath = FilePath;
-            return MD5Util.GetMd5Hash(filePath);
+            return MD5Util.GetMd5Hash(FilePath);
         }
     }
 }

@@ -305,7 +305,7 @@ namespace KRDownloader
                     });
                     return;
                 }
-                else if (fileSize > 0 && tempFileInfo is { Exists: true, Length: var length3} && length3 > fileSize)
+                else if (fileSize > 0 && tempFileInfo is { Exists: true, Length: var existingLength} && existingLength > fileSize)
                 {
                     // 文件大小不对，删除文件
                     KRDownloadLogger.W(TAG, $"file size invalid, delete invalid file");
@@ -323,7 +323,7 @@ namespace KRDownloader
                 RangeHeaderValue? rangeToUse = null;
                 // Bytes already on disk before this run. They are added to the reported progress
                 // so it reflects the whole file.
-                long CanUseSize = 0;
+                long canUseSize = 0;
                 
                 // 使用Range进行下载
                 if (task.UseDownloadRange())
@@ -331,7 +331,7 @@ namespace KRDownloader
                     // 尝试获取文件Range
                     try
                     {
-                        rangeToUse = TryGetRangeInfo(task.RangeBegin, task.RangeEnd, filePath, fileSize, out CanUseSize);
+                        rangeToUse = TryGetRangeInfo(task.RangeBegin, task.RangeEnd, filePath, fileSize, out canUseSize);
                     }
                     // 可能没有删除成功，捕获异常，通知错误
                     catch (Exception ex)
@@ -696,7 +696,7 @@ namespace KRDownloader
                         OnDownloadProgressChanged(new(taskId)
                         {
                             TotalBytesToReceive = totalBytes,
-                            ReceivedBytesSize = totalBytesRead + CanUseSize,
+                            ReceivedBytesSize = totalBytesRead + canUseSize,
                             DownloadedBytesSizeThisTime = totalBytesRead
                         });
                         

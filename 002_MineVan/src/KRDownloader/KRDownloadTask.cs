@@ -281,8 +281,7 @@ namespace KRDownloader
         {
             // The speed is worked out from the bytes received in this session only, not the
             // resumed total.
-            long speed = KRDownloader.GetInstance().SpeedMonitor().CheckDownloadSpeed(Id, progressInfo.DownloadedBytesSizeThisTime);
-            progressInfo.BytesPerSecondSpeed = speed;
+            progressInfo.BytesPerSecondSpeed = KRDownloader.GetInstance().SpeedMonitor().CheckDownloadSpeed(Id, progressInfo.DownloadedBytesSizeThisTime);
             OnDownloadProgressChanged(progressInfo);
         }
 
@@ -680,8 +679,7 @@ namespace KRDownloader
                 return this;
             }
 
-            var urlList = new List<string> { backUpUrl };
-            _backUpUrls = urlList;
+            _backUpUrls = new List<string> { backUpUrl };
             return this;
         }
 

@@ -30,9 +30,7 @@ namespace KRDownloader
             this._speedMonitor = speedMonitor;
             _configuration = configuration;
             limitSpeed.SetDefaultBufferSize(_configuration.DownloadReadBufferSize);
-            var downloadTaskScheduler =
-                new KRLimitedConcurrencyLevelTaskScheduler(1);
-            _mergeChunkTaskFactory = new TaskFactory(downloadTaskScheduler);
+            _mergeChunkTaskFactory = new TaskFactory(new KRLimitedConcurrencyLevelTaskScheduler(1));
             _httpClient = BuildHttpClient();
         }
 

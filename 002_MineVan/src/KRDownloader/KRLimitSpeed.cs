@@ -112,7 +112,7 @@ namespace KRDownloader
                     if (_readBufferSize > 0)
                     {
                         // Caps reads in a window at budget/buffer, e.g. 209715/16384 gives 12.
-                        _maxReceiveBytesTaskCount = (int)(_limitDownloadBytes / _readBufferSize);;
+                        _maxReceiveBytesTaskCount = (int)(_limitDownloadBytes / _readBufferSize);
                     }
                     else
                     {

@@ -699,12 +699,12 @@ namespace KRDownloader
                     // Speed is measured from the sum of bytes downloaded in this session, not the
                     // received total. Bytes already on disk from a resumed file do not inflate the
                     // speed.
-                    long downLoadSpeed = KRDownloader.GetInstance().SpeedMonitor().CheckDownloadSpeed(Id, totalBytesDownloadedThisTime);
+                    long downloadSpeed = KRDownloader.GetInstance().SpeedMonitor().CheckDownloadSpeed(Id, totalBytesDownloadedThisTime);
                     OnDownloadProgressChanged(new KRDownloadProgressChangedEventArgs(Id) {
                         TotalBytesToReceive = _totalDownloadSize,
                         ReceivedBytesSize = summaryReceivedBytes,
                         DownloadedBytesSizeThisTime = totalBytesDownloadedThisTime,
-                        BytesPerSecondSpeed = downLoadSpeed
+                        BytesPerSecondSpeed = downloadSpeed
                     });
                 }
             }
@@ -1045,7 +1045,7 @@ namespace KRDownloader
             // If every file's bytes are present, the space still needed is the full size of each
             // file not yet COMPLETE, e.g. for an MD5 check or merge still to run. Otherwise it is
             // the total minus the bytes received, with a floor of 0.
-            long receivedBytes = 0;
+            long neededBytes = 0;
             // 如果下载完成，根据状态字段判断出需要预留的磁盘空间
             if (IsDownloadFinish())
             {
@@ -1054,7 +1054,7 @@ namespace KRDownloader
                     // 未完成的任务需要预留文件大小
                     if (_singleDownloadStateList[i] != KRDownloadState.COMPLETE)
                     {
-                        receivedBytes += _downloadInfoList[i].FileSize;
+                        neededBytes += _downloadInfoList[i].FileSize;
                     }
                 }
             }
@@ -1064,21 +1064,20 @@ namespace KRDownloader
                 long alreadyFileSize = 0;
                 for (int i = 0; i < _singleReceivedBytesSizeList.Count; i++)
                 {
-                    long alreadyDownloadBytes = _singleReceivedBytesSizeList[i];
-                    alreadyFileSize += alreadyDownloadBytes;
+                    alreadyFileSize += _singleReceivedBytesSizeList[i];
                 }
                 // 计算还需要预留的磁盘空间
-                receivedBytes = _totalDownloadSize - alreadyFileSize;
+                neededBytes = _totalDownloadSize - alreadyFileSize;
             }
 
             // Received bytes can exceed the declared sizes, for example with oversized partial
             // files, so negative values are clamped to 0.
-            if (receivedBytes < 0)
+            if (neededBytes < 0)
             {
-                receivedBytes = 0;
+                neededBytes = 0;
             }
 
-            return receivedBytes;
+            return neededBytes;
         }
 
 
@@ -1093,10 +1092,10 @@ namespace KRDownloader
                 {
                     // Files whose received size has reached or passed FileSize count as done. With
                     // sizes 100 and 50 and received 40 and 50, this returns (60, 1).
-                    long curSingleRemainCount = _downloadInfoList[i].FileSize - _singleReceivedBytesSizeList[i];
-                    if (curSingleRemainCount > 0)
+                    long remainBytes = _downloadInfoList[i].FileSize - _singleReceivedBytesSizeList[i];
+                    if (remainBytes > 0)
                     {
-                        remainFileSize += curSingleRemainCount;
+                        remainFileSize += remainBytes;
                         remainCount++;
                     }
                 }

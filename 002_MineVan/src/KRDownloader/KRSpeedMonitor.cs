@@ -65,8 +65,8 @@ public class KRSpeedMonitor
             // the next interval report the older speed.
             if (speed > 0)
             {
-                speedInfo.LastSpeed = (long)speed;
-                return (long) speed;
+                speedInfo.LastSpeed = speed;
+                return speed;
             }
         }
         // 间隔小于等于1000毫秒即采用上次速度

@@ -16,10 +16,9 @@ namespace KRResources
     /// </summary>
     public class LauncherDownloadEventTracker(KRTrackGameContext gameContext) : IKREventTrackCallback
     {
-        KRTrackGameContext kg = gameContext;
         public void Report(int eventId, string eventName, Dictionary<string, object> eventParams)
         {
-            KRTrackReport.Report(new KRTrackReportEvent(eventId, eventName, eventParams, kg));
+            KRTrackReport.Report(new KRTrackReportEvent(eventId, eventName, eventParams, gameContext));
         }
     }
 

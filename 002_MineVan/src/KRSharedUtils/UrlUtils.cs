@@ -26,8 +26,7 @@ namespace KRSharedUtils
                 path = path.Substring(1);
             }
 
-            var urlBuilder = baseUrl + "/" + path;
-            return urlBuilder;
+            return baseUrl + "/" + path;
         }
 
         public static string AppendPath(string baseUrl, string path1, string path2)

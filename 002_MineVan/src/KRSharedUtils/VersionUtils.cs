@@ -8,8 +8,7 @@ namespace KRSharedUtils
 
         public static bool Verify(string versionString)
         {
-            var result = Version.TryParse(versionString, out _);
-            return result;
+            return Version.TryParse(versionString, out _);
         }
 
         // < 0   v1 is lower than v2

@@ -169,10 +169,10 @@ namespace KRUtils
                 // so the result is never empty on this path.
                 if (s_predefineInvalidUuids.Contains(deviceHardId.ToUpper()))
                 {
-                    var softIdentify = GetSoftDeviceId();
+                    var softDeviceId = GetSoftDeviceId();
                     // The "uuid-" prefix keeps a soft id that replaces a bogus hardware UUID apart
                     // from a plain soft id returned when no hardware UUID exists at all.
-                    s_krDeviceId = string.IsNullOrEmpty(softIdentify) ? deviceHardId : "uuid-" + softIdentify;
+                    s_krDeviceId = string.IsNullOrEmpty(softDeviceId) ? deviceHardId : "uuid-" + softDeviceId;
                     return s_krDeviceId;
                 }
 
@@ -185,7 +185,7 @@ namespace KRUtils
 
         public static string GetMachineGuid()
         {
-            string? unique_id = null;
+            string? machineGuid = null;
             try
             {
                 var cryptographyKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
@@ -193,7 +193,7 @@ namespace KRUtils
                 {
                     object? value = cryptographyKey.GetValue("MachineGuid");
                     if (null != value)
-                        unique_id = value.ToString();
+                        machineGuid = value.ToString();
                 }
             }
             catch (Exception ex)
@@ -201,7 +201,7 @@ namespace KRUtils
                 _logger.LogError("Failed to read MachineGuid", null, null, ex);
             }
 
-            return unique_id;
+            return machineGuid;
         }
 
         public static string? GetBaseBoardSerialNumber()
@@ -213,10 +213,10 @@ namespace KRUtils
                 searcher.Query = new SelectQuery("Win32_BaseBoard");
                 foreach (var obj in searcher.Get())
                 {
-                    var productNumber = obj["SerialNumber"].ToString();
-                    if (!string.IsNullOrEmpty(productNumber))
+                    var serialNumber = obj["SerialNumber"].ToString();
+                    if (!string.IsNullOrEmpty(serialNumber))
                     {
-                        sn = productNumber;
+                        sn = serialNumber;
                         break;
                     }
                 }
@@ -278,8 +278,8 @@ namespace KRUtils
                 {
                     if (!item.Description.ToLower().Contains("virtual"))
                     {
-                        var bytes = item.GetPhysicalAddress().GetAddressBytes().Select(bytes => bytes.ToString("X2"));
-                        return string.Join("-", bytes);
+                        var hexPairs = item.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("X2"));
+                        return string.Join("-", hexPairs);
                     }
                 }
             }

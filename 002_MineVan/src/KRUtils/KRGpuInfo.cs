@@ -367,13 +367,13 @@ internal static class KRGpuInfoProvider
     {
         // Calls IDXGIFactory::EnumAdapters through vtable slot 7; the slot numbers here must match
         // the COM interface layouts.
-        return Invoke<EnumAdaptersDelegate>(factory, 7)(factory, index, out adapter);
+        return GetVtableMethod<EnumAdaptersDelegate>(factory, 7)(factory, index, out adapter);
     }
 
     private static int GetDesc(IntPtr adapter, out DXGI_ADAPTER_DESC description)
     {
         // IDXGIAdapter::GetDesc is vtable slot 8.
-        return Invoke<GetDescDelegate>(adapter, 8)(adapter, out description);
+        return GetVtableMethod<GetDescDelegate>(adapter, 8)(adapter, out description);
     }
 
     private static int QueryVideoMemoryInfo(
@@ -384,14 +384,14 @@ internal static class KRGpuInfoProvider
     {
         // IDXGIAdapter3::QueryVideoMemoryInfo is vtable slot 14; it is called only on the pointer
         // obtained through QueryInterface.
-        return Invoke<QueryVideoMemoryInfoDelegate>(adapter, 14)(adapter, nodeIndex, memorySegmentGroup, out memoryInfo);
+        return GetVtableMethod<QueryVideoMemoryInfoDelegate>(adapter, 14)(adapter, nodeIndex, memorySegmentGroup, out memoryInfo);
     }
 
     /// <summary>
     /// Reads the function pointer at the given slot of the object's vtable, which is the first
     /// pointer-sized field of a COM object.
     /// </summary>
-    private static TDelegate Invoke<TDelegate>(IntPtr comObject, int slot) where TDelegate : Delegate
+    private static TDelegate GetVtableMethod<TDelegate>(IntPtr comObject, int slot) where TDelegate : Delegate
     {
         var vtable = Marshal.ReadIntPtr(comObject);
         var methodAddress = Marshal.ReadIntPtr(vtable, slot * IntPtr.Size);

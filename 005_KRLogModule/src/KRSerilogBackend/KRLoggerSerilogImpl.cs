@@ -29,8 +29,7 @@ internal class KRLoggerSerilogImpl : KRLogger
     
     public override bool IsEnabled(KRLogLevel logLevel)
     {
-        var level = LevelMap(logLevel);
-        return _logger.IsEnabled(level);
+        return _logger.IsEnabled(LevelMap(logLevel));
     }
 
     /// <summary>

@@ -9,16 +9,8 @@ namespace MineVanUpdater.SkinRes.Resources.Platform
         {
             // Pack URI into the MineVanUpdater.SkinRes assembly; the XAML must be built as a
             // resource at this path.
-            var settingResDictUri = new Uri(
-                "pack://application:,,,/MineVanUpdater.SkinRes;component/Resources/Platform/ResourceDictionary.xaml",
-                UriKind.Absolute
-            );
             // Each call builds a new dictionary, so callers get separate instances.
-            var dict = new ResourceDictionary
-            {
-                Source = settingResDictUri
-            };
-            return dict;
+            return new ResourceDictionary { Source = new Uri("pack://application:,,,/MineVanUpdater.SkinRes;component/Resources/Platform/ResourceDictionary.xaml", UriKind.Absolute) };
         }
     }
 }

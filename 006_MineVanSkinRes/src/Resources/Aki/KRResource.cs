@@ -9,12 +9,7 @@ public class KRResource : IKRResource
     {
         // Pack URI names the assembly, so the XAML must stay compiled into MineVan.SkinRes as a
         // Page resource.
-        var uri = new Uri(
-            "pack://application:,,,/MineVan.SkinRes;component/Resources/Aki/ResourceDictionary.xaml",
-            UriKind.Absolute
-        );
         // A fresh dictionary is loaded each call, so callers never share one instance.
-        var resDict = new ResourceDictionary { Source = uri };
-        return resDict;
+        return new ResourceDictionary { Source = new Uri("pack://application:,,,/MineVan.SkinRes;component/Resources/Aki/ResourceDictionary.xaml", UriKind.Absolute) };
     }
 }
