@@ -74,7 +74,7 @@ namespace KRResources
             // applying the files again.
             if (_isFinished)
             {
-                OnApplyProgressCallback(2, _totalSize, _totalSize, _totalCount, _totalCount);
+                OnApplyProgressCallback(KRUpdateState.APPLY, _totalSize, _totalSize, _totalCount, _totalCount);
                 OnApplyResultCallback(_success, _moveFileRecords, _applyFailFileInfos, _errorCode, _errorMessage);
                 return;
             }

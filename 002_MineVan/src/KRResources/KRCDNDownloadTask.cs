@@ -723,11 +723,11 @@ namespace KRResources
                     var downloadType = GetTrackExtInfo("download_type", "");
                     var diskProperties = GetTrackExtInfo("disk_properties", "");
                     // 进度的耗时缓存
-                    var consumingCacheProgress = GetTrackExtInfo("_cache_dir_path", "");
-                    var consumingCacheName = GetTrackExtInfo("_bundle_name", "default");
+                    var cacheDirPath = GetTrackExtInfo("_cache_dir_path", "");
+                    var bundleName = GetTrackExtInfo("_bundle_name", "default");
 
-                    UpdateWatch.UpdateDownloadingConsumingCache(downloadType, version, targetVersion, _downloadStopWatch.ElapsedMilliseconds, consumingCacheProgress, consumingCacheName);
-                    long totalConsumingTime = UpdateWatch.GetDownloadingConsumingTime(downloadType, version, targetVersion, consumingCacheProgress, consumingCacheName);
+                    UpdateWatch.UpdateDownloadingConsumingCache(downloadType, version, targetVersion, _downloadStopWatch.ElapsedMilliseconds, cacheDirPath, bundleName);
+                    long totalConsumingTime = UpdateWatch.GetDownloadingConsumingTime(downloadType, version, targetVersion, cacheDirPath, bundleName);
                     // The stopwatch is restarted after each cached step, so each update adds only
                     // the time since the last change.
                     _downloadStopWatch.Restart();
@@ -765,7 +765,7 @@ namespace KRResources
                 return defaultValue;
             }
             // Null values and missing keys both give defaultValue.
-            return _trackExtInfos.TryGetValue(key, out object version) ? (version?.ToString() ?? defaultValue) : defaultValue;
+            return _trackExtInfos.TryGetValue(key, out object value) ? (value?.ToString() ?? defaultValue) : defaultValue;
         }
 
         private (string version, string targetVersion) GetTrackVersions()

@@ -312,14 +312,14 @@ public static partial class KRCdnScoreFormula
                 }
                 return constant;
             case JsonValueKind.String:
-                string var = ReadString(operand, operandName, stepIndex);
+                string variableName = ReadString(operand, operandName, stepIndex);
                 // A step can only read Let names bound by earlier steps, because env is filled in
                 // step order; referring to a later step fails as not found.
-                if (env.TryGetValue(var, out var bound) || variables.TryGetValue(var, out bound))
+                if (env.TryGetValue(variableName, out var bound) || variables.TryGetValue(variableName, out bound))
                 {
                     return bound;
                 }
-                throw new FormulaException("evaluation_failed", $"Steps[{stepIndex}].{operandName}", "找不到变量或前序步骤结果：" + var);
+                throw new FormulaException("evaluation_failed", $"Steps[{stepIndex}].{operandName}", "找不到变量或前序步骤结果：" + variableName);
             default:
                 throw new FormulaException("invalid_config", $"Steps[{stepIndex}].{operandName}", "操作数必须是数字或字符串引用");
         }

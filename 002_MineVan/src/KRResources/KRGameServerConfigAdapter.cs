@@ -129,13 +129,13 @@ namespace KRResources
                 {
                     // A V1 body that deserializes to null returns null rather than an empty
                     // converted config.
-                    var v1 = (KRGameServerConfigV1?)JsonUtils.SafeDeserialize<KRGameServerConfigV1>(json);
+                    var v1 = JsonUtils.SafeDeserialize<KRGameServerConfigV1>(json);
                     if (v1 == null) return null;
                     return AdaptV1(v1);
                 }
                 else
                 {
-                    return (KRGameServerConfig?)JsonUtils.SafeDeserialize<KRGameServerConfig>(json);
+                    return JsonUtils.SafeDeserialize<KRGameServerConfig>(json);
                 }
             }
             catch (Exception ex)

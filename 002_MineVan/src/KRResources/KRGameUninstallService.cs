@@ -68,8 +68,7 @@ namespace KRResources
 
                 // GetFullPath collapses ".." segments, so the resolved folder can sit outside
                 // AppData.
-                var fullPath = Path.GetFullPath(path);
-                resolvedPath = fullPath;
+                resolvedPath = Path.GetFullPath(path);
                 return true;
             }
             catch (Exception ex)

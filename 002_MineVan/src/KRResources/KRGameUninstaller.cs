@@ -407,7 +407,7 @@ public class KRGameUninstaller
     {
         var map = new Dictionary<string, KRReferrerBundle>(StringComparer.Ordinal);
 
-        void Upsert(string bundleName)
+        void AddReferrer(string bundleName)
         {
             // The bundle being uninstalled is excluded, so it is never its own referrer. Duplicate
             // names are resolved only once.
@@ -432,7 +432,7 @@ public class KRGameUninstaller
         {
             foreach (var name in KRGameInstallLocator.GetInstalledBundleNames(_game))
             {
-                Upsert(name);
+                AddReferrer(name);
             }
         }
         catch (Exception e)

@@ -83,7 +83,7 @@ namespace KRResources
             BuildPackSegments();
             DropSegmentsInstalledByOtherBundle();
 
-            // 2.10) 为每个有 diff 任务的 pack 确保 patch temp 目录存在。
+            // 为每个有 diff 任务的 pack 确保 patch temp 目录存在。
             // 经过 DropSegmentsInstalledByOtherBundle 过滤后，_activeSegments 只包含待执行 patch 的 pack。
             foreach (KRPackApplySegment seg in _activeSegments)
             {
@@ -111,9 +111,7 @@ namespace KRResources
                 }
             }
 
-            (int, int) startTuple = NextUnpatched(0, -1);
-            int startSeg = startTuple.Item1;
-            int startLocal = startTuple.Item2;
+            var (startSeg, startLocal) = NextUnpatched(0, -1);
 
             // 5) 为剩余未 patch 的组累加 _totalCount / _totalSize
             foreach (KRPackApplySegment segment in _activeSegments)
@@ -128,7 +126,7 @@ namespace KRResources
                     {
                         _totalSize += dstFile.Size;
                     }
-                    _totalCount += (long)groupInfo.DstFiles.Count;
+                    _totalCount += groupInfo.DstFiles.Count;
                 }
             }
 
@@ -339,8 +337,7 @@ namespace KRResources
             bool deleteSrcFilesSucc = true;
             foreach (KRFileInfo fileInfo in groupInfo.SrcFiles)
             {
-                string filePath = fileInfo.Path;
-                string filePathInGameDir = PathUtils.Combine(_gameDirPath, filePath);
+                string filePathInGameDir = PathUtils.Combine(_gameDirPath, fileInfo.Path);
                 try
                 {
                     KRSharedUtils.FileUtils.DeleteFile(filePathInGameDir);
@@ -405,8 +402,7 @@ namespace KRResources
                 long dstTotal = 0;
                 foreach (KRFileInfo srcFile in groupInfo.SrcFiles)
                 {
-                    string relativePath = srcFile.Path;
-                    string fileFullPath = PathUtils.Combine(_gameDirPath, relativePath);
+                    string fileFullPath = PathUtils.Combine(_gameDirPath, srcFile.Path);
                     // Only sources still present in the game dir free space; ones removed by an
                     // earlier run are not counted.
                     if (File.Exists(fileFullPath))
@@ -499,7 +495,7 @@ namespace KRResources
                     bool segSuccess = true;
                     KRResourceHelper.CheckFilesMd5WithProgress(segment.TempDir, segmentDstFiles, (long completedSize, long totalSize) =>
                     {
-                        OnApplyProgressCallback((int)KRUpdateState.CHECK_MD5, segBase + completedSize, totalCheckSize, 0, 0);
+                        OnApplyProgressCallback(KRUpdateState.CHECK_MD5, segBase + completedSize, totalCheckSize, 0, 0);
                     }, (bool success, List<KRFileInfo> failFileInfos) =>
                     {
                         segSuccess = success;
@@ -579,8 +575,8 @@ namespace KRResources
             int globalIndex = segment.GlobalIndices[localIndex];
 
             KRGroupFileInfo groupInfo = _updateIndexFile.GroupInfos[globalIndex];
-            string dstCacheDirName = groupInfo.Dest;
-            string krpDiffFilePath = ResolveDiffFilePath(groupInfo.SourcePackName, dstCacheDirName);
+            string diffRelativePath = groupInfo.Dest;
+            string krpDiffFilePath = ResolveDiffFilePath(groupInfo.SourcePackName, diffRelativePath);
             string tempDirPath = segment.TempDir;
             MineVan.KRResources.Patch.KRResourcePatchExecutor patchExecutor = MineVan.KRResources.Patch.KRPatchExecutorFactory.Create();
             _patchExecutor = patchExecutor;
@@ -599,7 +595,7 @@ namespace KRResources
                     completedFileSize += partialProgress.fileSize;
                     completedFileCount += partialProgress.fileCount;
                 }
-                OnApplyProgressCallback((int)KRUpdateState.APPLY, completedFileSize, _totalSize, completedFileCount, _totalCount);
+                OnApplyProgressCallback(KRUpdateState.APPLY, completedFileSize, _totalSize, completedFileCount, _totalCount);
             };
 
             patchExecutor.PatchFinished = delegate (int result) {
@@ -633,7 +629,7 @@ namespace KRResources
                     completedFileSize += partialProgress.fileSize;
                     completedFileCount += partialProgress.fileCount;
                 }
-                OnApplyProgressCallback((int)KRUpdateState.APPLY, completedFileSize, _totalSize, completedFileCount, _totalCount);
+                OnApplyProgressCallback(KRUpdateState.APPLY, completedFileSize, _totalSize, completedFileCount, _totalCount);
 
                 try
                 {
@@ -652,9 +648,7 @@ namespace KRResources
                 // 本组 patch 完成后，立刻把本组的旧 src 文件从游戏目录删掉
                 RemoveSourceFiles(globalIndex);
 
-                (int, int) nextTuple = NextUnpatched(segIdx, localIndex + 1);
-                int nextSeg = nextTuple.Item1;
-                int nextLocal = nextTuple.Item2;
+                var (nextSeg, nextLocal) = NextUnpatched(segIdx, localIndex + 1);
                 if (nextSeg >= 0)
                 {
                     // The next group starts on a new task so this completion callback returns
@@ -664,7 +658,7 @@ namespace KRResources
                 else
                 {
                     // 所有 segment 全部 patch 完成：将进度条收敛到 _totalSize
-                    OnApplyProgressCallback((int)KRUpdateState.APPLY, _totalSize, _totalSize, _totalCount, _totalCount);
+                    OnApplyProgressCallback(KRUpdateState.APPLY, _totalSize, _totalSize, _totalCount, _totalCount);
                     CheckApplyFiles();
                 }
             };

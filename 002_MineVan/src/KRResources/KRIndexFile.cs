@@ -16,7 +16,7 @@ namespace KRResources
         public long GetSourceFilesSize()
         {
             // Sums as long, so totals above 2 GB do not overflow an int.
-            var size = (long)0;
+            long size = 0;
             foreach (var file in SrcFiles)
             {
                 size += file.Size;
@@ -27,7 +27,7 @@ namespace KRResources
 
         public long GetDestinationFilesSize()
         {
-            var size = (long)0;
+            long size = 0;
             foreach (var file in DstFiles)
             {
                 size += file.Size;
@@ -125,7 +125,7 @@ namespace KRResources
             var indexFile = KRSharedUtils.JsonUtils.Deserialize<KRIndexFile>(_content);
             if (indexFile != null)
             {
-                var fileObj = new KRIndexFile(_applyType)
+                return new KRIndexFile(_applyType)
                 {
                     DeleteFiles = indexFile.DeleteFiles,
                     groupResource = indexFile.groupResource,
@@ -136,7 +136,6 @@ namespace KRResources
                     ZipInfos = indexFile.ZipInfos,
                     TagGroups = indexFile.TagGroups,
                 };
-                return fileObj;
             }
 
             // Null when the content deserializes to null.

@@ -391,21 +391,21 @@ namespace KRResources
             var remain = new List<KRGroupFileInfo>();
             foreach (var g in groups)
             {
-                var pn = g.SourcePackName ?? "";
+                var packName = g.SourcePackName ?? "";
                 string packCacheDir;
-                KRGroupFallbackPackContext? fdCtx;
+                KRGroupFallbackPackContext? packContext;
                 // A missing pack context does not stop the check: packCacheDir falls back, and
-                // fdCtx is null but unused on that path.
-                if (packCtxByName.TryGetValue(pn, out fdCtx)) // 有包上下文:用该包自身文件树根目录
-                    packCacheDir = fdCtx.PackCacheDir;
+                // packContext is null but unused on that path.
+                if (packCtxByName.TryGetValue(packName, out packContext)) // 有包上下文:用该包自身文件树根目录
+                    packCacheDir = packContext.PackCacheDir;
                 else // 包上下文缺失:回退 fallbackCacheDir
                     packCacheDir = fallbackCacheDir;
 
                 // Without a diff entry in Resource, diffSize stays -1. IsFileExistWithSize rejects
                 // a negative size, so the cached-diff check fails.
                 long diffSize = -1;
-                if (!string.IsNullOrEmpty(g.Dest) && idxByPath.TryGetValue(g.Dest, out var destFd))
-                    diffSize = destFd.Size; // index 中的 diff 大小是期望值
+                if (!string.IsNullOrEmpty(g.Dest) && idxByPath.TryGetValue(g.Dest, out var diffEntry))
+                    diffSize = diffEntry.Size; // index 中的 diff 大小是期望值
                 // A group goes into remain when ResolveGroupUseDiff returns false. That includes
                 // groups whose dstFiles are already complete in the cache; they still get
                 // rewritten to plain file entries.
@@ -419,38 +419,38 @@ namespace KRResources
             var fallbackSet = new HashSet<KRGroupFileInfo>(remain);
             foreach (var g in remain)
             {
-                var pn = g.SourcePackName ?? "";
+                var packName = g.SourcePackName ?? "";
                 string origin;
-                KRGroupFallbackPackContext? fdCtxo;
-                if (packCtxByName.TryGetValue(pn, out fdCtxo))
-                    origin = fdCtxo.OriginBaseUrl;
+                KRGroupFallbackPackContext? packContext;
+                if (packCtxByName.TryGetValue(packName, out packContext))
+                    origin = packContext.OriginBaseUrl;
                 else // 包上下文缺失 → 不改写来源地址
                     origin = "";
 
                 // 移除 group 的 diff 资源条目
-                if (!string.IsNullOrEmpty(g.Dest) && idxByPath.TryGetValue(g.Dest, out var pi))
+                if (!string.IsNullOrEmpty(g.Dest) && idxByPath.TryGetValue(g.Dest, out var diffEntry))
                 {
                     // The diff entry is removed first, so a dst file sharing the dest path can be
                     // added back below.
-                    resource.Remove(pi);
+                    resource.Remove(diffEntry);
                     idxByPath.Remove(g.Dest);
                 }
 
                 // 目标文件 → 追加到 resource(全量要下)
-                foreach (var m in g.DstFiles)
+                foreach (var dstFile in g.DstFiles)
                 {
-                    if (string.IsNullOrEmpty(m.Path)) continue;
+                    if (string.IsNullOrEmpty(dstFile.Path)) continue;
                     // dstFiles are changed in place; the group objects, later dropped from
                     // GroupInfos, share these instances with Resource.
-                    m.SourcePackName = pn;
+                    dstFile.SourcePackName = packName;
                     if (!string.IsNullOrEmpty(origin))
-                        m.FromFolder = origin;
+                        dstFile.FromFolder = origin;
                     // A dst path already in Resource is not duplicated. The existing entry is
                     // kept, but it has already been changed above.
-                    if (!idxByPath.ContainsKey(m.Path))
+                    if (!idxByPath.ContainsKey(dstFile.Path))
                     {
-                        resource.Add(m);
-                        idxByPath[m.Path] = m;
+                        resource.Add(dstFile);
+                        idxByPath[dstFile.Path] = dstFile;
                     }
                 }
             }

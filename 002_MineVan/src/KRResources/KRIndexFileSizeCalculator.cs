@@ -62,16 +62,16 @@ namespace KRResources
                 long addBytes = 0;
                 foreach (var f in g.DstFiles) addBytes += f.Size;
 
-                long prevGoneFromDst = 0;
-                foreach (var f2 in g.SrcFiles)
+                long srcBytesInGameDir = 0;
+                foreach (var srcFile in g.SrcFiles)
                 {
-                    if (string.IsNullOrEmpty(f2.Path)) continue;
+                    if (string.IsNullOrEmpty(srcFile.Path)) continue;
                     try
                     {
                         // Existence is checked when this runs, not after earlier groups are
                         // applied; an unreadable path counts as absent.
-                        if (System.IO.File.Exists(KRSharedUtils.PathUtils.Combine(gameDirPath, f2.Path)))
-                            prevGoneFromDst += f2.Size;
+                        if (System.IO.File.Exists(KRSharedUtils.PathUtils.Combine(gameDirPath, srcFile.Path)))
+                            srcBytesInGameDir += srcFile.Size;
                     }
                     catch (Exception)
                     { }
@@ -80,7 +80,7 @@ namespace KRResources
                 running -= prevGone;
                 running += addBytes;
                 if (running > peak) peak = running;
-                prevGone = prevGoneFromDst;
+                prevGone = srcBytesInGameDir;
             }
             return peak;
         }

@@ -102,13 +102,13 @@ public class KRInstalledConfig
     /// </summary>
     public static KRInstalledConfig GetOrCreate(string configPath, string appId)
     {
-        var gameConfig = Get(configPath);
-        if (gameConfig == null)
+        var installedConfig = Get(configPath);
+        if (installedConfig == null)
         {
-            gameConfig = new KRInstalledConfig { AppId = appId };
+            installedConfig = new KRInstalledConfig { AppId = appId };
         }
 
-        return gameConfig;
+        return installedConfig;
     }
 
     // 将 UpdateInfo 合并到 bundle 级安装数据
@@ -138,8 +138,7 @@ public class KRInstalledConfig
             string contents = File.ReadAllText(configPath);
             // A file that deserializes to null returns null, so GetOrCreate builds a fresh config
             // and the bad file is overwritten on the next save.
-            var config = JsonUtils.Deserialize<KRInstalledConfig>(contents);
-            return config;
+            return JsonUtils.Deserialize<KRInstalledConfig>(contents);
         }
         catch (Exception e)
         {

@@ -241,18 +241,18 @@ namespace KRResources
             _cts.Cancel();
         }
 
-        private void OnMoveProgressChanged(long completedSize, long totalSize)
+        private void OnMoveProgressChanged(long completedCount, long totalCount)
         {
             long currTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
 
             // Notifies when the interval has passed or on the last file; an interval of 0 notifies
             // for almost every file. Progress counts files, not bytes.
             if ((currTime - _lastNotifyProgressTime > _progressNotifyIntervalMillis) ||
-                completedSize == totalSize)
+                completedCount == totalCount)
             {
                 if (_moveFileProgressCallback != null)
                 {
-                    _syncContext?.Post(o => _moveFileProgressCallback.Invoke(completedSize, totalSize), null);
+                    _syncContext?.Post(o => _moveFileProgressCallback.Invoke(completedCount, totalCount), null);
                 }
                 _lastNotifyProgressTime = currTime;
             }

@@ -40,9 +40,9 @@ public static class KRPackageStateHelper
 
             // An entry with an empty PackageType counts as missing. This method does not check
             // max/min, so any non-empty value is returned.
-            if (state.Tiers.TryGetValue(tier, out var ts) && ts != null && !string.IsNullOrEmpty(ts.PackageType))
+            if (state.Tiers.TryGetValue(tier, out var tierState) && tierState != null && !string.IsNullOrEmpty(tierState.PackageType))
             {
-                return ts;
+                return tierState;
             }
 
             return null;
@@ -151,13 +151,13 @@ public static class KRPackageStateHelper
 
             // Error means the file could not be read or parsed. Ok with null means the file is
             // readable but this tier is absent or not exactly max/min.
-            var t = TryReadTierPackageType(statePath, tier, out var readResult);
+            var packageType = TryReadTierPackageType(statePath, tier, out var readResult);
             if (readResult == KRReadResult.Ok)
             {
-                if (!string.IsNullOrEmpty(t))
+                if (!string.IsNullOrEmpty(packageType))
                 {
-                    _logger.LogInformation("ResolvePackageTypeForCommandLine: file exists, pass '" + t + "'. path=" + statePath);
-                    return t;
+                    _logger.LogInformation("ResolvePackageTypeForCommandLine: file exists, pass '" + packageType + "'. path=" + statePath);
+                    return packageType;
                 }
 
                 // A tier with a value other than max/min also lands here and is overwritten with
@@ -192,16 +192,16 @@ public static class KRPackageStateHelper
             return PACKAGE_TYPE_MIN;
         }
 
-        var t = TryReadTierPackageType(statePath, tier, out var r);
-        if (r != KRReadResult.Ok || string.IsNullOrEmpty(t))
+        var packageType = TryReadTierPackageType(statePath, tier, out var readResult);
+        if (readResult != KRReadResult.Ok || string.IsNullOrEmpty(packageType))
         {
             _logger.LogWarning("ResolvePackageTypeForCommandLine: read back after write min failed (" + reason +
                                "), fallback min. path=" + statePath);
             return PACKAGE_TYPE_MIN;
         }
 
-        _logger.LogInformation($"ResolvePackageTypeForCommandLine: {reason} → wrote min, pass '{t}'. path={statePath}");
-        return t;
+        _logger.LogInformation($"ResolvePackageTypeForCommandLine: {reason} → wrote min, pass '{packageType}'. path={statePath}");
+        return packageType;
     }
 
     /// <summary>仅识别 max/min；null 或非法值视为无效。</summary>
@@ -239,10 +239,10 @@ public static class KRPackageStateHelper
             // From here on the file counts as readable; a missing or invalid tier only yields null
             // with Ok.
             readResult = KRReadResult.Ok;
-            if (state.Tiers != null && state.Tiers.TryGetValue(tier, out var ts) && ts != null && !string.IsNullOrEmpty(ts.PackageType) &&
-                IsValidPackageType(ts.PackageType))
+            if (state.Tiers != null && state.Tiers.TryGetValue(tier, out var tierState) && tierState != null && !string.IsNullOrEmpty(tierState.PackageType) &&
+                IsValidPackageType(tierState.PackageType))
             {
-                return ts.PackageType.Trim();
+                return tierState.PackageType.Trim();
             }
 
             return null;

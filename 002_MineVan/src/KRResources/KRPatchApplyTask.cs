@@ -93,8 +93,7 @@ public class KRPatchApplyTask : KRApplyTask
             }
         }
 
-        var diffFileDir = diffFileInfo.Dest;
-        var diffFilePath = ResolveDiffFilePath(diffFileInfo.SourcePackName, diffFileDir);
+        var diffFilePath = ResolveDiffFilePath(diffFileInfo.SourcePackName, diffFileInfo.Dest);
 
         var patchDirFilePath = PathUtils.Combine(_downloadResPath, _updateInfo.CacheDirName, "krdiff_temp");
         _logger.LogInformation($"Delete Patch Temp Dir Path: {patchDirFilePath}");
@@ -129,7 +128,7 @@ public class KRPatchApplyTask : KRApplyTask
             _logger.LogInformation($"currentBytes: {patchedCurrBytes}, totalBytes: {patchTotalBytes}");
             // Stage 2 covers the patch step. Verification reports as stage 3 and starts again from
             // zero without going backwards.
-            OnApplyProgressCallback(2, (long)patchedCurrBytes, (long)patchTotalBytes, (long)patchedFileCount, (long)fileTotalCount);
+            OnApplyProgressCallback(KRUpdateState.APPLY, (long)patchedCurrBytes, (long)patchTotalBytes, (long)patchedFileCount, (long)fileTotalCount);
         };
 
         executor.PatchFinished = (result) =>
@@ -168,7 +167,7 @@ public class KRPatchApplyTask : KRApplyTask
 
             // Stage 2 is forced to 100% here, because the last executor progress event may come in
             // below the total.
-            OnApplyProgressCallback(2, _totalSize, _totalSize, _totalCount, _totalCount);
+            OnApplyProgressCallback(KRUpdateState.APPLY, _totalSize, _totalSize, _totalCount, _totalCount);
             // Verification runs off the executor's callback thread, so the executor is not blocked
             // while every patched file is hashed.
             Task.Run(() =>
@@ -177,21 +176,21 @@ public class KRPatchApplyTask : KRApplyTask
                 KRResourceHelper.CheckFilesMd5WithProgress(patchDirFilePath, diffFileInfo.Entries, (completedSize, totalSize) =>
                 {
                     // 第三步 MD5校验 50% - 100% 没有回退进度
-                    OnApplyProgressCallback(3, completedSize, totalSize, 0, 0);
+                    OnApplyProgressCallback(KRUpdateState.CHECK_MD5, completedSize, totalSize, 0, 0);
                 }, (success, failFileInfos) =>
                 {
                     if (success)
                     {
                         // MD5校验成功 从资源索引文件的md5表中查找 bugfix 文件，并移到 bugfix 资源文件所在的pack目录
                         // 这些 bugfix 文件在资源包中也存在，为了解决资源包中的临时文件bug问题，直接 move 对应 pack 中的同名文件
-                        var resourceIndexMapGroupByMd5 = KRResourceHelper.TransformFileInfoArrayToMap(_updateIndexFile.Resource, true);
+                        var resourceFileMap = KRResourceHelper.TransformFileInfoArrayToMap(_updateIndexFile.Resource, true);
                         var tempEntries = new List<KRFileInfo>();
                         foreach (var info in diffFileInfo.Entries)
                         {
                             // An entry whose path is also listed in the resource index is left out
                             // of the move record, so the copy from the resource pack is the only
                             // one moved there.
-                            if (resourceIndexMapGroupByMd5.ContainsKey(info.Path))
+                            if (resourceFileMap.ContainsKey(info.Path))
                             {
                                 // 资源索引中已存在该文件，使用资源版
                                 _logger.LogWarning($"BugFix File: {info.Path}, Use Resource File");
@@ -202,25 +201,23 @@ public class KRPatchApplyTask : KRApplyTask
                         }
 
                         // 创建bugfix后的文件的移动记录
-                        var bugFixMoveFileRecord = new KRMoveFileRecord(patchDirFilePath, tempEntries);
-
-                        _moveFileRecords.Add(bugFixMoveFileRecord);
+                        _moveFileRecords.Add(new KRMoveFileRecord(patchDirFilePath, tempEntries));
                         _isFinished = true;
                         OnApplyResultCallback(true, _moveFileRecords, null, 0, "");
                     }
                     else
                     {
                         // MD5校验失败 区分 bugfix文件和失败文件
-                        var resourceIndexMapGroupByMd5 = KRResourceHelper.TransformFileInfoArrayToMap(_updateIndexFile.Resource, true);
-                        var bugFixFileMap = KRResourceHelper.TransformFileInfoArrayToMap(failFileInfos, false);
+                        var resourceFileMap = KRResourceHelper.TransformFileInfoArrayToMap(_updateIndexFile.Resource, true);
+                        var failFileMap = KRResourceHelper.TransformFileInfoArrayToMap(failFileInfos, false);
                         _applyFailFileInfos = new List<KRFileInfo>();
 
                         // 资源索引中已存在的文件，使用资源版 (排除bugfix和失败文件)
                         var tempEntries = new List<KRFileInfo>();
-                        long bugFixFilesSize = 0;
+                        long failFilesSize = 0;
                         foreach (var info in diffFileInfo.Entries)
                         {
-                            if (resourceIndexMapGroupByMd5.ContainsKey(info.Path))
+                            if (resourceFileMap.ContainsKey(info.Path))
                             {
                                 _logger.LogWarning($"BugFix File: {info.Path}, Use Resource File");
                                 continue;
@@ -229,10 +226,10 @@ public class KRPatchApplyTask : KRApplyTask
                             // Files that failed the checksum are kept out of the move list and
                             // returned to the caller for a full download, and their sizes are
                             // summed only for the log.
-                            if (bugFixFileMap.ContainsKey(info.Path))
+                            if (failFileMap.ContainsKey(info.Path))
                             {
                                 _applyFailFileInfos.Add(info);
-                                bugFixFilesSize += info.Size;
+                                failFilesSize += info.Size;
                             }
                             else
                             {
@@ -255,9 +252,8 @@ public class KRPatchApplyTask : KRApplyTask
                         }
 
                         // 将不需要重新下载的资源文件加入 移动文件记录
-                        var moveFileRecord = new KRMoveFileRecord(patchDirFilePath, tempEntries);
-                        _moveFileRecords.Add(moveFileRecord);
-                        _logger.LogWarning($"Patch File Finished, Succ Count: {tempEntries.Count}, Fail Count: {_applyFailFileInfos.Count}, Fail File Total Size: {bugFixFilesSize}");
+                        _moveFileRecords.Add(new KRMoveFileRecord(patchDirFilePath, tempEntries));
+                        _logger.LogWarning($"Patch File Finished, Succ Count: {tempEntries.Count}, Fail Count: {_applyFailFileInfos.Count}, Fail File Total Size: {failFilesSize}");
                         _isFinished = true;
                         // 解压 且 移动阶段 文件 MD5 发送不匹配需要重新下载时，上报提示错误为 “解压失败”
                         OnApplyResultCallback(false, _moveFileRecords, _applyFailFileInfos, KRResourceError.APPLY_CHECK_MD5_NOT_MATCH,

@@ -103,7 +103,7 @@ namespace KRResources
                         Success = false,
                         ErrorCode = KRResourceError.UPDATE_FLOW_RES_STATE_EMPTY,
                         ErrorMessage = "KRUpdateFlow.Exec, resStateInfo is empty",
-                        State = 0
+                        State = KRPreDownloadState.CHECK
                     });
                     return;
                 }
@@ -124,26 +124,26 @@ namespace KRResources
                 _updateInfo = updateInfo;
                 // A missing or unreadable config file yields a fresh config for this resource id
                 // instead of an error.
-                MineVanDownloadConfig mineVanDownloadTaskInfo = MineVanDownloadConfig.Get(_configManager.ResDownloadingConfigFilePath);
-                if (mineVanDownloadTaskInfo == null)
+                MineVanDownloadConfig downloadConfig = MineVanDownloadConfig.Get(_configManager.ResDownloadingConfigFilePath);
+                if (downloadConfig == null)
                 {
-                    mineVanDownloadTaskInfo = new MineVanDownloadConfig(_configManager.ResId);
+                    downloadConfig = new MineVanDownloadConfig(_configManager.ResId);
                 }
 
                 // When the target version changes, the old version and cache folder are kept as
                 // the ReUse entries before being overwritten, so files of the previous download
                 // can be reused. Calling Exec again with the same version leaves them untouched.
-                if (KRSharedUtils.VersionUtils.Compare(mineVanDownloadTaskInfo.Version, updateInfo.Version) != 0)
+                if (KRSharedUtils.VersionUtils.Compare(downloadConfig.Version, updateInfo.Version) != 0)
                 {
-                    mineVanDownloadTaskInfo.ReUseVersion = mineVanDownloadTaskInfo.Version;
-                    mineVanDownloadTaskInfo.ReUseCacheDirName = mineVanDownloadTaskInfo.CacheDirName;
-                    mineVanDownloadTaskInfo.Version = updateInfo.Version;
-                    mineVanDownloadTaskInfo.CacheDirName = updateInfo.CacheDirName;
+                    downloadConfig.ReUseVersion = downloadConfig.Version;
+                    downloadConfig.ReUseCacheDirName = downloadConfig.CacheDirName;
+                    downloadConfig.Version = updateInfo.Version;
+                    downloadConfig.CacheDirName = updateInfo.CacheDirName;
                 }
-                mineVanDownloadTaskInfo.IsPreDownload = true;
+                downloadConfig.IsPreDownload = true;
 
                 // Populate bundle state for this bundle
-                BundleDownloadState bundleState = mineVanDownloadTaskInfo.GetOrCreateBundleState(updateInfo.BundleName);
+                BundleDownloadState bundleState = downloadConfig.GetOrCreateBundleState(updateInfo.BundleName);
                 bundleState.IsPreDownload = true;
                 bundleState.IsPreDownloadComplete = false;
 
@@ -154,7 +154,7 @@ namespace KRResources
                     {
                         if (packUpdateInfo.HasNewUpdate)
                         {
-                            PackDownloadState packState = mineVanDownloadTaskInfo.GetOrCreatePackState(packUpdateInfo.PackName);
+                            PackDownloadState packState = downloadConfig.GetOrCreatePackState(packUpdateInfo.PackName);
                             // Same reuse rule per pack. Only packs reporting a new update get a
                             // state entry; the rest are left as stored.
                             if (packState.Version != packUpdateInfo.Version)
@@ -170,8 +170,8 @@ namespace KRResources
 
                 // Bundle state is copied to the top-level fields before saving, so readers of the
                 // top-level fields see this bundle as a pre-download in progress.
-                mineVanDownloadTaskInfo.SyncBundleToTopLevel(updateInfo.BundleName);
-                MineVanDownloadConfig.Save(mineVanDownloadTaskInfo, _configManager.ResDownloadingConfigFilePath);
+                downloadConfig.SyncBundleToTopLevel(updateInfo.BundleName);
+                MineVanDownloadConfig.Save(downloadConfig, _configManager.ResDownloadingConfigFilePath);
 
                 // The prepare and download tasks are created once per target version. Later Exec
                 // calls with the same version rerun them with the update info and callbacks given
@@ -195,7 +195,7 @@ namespace KRResources
                     Success = false,
                     ErrorCode = e.HResult,
                     ErrorMessage = e.Message,
-                    State = 0
+                    State = KRPreDownloadState.CHECK
                 });
             }
         }
@@ -216,7 +216,7 @@ namespace KRResources
                     ErrorCode = prepareResult.ErrorCode,
                     ErrorMessage = prepareResult.ErrorMessage,
                     ErrorType = KRUpdateResult.ERROR_TYPE_GET_INDEX_FILE_ERROR,
-                    State = 0
+                    State = KRPreDownloadState.CHECK
                 });
                 return;
             }
@@ -234,7 +234,7 @@ namespace KRResources
                         Success = false,
                         ErrorCode = KRResourceError.UPDATE_FLOW_UPDATE_INFO_INVALID,
                         ErrorMessage = "KRPredwonloadFlow.Exec, updateInfo is empty",
-                        State = 0
+                        State = KRPreDownloadState.CHECK
                     });
                     return;
                 }
@@ -261,7 +261,7 @@ namespace KRResources
                         Success = false,
                         ErrorCode = KRResourceError.UPDATE_FLOW_UPDATE_INFO_INVALID,
                         ErrorMessage = "PackUpdateInfos is empty (predownload)",
-                        State = 0
+                        State = KRPreDownloadState.CHECK
                     });
                     return;
                 }
@@ -287,7 +287,7 @@ namespace KRResources
             // full size.
             if (_isResourcesDownloadComplete)
             {
-                OnPredownloadProgressChanged(9, new KRUpdateProgressInfo
+                OnPredownloadProgressChanged(KRPreDownloadState.CHECK_DOWNLOADED_FILE, new KRUpdateProgressInfo
                 {
                     TotalSize = md5CheckProgressInfo.TotalBytes,
                     CompletedSize = md5CheckProgressInfo.CompletedBytesSize,
@@ -320,7 +320,7 @@ namespace KRResources
                 _isResourcesDownloadComplete = true;
             }
 
-            OnPredownloadProgressChanged(1, new KRUpdateProgressInfo
+            OnPredownloadProgressChanged(KRPreDownloadState.DOWNLOADING, new KRUpdateProgressInfo
             {
                 TotalSize = this._totalSize,
                 CompletedSize = downloadCompletedSize,
@@ -344,7 +344,7 @@ namespace KRResources
                             ErrorCode = finalErrorCode,
                             ErrorType = (stateInfo.ErrorCode == KRDownloadError.NETWORK) ? KRUpdateResult.ERROR_TYPE_NETWORK : KRUpdateResult.ERROR_TYPE_UNKNOWN,
                             ErrorMessage = $"Download File Fail, Msg: {stateInfo.ErrorMessage}",
-                            State = 1
+                            State = KRPreDownloadState.DOWNLOADING
                         };
                         // 带解压的计算磁盘大小
                         long fileMaxSize = 0;
@@ -368,16 +368,16 @@ namespace KRResources
                             // The config is read again from disk rather than reused from Exec, so
                             // changes written to the file in the meantime are kept when marking
                             // completion.
-                            MineVanDownloadConfig mineVanDownloadTaskInfo = MineVanDownloadConfig.Get(_configManager.ResDownloadingConfigFilePath);
-                            if (mineVanDownloadTaskInfo == null)
+                            MineVanDownloadConfig downloadConfig = MineVanDownloadConfig.Get(_configManager.ResDownloadingConfigFilePath);
+                            if (downloadConfig == null)
                             {
-                                mineVanDownloadTaskInfo = new MineVanDownloadConfig(_configManager.ResId);
+                                downloadConfig = new MineVanDownloadConfig(_configManager.ResId);
                             }
-                            BundleDownloadState predownloadBundleState = mineVanDownloadTaskInfo.GetOrCreateBundleState(_updateInfo.BundleName);
+                            BundleDownloadState predownloadBundleState = downloadConfig.GetOrCreateBundleState(_updateInfo.BundleName);
                             predownloadBundleState.IsPreDownloadComplete = true;
                             predownloadBundleState.State = MineVanDownloadConfig.STATE_DOWNLOAD_COMPLETE;
-                            mineVanDownloadTaskInfo.SyncBundleToTopLevel(_updateInfo.BundleName);
-                            MineVanDownloadConfig.Save(mineVanDownloadTaskInfo, _configManager.ResDownloadingConfigFilePath);
+                            downloadConfig.SyncBundleToTopLevel(_updateInfo.BundleName);
+                            MineVanDownloadConfig.Save(downloadConfig, _configManager.ResDownloadingConfigFilePath);
                             // Success is reported before the tracking event, so a failure while
                             // reporting the event leads to a second, failing completion callback.
                             OnPredownloadCompleteChanged(new KRUpdateResult
@@ -394,7 +394,7 @@ namespace KRResources
                                 Success = false,
                                 ErrorCode = e.HResult,
                                 ErrorMessage = e.Message,
-                                State = 1
+                                State = KRPreDownloadState.DOWNLOADING
                             });
                         }
                         break;

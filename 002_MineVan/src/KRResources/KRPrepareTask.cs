@@ -116,8 +116,7 @@ namespace KRResources
             List<string> otherUrlList = new List<string>();
             for (int i = 1; i < _updateInfo.CdnList.Count; i++)
             {
-                string otherUrl = UrlUtils.AppendPath(_updateInfo.CdnList[i].Url, indexFileUrl);
-                otherUrlList.Add(otherUrl);
+                otherUrlList.Add(UrlUtils.AppendPath(_updateInfo.CdnList[i].Url, indexFileUrl));
             }
 
             string packName = targetPackInfo.PackName;
@@ -1230,7 +1229,7 @@ namespace KRResources
                             Success = false,
                             ErrorCode = recoveryErrorCode,
                             ErrorMessage = recoveryErrorMessage,
-                            ErrorState = 5
+                            ErrorState = KRUpdateState.MOVE
                         });
                         return;
                     }
@@ -1252,7 +1251,7 @@ namespace KRResources
                                 Success = false,
                                 ErrorCode = deleteErrorCode,
                                 ErrorMessage = deleteErrorMessage,
-                                ErrorState = 5,
+                                ErrorState = KRUpdateState.MOVE,
                             });
                             return;
                         }
@@ -1322,7 +1321,7 @@ namespace KRResources
                             Success = false,
                             ErrorCode = deleteErrorCode,
                             ErrorMessage = deleteErrorMessage,
-                            ErrorState = 5,
+                            ErrorState = KRUpdateState.MOVE,
                         });
                         return;
                     }
