@@ -125,7 +125,7 @@ namespace KRResources
             {
                 _repairSuccCostWatch.Stop();
                 KRTrackReportModule.KRTrackReport.Report(CreateTrackEvent(
-                    (int)KRReportEvent.kEventIdDownloadSuccess,
+                    KRReportEvent.kEventIdDownloadSuccess,
                     KRReportEvent.kEventDownloadSuccess,
                     new Dictionary<string, object>
                     {
@@ -230,7 +230,7 @@ namespace KRResources
                 }
 
                 KRTrackReportModule.KRTrackReport.Report(CreateTrackEvent(
-                    (int)KRReportEvent.kEventIdRepairCheckBegin,
+                    KRReportEvent.kEventIdRepairCheckBegin,
                     KRReportEvent.kEventRepairCheckBegin,
                     new Dictionary<string, object>
                     {
@@ -288,8 +288,7 @@ namespace KRResources
                     var altUrls = new List<string>();
                     for (int i = 1; i < updateInfo.CdnList.Count; i++)
                     {
-                        string alt = UrlUtils.AppendPath(updateInfo.CdnList[i].Url, originalIndexFile);
-                        altUrls.Add(alt);
+                        altUrls.Add(UrlUtils.AppendPath(updateInfo.CdnList[i].Url, originalIndexFile));
                     }
                     var requiredTags = _configManager.ResolveRequiredTags();
                     KRResourceHelper.GetFileIndexInfo(originIndexFilePath, originIndexFileUrl, altUrls, originalIndexFileMd5, GetFileIndexInfoCB,
@@ -454,9 +453,9 @@ namespace KRResources
                     remoteBundleFileListNeedUpdate,
                     (completedSize, totalSize) =>
                     {
-                        // The check phase reports state 0. A zero total reports 0%, which avoids a
-                        // division by zero.
-                        OnRepairProgressChanged(0, new KRUpdateProgressInfo
+                        // The check phase reports KRRepairState.CHECK. A zero total reports 0%,
+                        // which avoids a division by zero.
+                        OnRepairProgressChanged(KRRepairState.CHECK, new KRUpdateProgressInfo
                         {
                             TotalSize = totalSize, CompletedSize = completedSize,
                             ProgressPercentage = totalSize == 0 ? 0 : (int)(completedSize * 100.0 / totalSize)
@@ -605,7 +604,7 @@ namespace KRResources
 
             var availableSize = KRUtils.KRDiskUtils.DiskAvailableSize(_configManager.ResDirPath);
             KRTrackReportModule.KRTrackReport.Report(CreateTrackEvent(
-                (int)KRReportEvent.kEventIdRepairCheckEnd,
+                KRReportEvent.kEventIdRepairCheckEnd,
                 KRReportEvent.kEventRepairCheckEnd,
                 new Dictionary<string, object>
                 {
@@ -682,7 +681,7 @@ namespace KRResources
                     _totalSize += fileInfo.Size;
 
                     // Route per pack: look up the file's pack and get its cache dir + CDN folder.
-                    string packConfig = "";
+                    string packCacheDirPrefix = "";
                     string packDownloadFolder = "";
                     // A file is routed to its own pack's cache folder and CDN folder only if its
                     // SourcePackName matches a pack. Otherwise it uses the default routing.
@@ -692,14 +691,14 @@ namespace KRResources
                         var pkg = _updateInfo.PackUpdateInfos.Find(p => p.PackName == fileInfo.SourcePackName);
                         if (pkg != null)
                         {
-                            packConfig = PathUtils.Combine(fileInfo.SourcePackName, pkg.CacheDirName);
+                            packCacheDirPrefix = PathUtils.Combine(fileInfo.SourcePackName, pkg.CacheDirName);
                             packDownloadFolder = PathUtils.Combine(pkg.OriginBaseUrl, pkg.OriginFolder);
                         }
                     }
 
-                    var dlInfo = string.IsNullOrEmpty(packConfig)
+                    var dlInfo = string.IsNullOrEmpty(packCacheDirPrefix)
                         ? KRResourceHelper.TransformFileInfoToDownloadInfo(fileInfo)
-                        : KRResourceHelper.TransformFileInfoToDownloadInfoWithPackRouting(fileInfo, packConfig, packDownloadFolder);
+                        : KRResourceHelper.TransformFileInfoToDownloadInfoWithPackRouting(fileInfo, packCacheDirPrefix, packDownloadFolder);
                     downloadInfos.Add(dlInfo);
                 }
 
@@ -753,7 +752,7 @@ namespace KRResources
         {
             // The download task's received bytes are offset by the size completed before this
             // download. The sum is compared with the total of all wrong files.
-            long cSize = _completedSizeBeforeDownload + progressInfo.ReceivedBytesSize;
+            long completedSize = _completedSizeBeforeDownload + progressInfo.ReceivedBytesSize;
             long remainingTimeSeconds = KRUpdateProgressInfo.MAX_REMAINING_TIME;
             if (progressInfo.BytesPerSecondSpeed > 0)
             {
@@ -762,7 +761,7 @@ namespace KRResources
                 remainingTimeSeconds = (long)(((progressInfo.TotalBytesToReceive - progressInfo.ReceivedBytesSize) / progressInfo.BytesPerSecondSpeed));
             }
 
-            if (cSize == _totalSize)
+            if (completedSize == _totalSize)
             {
                 _isResourcesDownloadComplete = true;
             }
@@ -770,9 +769,9 @@ namespace KRResources
             OnRepairProgressChanged(KRRepairState.DOWNLOADING, new KRUpdateProgressInfo
             {
                 TotalSize = _totalSize,
-                CompletedSize = cSize,
+                CompletedSize = completedSize,
                 Speed = progressInfo.BytesPerSecondSpeed,
-                ProgressPercentage = (int)(cSize * 1.0 / _totalSize * 100),
+                ProgressPercentage = (int)(completedSize * 1.0 / _totalSize * 100),
                 RemainingTime = remainingTimeSeconds
             });
         }

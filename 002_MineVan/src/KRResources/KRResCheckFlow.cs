@@ -177,7 +177,7 @@ namespace KRResources
 
                                 _logger.LogInformation(
                                     $"Res Valid Check Config: GameId={_configManager.GameExtInfo?.GameId}, BundleName={_configManager.BundleName}, FileChunkCheckSwitch: {chunkCheckSwitch}, TimeOut: {checkTimeout}, FileSizeCheckSwitch={fileSizeCheckSwitch}, FileModifyTimeCheckSwitch={fileModifyTimeCheckSwitch}, FileCheckWhiteListConfig=\"{checkWhiteListConfig}\"");
-                                KRFileChunkCheckTask api = new KRFileChunkCheckTask(gameDirPath, modifyTimeCacheFilePath,
+                                KRFileChunkCheckTask chunkCheckTask = new KRFileChunkCheckTask(gameDirPath, modifyTimeCacheFilePath,
                                     keyFileCheckList, indexFile.Resource, checkTimeout, chunkCheckSwitch,
                                     fileSizeCheckSwitch, checkWhiteListConfig, fileModifyTimeCheckSwitch,
                                     (int progressPercent) =>
@@ -187,7 +187,7 @@ namespace KRResources
                                     {
                                         OnResultCallback(succ, code, msg, path);
                                     });
-                                api.Run();
+                                chunkCheckTask.Run();
                             }
                             else
                             {

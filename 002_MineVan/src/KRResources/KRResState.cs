@@ -70,8 +70,9 @@ public class KRResStateInfo
     //解压大小
     public long UnCompressSize { get; set; }
     /// <summary>
-    /// Set outside these files; the exact meaning of the needed and origin sizes is not defined
-    /// here.
+    /// Set in KrCheckUpdateFlowParse: OriginSize is the packs' origin-size total; NeededSize is
+    /// download plus unpack size when decompression is needed, else download size times the
+    /// disk-space ratio.
     /// </summary>
     public long NeededSize { get; set; }
     public long OriginSize { get; set; }
@@ -98,7 +99,7 @@ public class KRResStateInfo
     public bool IsFirstPreDownload { get; set; } = true;
 
     /// <summary>
-    /// Keyed by package type; the keys are not fixed here.
+    /// Keyed by the index's tag names, such as "min" (case-insensitive).
     /// </summary>
     public Dictionary<string, KRPackageSizeItem>? PackageSizes { get; set; }
     public Dictionary<string, KRPackageSizeItem>? PredownloadPackageSizes { get; set; }

@@ -29,7 +29,7 @@ namespace KRResources
         public const int REDIRECT_GAME_DIR_BUNDLE_INCOMPATIBLE = 5;
         public const int REDIRECT_GAME_DIR_MIGRATION_FAILED = 6;
 
-        public delegate void CheckUpdateCallback(KRCheckUpdateResult kRResInfo);
+        public delegate void CheckUpdateCallback(KRCheckUpdateResult result);
 
         public delegate void StartGameProcessCallback(bool success, int errorCode, string errorMessage);
 
@@ -483,8 +483,7 @@ namespace KRResources
             // into the old folder.
             ResetAllFlow();
 
-            string normalizeGameDir = KRSharedUtils.PathUtils.Normalize(gameDirPath);
-            _resourceConfig.SetGameDir(normalizeGameDir);
+            _resourceConfig.SetGameDir(KRSharedUtils.PathUtils.Normalize(gameDirPath));
 
             // Cache cleanup runs after the new directory is set, so it reads the download config
             // for the new location.
@@ -776,8 +775,7 @@ namespace KRResources
         {
             if (_resourceConfig.GameExtInfo != null)
             {
-                string rhiSettingJsonFilePath = _resourceConfig.GameExtInfo.RhiSettingPath;
-                KRGameRhiSettingHelper.SaveInfo(cmdOption, value, rhiSettingJsonFilePath);
+                KRGameRhiSettingHelper.SaveInfo(cmdOption, value, _resourceConfig.GameExtInfo.RhiSettingPath);
             }
         }
 

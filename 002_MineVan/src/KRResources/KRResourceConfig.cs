@@ -228,8 +228,7 @@ public class KRResourceConfig
             this.GameExtInfo = new KRGameExtInfo(KrGameCacheDirPath, ResDirPath, this.GameExtInfo.GameExeName, this.GameExtInfo.GameId, this.GameExtInfo.ServerCode);
         }
 
-        var resUserCache = new KRResUserCache(ResId, ResDirPath, BundleName);
-        UpdateResUserCache(resUserCache);
+        UpdateResUserCache(new KRResUserCache(ResId, ResDirPath, BundleName));
 
         // Runs after the paths are set, because it reads and writes under the new ResDirPath.
         Migrate();

@@ -36,8 +36,7 @@ namespace KRResources
             List<KRDownloadInfo> downloadInfoList = new List<KRDownloadInfo>();
             foreach (KRFileInfo fileInfo in fileInfoList)
             {
-                KRDownloadInfo downloadInfo = TransformFileInfoToDownloadInfo(fileInfo);
-                downloadInfoList.Add(downloadInfo);
+                downloadInfoList.Add(TransformFileInfoToDownloadInfo(fileInfo));
             }
 
             return downloadInfoList;
@@ -122,7 +121,7 @@ namespace KRResources
             }
             return ret;
         }
-        public delegate void IndexFileCallbackDelegate(bool succ, KRIndexFile fileInfos, int errCode, string errMessage);
+        public delegate void IndexFileCallbackDelegate(bool succ, KRIndexFile indexFile, int errCode, string errMessage);
 
         /// <summary>
         /// 尝试将资源索引文件解析成KRIndexFile结构，此过程如果文件解析成功，则Callback 入参中的isSuccess为true，
@@ -139,11 +138,11 @@ namespace KRResources
                 // callback(false, null, HResult, Message). The callback is always invoked exactly
                 // once.
                 KRIndexFileFactory fileFactory = new KRIndexFileFactory(File.ReadAllText(indexFilePath), applyType);
-                KRIndexFile fileInfos = fileFactory.Create();
+                KRIndexFile indexFile = fileFactory.Create();
                 // Tag filtering is applied after the factory builds the index, so the callback
                 // only ever sees the filtered result.
-                fileInfos = KRIndexFileFilter.Apply(fileInfos, requiredTags);
-                callback.Invoke(true, fileInfos, 0, "");
+                indexFile = KRIndexFileFilter.Apply(indexFile, requiredTags);
+                callback.Invoke(true, indexFile, 0, "");
             }
             catch (Exception e)
             {
@@ -337,8 +336,7 @@ namespace KRResources
                             // This decrement is in finally so it runs even when logging or storing
                             // the result throws. Otherwise remaining would never reach zero, and
                             // the wait would always run to the full timeout.
-                            int rem = Interlocked.Decrement(ref remaining);
-                            if (rem == 0)
+                            if (Interlocked.Decrement(ref remaining) == 0)
                             {
                                 // Set can run after the waiting method has returned and the using
                                 // block has disposed the event, when a download finishes after the

@@ -27,7 +27,7 @@ namespace KRResources
          * 本次进入下载流程之前已恢复过的整包名集合。
          *
          * 中断下载恢复场景下，当某个包自身的所有文件已经被历史 MovingFilePaths 恢复到目标目录时，
-         * 该包会被从下载列表中剔除；只有在最终真正进入完成删除旧版本缓存目录,清理 GameLauncherDownloadConfig.xml 的 Bundle/Pack 条目流程
+         * 该包会被从下载列表中剔除；只有在最终真正进入完成删除旧版本缓存目录,清理 launcherDownloadConfig.json 的 Bundle/Pack 条目流程
          * 时，才把这些整包名并回本次 packNames，统一清理残留缓存目录。
          */
         private readonly HashSet<string> _recoveredPackNames =
@@ -36,7 +36,7 @@ namespace KRResources
          * 本次进入下载流程时因 Moving 恢复而仅恢复了部分文件的已应用包级缓存目录名。
          *
          * PrepareTask 会原地更新已应用包的缓存目录，文件迁移完成时保留该缓存目录，以保证后续 Scan 差分仍基于历史应用过的版本。
-         * 真正进入完成态清理流程时再删除这些包级缓存目录，避免未迁移完成就提前删除 setup.ini 引用的缓存。
+         * 真正进入完成态清理流程时再删除这些包级缓存目录，避免文件未迁移完成就提前删除仍在使用的缓存。
          */
         private readonly HashSet<string> _recoveredBundleCacheDirNames =
             new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -100,8 +100,8 @@ namespace KRResources
             // Throttling rule: a callback fires when the interval has passed, when the state
             // number changes, or at 100 percent. A stage switch or the final value is never
             // swallowed by the throttle. For example, with a 500 ms interval, two download ticks
-            // 100 ms apart in state 1 emit only the first, but a state 9 tick right after still
-            // emits.
+            // 100 ms apart in DOWNLOADING emit only the first, but a CHECK_DOWNLOADED_FILE tick
+            // right after still emits.
             long now = DateTimeOffset.Now.ToUnixTimeMilliseconds();
             // 进度回调频率控制
             if (now - _lastNotifyProgressTime > _resUpdateModule.GetProgressNotifyIntervalMillis()
@@ -275,7 +275,7 @@ namespace KRResources
 
         private void OnPrepareCompleted(object sendor, KRPrepareResultEventArgs prepareResult)
         {
-            // Prepare failures with ErrorState 5 are classed as unknown errors. Every other
+            // Prepare failures with ErrorState MOVE are classed as unknown errors. Every other
             // prepare failure is classed as an index file error. The ErrorState is passed through
             // as the result State.
             if (!prepareResult.Success)
@@ -285,7 +285,7 @@ namespace KRResources
                     Success = false,
                     ErrorCode = prepareResult.ErrorCode,
                     ErrorMessage = prepareResult.ErrorMessage,
-                    ErrorType = prepareResult.ErrorState == 5
+                    ErrorType = prepareResult.ErrorState == KRUpdateState.MOVE
                         ? KRUpdateResult.ERROR_TYPE_UNKNOWN
                         : KRUpdateResult.ERROR_TYPE_GET_INDEX_FILE_ERROR,
                     State = prepareResult.ErrorState
@@ -417,7 +417,7 @@ namespace KRResources
         }
 
         /**
-         * 文件迁移前，把 GameLauncherDownloadConfig.xml 中的顶层、Bundle 级状态写为 MOVING，
+         * 文件迁移前，把 launcherDownloadConfig.json 中的顶层、Bundle 级状态写为 MOVING，
          * 并把有更新的 Pack 标记为迁移中，随后再由 KRMoveFileTask 接管迁移。
          */
         private void SaveMovingDownloadState(string configPath)
@@ -500,7 +500,7 @@ namespace KRResources
                     Success = false,
                     ErrorCode = KRResourceError.UPDATE_FLOW_UPDATE_INFO_INVALID,
                     ErrorMessage = "Complete recovered moving packs failed because UpdateInfo is empty",
-                    State = 5
+                    State = KRUpdateState.MOVE
                 });
                 return;
             }
@@ -558,24 +558,24 @@ namespace KRResources
             }
             catch (Exception e)
             {
-                // State 5 puts this failure in the move and commit stage.
+                // State MOVE puts this failure in the move and commit stage.
                 OnUpdateCompleteChanged(new KRUpdateResult
                 {
                     Success = false,
                     ErrorCode = e.HResult,
                     ErrorMessage = e.Message,
-                    State = 5
+                    State = KRUpdateState.MOVE
                 });
             }
         }
 
         private void OnDownloadMd5CheckProgressChanged(object sendor, KRDownloadMd5CheckProgressChangedEventArgs md5CheckProgressInfo)
         {
-            // MD5 check progress is forwarded only after the download reached 100 percent. State 9
-            // then replaces the download bar with the check bar.
+            // MD5 check progress is forwarded only after the download reached 100 percent.
+            // CHECK_DOWNLOADED_FILE then replaces the download bar with the check bar.
             if (_isResourcesDownloadComplete)
             {
-                OnUpdateProgressChanged(9, new KRUpdateProgressInfo
+                OnUpdateProgressChanged(KRUpdateState.CHECK_DOWNLOADED_FILE, new KRUpdateProgressInfo
                 {
                     TotalSize = md5CheckProgressInfo.TotalBytes,
                     CompletedSize = md5CheckProgressInfo.CompletedBytesSize,
@@ -589,7 +589,7 @@ namespace KRResources
             // Same gate as the main download, but tied to the re-download's own completion flag.
             if (_isResourcesReDownloadComplete)
             {
-                OnUpdateProgressChanged(9, new KRUpdateProgressInfo
+                OnUpdateProgressChanged(KRUpdateState.CHECK_DOWNLOADED_FILE, new KRUpdateProgressInfo
                 {
                     TotalSize = md5CheckProgressInfo.TotalBytes,
                     CompletedSize = md5CheckProgressInfo.CompletedBytesSize,
@@ -622,7 +622,7 @@ namespace KRResources
             {
                 _isResourcesDownloadComplete = true;
             }
-            OnUpdateProgressChanged(1, new KRUpdateProgressInfo
+            OnUpdateProgressChanged(KRUpdateState.DOWNLOADING, new KRUpdateProgressInfo
             {
                 TotalSize = _totalSize,
                 CompletedSize = completedSize,
@@ -656,7 +656,7 @@ namespace KRResources
                     Success = false,
                     ErrorCode = errorCode,
                     ErrorType = downloadErrorType,
-                    State = 1,
+                    State = KRUpdateState.DOWNLOADING,
                     ErrorMessage = "Download File Fail, Msg: " + stateInfo.ErrorMessage
                 };
 
@@ -679,10 +679,9 @@ namespace KRResources
                     // carries the flow on to its completion callback.
                     if (_updateFileInfoList == null)
                     {
-                        string resDirPath = _configManager.ResDirPath;
                         _applyTask = new KRNopApplyTask(
                             _updateInfo,
-                            resDirPath,
+                            _configManager.ResDirPath,
                             _downloadBaseDestPath,
                             _updateIndexFile,
                             _updateFileInfoList,
@@ -692,12 +691,11 @@ namespace KRResources
                                && _updateIndexFile.GroupInfos.Count > 0
                                && KRResourceHelper.GetApplyMethodFeature(_configManager) == KRApplyType.Group)
                     {
-                        string resDirPath = _configManager.ResDirPath;
                         long unCompressSize = _updateInfo.NeedDeCompress ? _updateInfo.UnCompressSize : 0;
                         _applyTask = new KRGroupApplyTask(
                             _updateInfo,
                             _configManager,
-                            resDirPath,
+                            _configManager.ResDirPath,
                             _downloadBaseDestPath,
                             _updateIndexFile,
                             _updateFileInfoList,
@@ -707,11 +705,10 @@ namespace KRResources
                     } else if (_updateIndexFile.PatchInfos != null
                                && _updateIndexFile.PatchInfos.Count > 0)
                     {
-                        string resDirPath = _configManager.ResDirPath;
                         long unCompressSize = _updateInfo.NeedDeCompress ? _updateInfo.UnCompressSize : 0;
                         _applyTask = new KRPatchApplyTask(
                             _updateInfo,
-                            resDirPath,
+                            _configManager.ResDirPath,
                             _downloadBaseDestPath,
                             _updateIndexFile,
                             _updateFileInfoList,
@@ -721,12 +718,11 @@ namespace KRResources
                     } else if (_updateIndexFile.GroupInfos != null
                                && _updateIndexFile.GroupInfos.Count > 0)
                     {
-                        string resDirPath = _configManager.ResDirPath;
                         long unCompressSize = _updateInfo.NeedDeCompress ? _updateInfo.UnCompressSize : 0;
                         _applyTask = new KRGroupApplyTask(
                             _updateInfo,
                             _configManager,
-                            resDirPath,
+                            _configManager.ResDirPath,
                             _downloadBaseDestPath,
                             _updateIndexFile,
                             _updateFileInfoList,
@@ -736,11 +732,10 @@ namespace KRResources
                     } else if (_updateIndexFile.ZipInfos != null
                                && _updateIndexFile.ZipInfos.Count > 0)
                     {
-                        string resDirPath = _configManager.ResDirPath;
                         long unCompressSize = _updateInfo.NeedDeCompress ? _updateInfo.UnCompressSize : 0;
                         _applyTask = new KRZipApplyTask(
                             _updateInfo,
-                            resDirPath,
+                            _configManager.ResDirPath,
                             _downloadBaseDestPath,
                             _updateIndexFile,
                             _updateFileInfoList,
@@ -750,10 +745,9 @@ namespace KRResources
                     }
                     else
                     {
-                        string resDirPath = _configManager.ResDirPath;
                         _applyTask = new KRNopApplyTask(
                             _updateInfo,
-                            resDirPath,
+                            _configManager.ResDirPath,
                             _downloadBaseDestPath,
                             _updateIndexFile,
                             _updateFileInfoList,
@@ -811,11 +805,11 @@ namespace KRResources
         {
             if (this._updateInfo != null)
             {
-                // State 3 from the apply task marks the end of merging or unpacking and the start
+                // CHECK_MD5 from the apply task marks the end of merging or unpacking and the start
                 // of the integrity check. The first timer is stopped here and the check timer
                 // starts. IsRunning makes sure it fires only once per run.
                 if (_applyCostTimeWatch != null
-                    && state == 3
+                    && state == KRUpdateState.CHECK_MD5
                     && _applyCostTimeWatch.IsRunning)
                 {
                     _applyCostTimeWatch.Stop();
@@ -968,7 +962,6 @@ namespace KRResources
                 // move task already built and reruns it.
                 if (_moveFileTask == null)
                 {
-                    string resDirPath = _configManager.ResDirPath;
                     if (moveFileRecords == null)
                     {
                         moveFileRecords = new List<KRMoveFileRecord>();
@@ -981,7 +974,7 @@ namespace KRResources
                     this.SaveMovingDownloadState(launcherDownloadConfigPath);
 
                     _moveFileTask = new KRMoveFileTask(
-                        resDirPath,
+                        _configManager.ResDirPath,
                         moveFileRecords,
                         (Boolean inSucc, Int32 errCode, string errMessage, string failFilePath) =>
                         {
@@ -1010,7 +1003,7 @@ namespace KRResources
                                         Success = false,
                                         ErrorCode = deleteErrorCode,
                                         ErrorMessage = deleteErrorMessage,
-                                        State = 5
+                                        State = KRUpdateState.MOVE
                                     });
                                     return;
                                 }
@@ -1060,8 +1053,8 @@ namespace KRResources
                                     _updateSuccCostTimeWatch.Stop();
                                     
                                     KRTrackReport.Report(CreateTrackEvent(
-                                        40325,
-                                        "starter_game_down_succ",
+                                        KRReportEvent.kEventIdDownloadSuccess,
+                                        KRReportEvent.kEventDownloadSuccess,
                                         new Dictionary<string, object>
                                         {
                                             ["download_type"] = string.IsNullOrEmpty(_updateInfo.UsingVersion)
@@ -1151,14 +1144,14 @@ namespace KRResources
                                         Success = false,
                                         ErrorCode = errCode,
                                         ErrorMessage = errMessage,
-                                        State = 5
+                                        State = KRUpdateState.MOVE
                                     });
                             }
                         },
                         (Int64 completedSize, Int64 totalSize) =>
                         {
                             // An empty move counts as 100 percent rather than dividing by zero.
-                            OnUpdateProgressChanged(5, new KRUpdateProgressInfo
+                            OnUpdateProgressChanged(KRUpdateState.MOVE, new KRUpdateProgressInfo
                             {
                                 CompletedSize = completedSize,
                                 TotalSize = totalSize,
@@ -1197,7 +1190,7 @@ namespace KRResources
                             Success = false,
                             ErrorCode = KRResourceError.UPDATE_FLOW_UPDATE_INFO_INVALID,
                             ErrorMessage = "PackUpdateInfos is empty (redownload)",
-                            State = 1
+                            State = KRUpdateState.DOWNLOADING
                         });
                         return;
                     }
@@ -1320,7 +1313,7 @@ namespace KRResources
                 KRUpdateResult diskUpdateResult = new KRUpdateResult
                 {
                     Success = false,
-                    State = 2,
+                    State = KRUpdateState.APPLY,
                     ErrorCode = errorCode,
                     ErrorMessage = errorMessage,
                 };
@@ -1338,7 +1331,7 @@ namespace KRResources
                 OnUpdateCompleteChanged(new KRUpdateResult
                 {
                     Success = false,
-                    State = 2,
+                    State = KRUpdateState.APPLY,
                     ErrorCode = errorCode,
                     ErrorMessage = errorMessage
                 });
@@ -1363,7 +1356,7 @@ namespace KRResources
                 _isResourcesReDownloadComplete = true;
             }
 
-            OnUpdateProgressChanged(4, new KRUpdateProgressInfo
+            OnUpdateProgressChanged(KRUpdateState.RE_DOWNLOAD, new KRUpdateProgressInfo
             {
                 TotalSize = progressInfo.TotalBytesToReceive,
                 CompletedSize = completedSize,
@@ -1388,7 +1381,7 @@ namespace KRResources
                     ErrorType = stateInfo.ErrorCode == KRDownloadError.NETWORK
                         ? KRUpdateResult.ERROR_TYPE_NETWORK
                         : KRUpdateResult.ERROR_TYPE_UNKNOWN,
-                    State = 4,
+                    State = KRUpdateState.RE_DOWNLOAD,
                     ErrorMessage = "Download File Fail, Msg: " + stateInfo.ErrorMessage
                 };
 
@@ -1432,7 +1425,6 @@ namespace KRResources
                 // original records, and _redownloadMoveFileRecords is not used.
                 if (_moveFileTask == null)
                 {
-                    string resDirPath = _configManager.ResDirPath;
                     if (_redownloadMoveFileRecords == null)
                     {
                         _redownloadMoveFileRecords = new List<KRMoveFileRecord>();
@@ -1443,7 +1435,7 @@ namespace KRResources
                     this.SaveMovingDownloadState(launcherDownloadConfigPath);
 
                     _moveFileTask = new KRMoveFileTask(
-                        resDirPath,
+                        _configManager.ResDirPath,
                         _redownloadMoveFileRecords,
                         (Boolean succ, Int32 errCode, string errMessage, string failFilePath) =>
                         {
@@ -1460,7 +1452,7 @@ namespace KRResources
                                         Success = false,
                                         ErrorCode = deleteErrorCode,
                                         ErrorMessage = deleteErrorMessage,
-                                        State = 5
+                                        State = KRUpdateState.MOVE
                                     });
                                     return;
                                 }
@@ -1558,13 +1550,13 @@ namespace KRResources
                                         Success = false,
                                         ErrorCode = errCode,
                                         ErrorMessage = errMessage,
-                                        State = 5
+                                        State = KRUpdateState.MOVE
                                     });
                             }
                         },
                         (Int64 completedSize, Int64 totalSize) =>
                         {
-                            OnUpdateProgressChanged(5, new KRUpdateProgressInfo
+                            OnUpdateProgressChanged(KRUpdateState.MOVE, new KRUpdateProgressInfo
                             {
                                 CompletedSize = completedSize,
                                 TotalSize = totalSize,
@@ -1619,8 +1611,9 @@ namespace KRResources
         }
 
         /// <summary>
-        /// State values used in this flow are 1 for download, 3 from apply, 4 for re-download, 5
-        /// for move and 9 for MD5 checks. Apply may report other states of its own.
+        /// State values used in this flow are KRUpdateState DOWNLOADING, CHECK_MD5 from apply,
+        /// RE_DOWNLOAD, MOVE, and CHECK_DOWNLOADED_FILE for MD5 checks. Apply may report other
+        /// states of its own.
         /// </summary>
         public delegate void UpdateProgressCallback(int state, KRUpdateProgressInfo progressInfo);
 

@@ -96,7 +96,7 @@ namespace KRResources
             long currentDeCompressCount = 0;
             long currentDeCompressSize = 0;
             bool hasFailed = false;
-            foreach (var mixFileInfo in zipInfos)
+            foreach (var zipInfo in zipInfos)
             {
                 if (IsCancelled)
                 {
@@ -106,7 +106,7 @@ namespace KRResources
                 // 在进行当前文件解压缩时用到的变量
                 long tempDeCompressCount = 0;
                 long tempDeCompressSize = 0;
-                string zipSourcePath = ResolveDiffFilePath(mixFileInfo.SourcePackName, mixFileInfo.Dest);
+                string zipSourcePath = ResolveDiffFilePath(zipInfo.SourcePackName, zipInfo.Dest);
                 // This is checked before each archive, so after a failure result has been reported
                 // no further archive is unpacked.
                 if (hasFailed)
@@ -122,7 +122,7 @@ namespace KRResources
                     // Progress is the total of finished archives plus the partial count of the
                     // current one. With archives of 100 and 50 entries, 30 entries into the second
                     // reports 130 of 150.
-                    OnApplyProgressCallback(2, currentDeCompressSize + tempDeCompressSize,
+                    OnApplyProgressCallback(KRUpdateState.APPLY, currentDeCompressSize + tempDeCompressSize,
                         zipFileDeCompressTotalSize, currentDeCompressCount + tempDeCompressCount, zipFileDeCompressTotalCount);
                 },
                     (bool success, int errorCode, string errorMessage) =>
@@ -130,16 +130,16 @@ namespace KRResources
                     // Only the disk-full and permission-denied codes stop the apply. Other
                     // failures still count the archive as done, and they show up later as MD5
                     // mismatches.
-                    if (!success && CanRetry(errorCode))
+                    if (!success && IsFatalApplyError(errorCode))
                     {
                         hasFailed = true;
                         OnApplyResultCallback(false, null, null, errorCode, errorMessage);
                         return;
                     }
 
-                    currentDeCompressCount += mixFileInfo.Entries.Count;
-                    currentDeCompressSize += mixFileInfo.GetEntriesSize();
-                    OnApplyProgressCallback(2, currentDeCompressSize,
+                    currentDeCompressCount += zipInfo.Entries.Count;
+                    currentDeCompressSize += zipInfo.GetEntriesSize();
+                    OnApplyProgressCallback(KRUpdateState.APPLY, currentDeCompressSize,
                         zipFileDeCompressTotalSize, currentDeCompressCount, zipFileDeCompressTotalCount);
 
                 }, _cts.Token);
@@ -150,16 +150,16 @@ namespace KRResources
             }
             // The count is passed as both size and total so the bar shows 100% whatever the byte
             // totals were.
-            OnApplyProgressCallback(2,
+            OnApplyProgressCallback(KRUpdateState.APPLY,
                 zipFileDeCompressTotalCount, zipFileDeCompressTotalCount, zipFileDeCompressTotalCount, zipFileDeCompressTotalCount);
 
             // 校验解压的文件MD5值
             KRResourceHelper.CheckFilesMd5WithProgress(decompressFileTempPath, deCompressFileInfoList, (long completedSize, long totalSize) => {
-                OnApplyProgressCallback(3, completedSize, totalSize, 0, 0);
+                OnApplyProgressCallback(KRUpdateState.CHECK_MD5, completedSize, totalSize, 0, 0);
             }, (bool success, List<KRFileInfo> failFileInfos)=>
             {
 
-                OnApplyProgressCallback(3,
+                OnApplyProgressCallback(KRUpdateState.CHECK_MD5,
                     zipFileDeCompressTotalCount, zipFileDeCompressTotalCount, 0, 0);
 
                 if (success)
@@ -226,12 +226,10 @@ namespace KRResources
             base.OnApplyProgressCallback(state, completedSize, totalSize, completedCount, totalCount);
         }
 
-        private bool CanRetry(int exceptionCode)
+        private bool IsFatalApplyError(int exceptionCode)
         {
-            int diskNotEnoughSpaceCode = KRUpdateResult.ERROR_CODE_DISK_NOT_ENOUGH_SPACE;
-            int permissionDenyCode = KRUpdateResult.ERROR_CODE_FILE_PERMISSION_DENY;
             KRDownloadLogger.I("KRRetryHelper", "code: " + exceptionCode);
-            if (exceptionCode == diskNotEnoughSpaceCode || exceptionCode == permissionDenyCode)
+            if (exceptionCode == KRUpdateResult.ERROR_CODE_DISK_NOT_ENOUGH_SPACE || exceptionCode == KRUpdateResult.ERROR_CODE_FILE_PERMISSION_DENY)
             {
                 return true;
             }

@@ -12,8 +12,8 @@ using KRLogModule;
 namespace KRResources {
     public partial class KRCheckUpdateFlow {
         /// <summary>
-        /// Replaced in place by no code shown here, but held as non-readonly; every path reads it
-        /// at call time, so all steps of one check share whatever instance is current.
+        /// Assigned only in the constructor, though not readonly; every path reads it at call
+        /// time, so all steps of one check share whatever instance is current.
         /// </summary>
         private KRResourceConfig _configManager;
         private readonly KRResUpdateModule _resUpdateModule;
@@ -161,14 +161,12 @@ namespace KRResources {
                 cts = new CancellationTokenSource(timeout.Value);
             }
 
-            var url = configUrl;
-            var backupUrl = backUpConfigUrl;
             // Per-request timeout falls back to 10 seconds when the caller gave no overall budget.
             var requestTimeout = timeout ?? TimeSpan.FromSeconds(10);
 
             // Tries the primary URL, then the backup. The trailing validator decides whether a
             // successful HTTP response counts; a response it rejects lets the backup URL be tried.
-            KRSharedUtils.HttpUtils.GetStringAsyncWithBackUpUrl(url, backupUrl, (succ, response) => {
+            KRSharedUtils.HttpUtils.GetStringAsyncWithBackUpUrl(configUrl, backUpConfigUrl, (succ, response) => {
                 if (succ) {
                     var data = response.Data;
                     // An empty body after a validated response is reported as a parse error, not a

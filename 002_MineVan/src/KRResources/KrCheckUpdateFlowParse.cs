@@ -136,9 +136,8 @@ namespace KRResources {
                     resCurrentVersion = officialPack.Version;
                 }
 
-                var compareVersion = KRSharedUtils.VersionUtils.Compare(predownPack.Version, resCurrentVersion);
                 // One newer pack is enough; the rest are not examined.
-                if (compareVersion > 0) {
+                if (KRSharedUtils.VersionUtils.Compare(predownPack.Version, resCurrentVersion) > 0) {
                     return true;
                 }
             }
@@ -483,8 +482,7 @@ namespace KRResources {
                 // group entries; the shared index must stay unchanged for FillPackageSizes.
                 var indexForCalc = CloneIndexForSizeCalc(packIndex.Value);
                 ApplyGroupDiffFallbackForPack(indexForCalc, packIndex.Key, gameDirPath);
-                var gameSize = KRIndexFileSizeCalculator.CalcDownloadSize(indexForCalc);
-                totalSize += gameSize;
+                totalSize += KRIndexFileSizeCalculator.CalcDownloadSize(indexForCalc);
                 applyPeekSize += KRIndexFileSizeCalculator.CalcGroupApplyPeekSize(indexForCalc, gameDirPath);
             }
 
@@ -735,29 +733,29 @@ namespace KRResources {
                             packUpdateInfo.BaseUrl = patch.BaseUrl;
                             if (patch.Ext != null && patch.Ext.ContainsKey("requiredDiskSpace")) {
                                 try {
-                                    var ds = (JsonElement)patch.Ext["requiredDiskSpace"];
-                                    long rds = -1;
-                                    ds.TryGetInt64(out rds);
+                                    var requiredDiskSpaceElement = (JsonElement)patch.Ext["requiredDiskSpace"];
+                                    long requiredDiskSpace = -1;
+                                    requiredDiskSpaceElement.TryGetInt64(out requiredDiskSpace);
                                     // When present, requiredDiskSpace replaces the patch's
                                     // UnCompressSize as the disk need.
-                                    packUpdateInfo.UnCompressSize = rds;
+                                    packUpdateInfo.UnCompressSize = requiredDiskSpace;
                                 } catch (Exception) {
                                 }
                             }
                             if (patch.Ext != null && patch.Ext.ContainsKey("maxFileSize")) {
                                 try {
-                                    var mxe = (JsonElement)patch.Ext["maxFileSize"];
+                                    var maxFileSizeElement = (JsonElement)patch.Ext["maxFileSize"];
                                     long maxFileSize = -1;
-                                    mxe.TryGetInt64(out maxFileSize);
+                                    maxFileSizeElement.TryGetInt64(out maxFileSize);
                                     packUpdateInfo.MaxFileSize = maxFileSize;
                                 } catch (Exception) {
                                 }
                             }
                             if (patch.Ext != null && patch.Ext.ContainsKey("deltaSize")) {
                                 try {
-                                    var de = (JsonElement)patch.Ext["deltaSize"];
+                                    var deltaSizeElement = (JsonElement)patch.Ext["deltaSize"];
                                     long deltaSize = 0;
-                                    de.TryGetInt64(out deltaSize);
+                                    deltaSizeElement.TryGetInt64(out deltaSize);
                                     packUpdateInfo.DeltaSize = deltaSize;
                                 } catch (Exception) {
                                 }
@@ -773,12 +771,12 @@ namespace KRResources {
                             }
                             // An apply-eval entry matching this client's apply method overrides
                             // every size field set above; with several matches the last one wins.
-                            foreach (var tmp in applyEvals) {
-                                if (tmp.Name == applyTypeForFilter) {
-                                    packUpdateInfo.Size = tmp.Size;
-                                    packUpdateInfo.UnCompressSize = tmp.RequiredDiskSpace;
-                                    packUpdateInfo.MaxFileSize = tmp.MaxFileSize;
-                                    packUpdateInfo.DeltaSize = tmp.DeltaSize;
+                            foreach (var applyEval in applyEvals) {
+                                if (applyEval.Name == applyTypeForFilter) {
+                                    packUpdateInfo.Size = applyEval.Size;
+                                    packUpdateInfo.UnCompressSize = applyEval.RequiredDiskSpace;
+                                    packUpdateInfo.MaxFileSize = applyEval.MaxFileSize;
+                                    packUpdateInfo.DeltaSize = applyEval.DeltaSize;
                                 }
                             }
                             // Only the first patch that matches the local version is used.
@@ -931,7 +929,7 @@ namespace KRResources {
         /// </summary>
         private void CheckUpdateStateImpl(KRGameServerConfig gameServerConfig, KRResUpdateModule.CheckUpdateCallback callback, TimeSpan? timeout = null) {
             var primaryBundleName = _configManager.BundleName;
-            var builtUsingVersion = true;
+            var hasPrimaryVersion = true;
             var installedConfig = KRInstalledConfig.Get(_configManager.InstalledConfigFilePath);
             var bundleInfo = installedConfig?.GetBundle(primaryBundleName);
 
@@ -965,7 +963,7 @@ namespace KRResources {
             if (string.IsNullOrWhiteSpace(newVersion)) {
                 // An empty primary version still yields a full result, but reported with Succ
                 // false.
-                builtUsingVersion = false;
+                hasPrimaryVersion = false;
             }
 
             var allPacksInstalled = updateInfo.PackUpdateInfos != null && updateInfo.PackUpdateInfos.Count > 0 && updateInfo.PackUpdateInfos.All(p => !p.HasNewUpdate);
@@ -1147,7 +1145,7 @@ namespace KRResources {
             KRExtendCommandManager.Get(_configManager.KrGameCacheDirPath).SaveExtendCommandConfig(extendCommandConfig);
 
             callback(new KRCheckUpdateResult {
-                Succ = builtUsingVersion,
+                Succ = hasPrimaryVersion,
                 StateInfo = stateInfo,
                 UpdateInfo = updateInfo,
                 PredownloadUpdateInfo = predownloadUpdateInfo,

@@ -196,11 +196,11 @@ namespace KRResources;
         }
 
         // 保存配置(按路径加锁)
-        public static void Save(MineVanDownloadConfig gameConfig, string configPath)
+        public static void Save(MineVanDownloadConfig downloadConfig, string configPath)
         {
             // Serialization happens outside the lock to keep the locked section short; concurrent
             // changes to the object after this point are not saved.
-            var json = JsonUtils.Serialize(gameConfig);
+            var json = JsonUtils.Serialize(downloadConfig);
             lock (_saveLocks.GetOrAdd(NormalizePathForLock(configPath), _ => new object()))
             {
                 FileUtils.WriteAtomic(json, configPath);
@@ -219,8 +219,7 @@ namespace KRResources;
             {
                 if (string.IsNullOrEmpty(configPath)) return null;
                 if (!File.Exists(configPath)) return null;
-                var data = File.ReadAllText(configPath);
-                var config = JsonUtils.Deserialize<MineVanDownloadConfig>(data);
+                var config = JsonUtils.Deserialize<MineVanDownloadConfig>(File.ReadAllText(configPath));
                 config?.NormalizeDictionaries();
                 return config;
             }

@@ -42,7 +42,7 @@ namespace KRResources
                 if (File.Exists(filePath))
                 {
                     // 读取文件中的JSON内容并解析为对象
-                    cache = JsonUtils.SafeDeserialize<DownloadRecordCache>(File.ReadAllText(filePath)) as DownloadRecordCache;
+                    cache = JsonUtils.SafeDeserialize<DownloadRecordCache>(File.ReadAllText(filePath));
                 }
 
                 if (cache == null)
