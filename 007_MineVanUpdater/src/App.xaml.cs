@@ -188,7 +188,6 @@ public partial class App : Application
             if (e.Exception is System.Windows.Markup.XamlParseException)
             {
                 _logger.LogError("Catch can not handle exception type: {ExceptionType}", e.Exception.GetType().Name);
-                _ = e.Exception.HResult;
                 KRCrashReport.ReportException(e.Exception, new Dictionary<string, string>() { { "from", "App_DispatcherUnhandledException" } }, "");
             }
             else
@@ -202,7 +201,6 @@ public partial class App : Application
         {
             _logger.LogError("throw new unhandled exception:", ex);
 
-            _ = ex.HResult;
             KRCrashReport.ReportException(ex, new Dictionary<string, string>() { { "from", "App_DispatcherUnhandledException rethrow" } }, "");
         }
         ExitClean();
@@ -285,7 +283,6 @@ public partial class App : Application
             }
         }
 
-        CultureInfo currentCulture = CultureInfo.CurrentCulture;
         if (KRLanguageManager.Instance.ChangeLanguage(CultureInfo.CurrentCulture))
         {
             return;

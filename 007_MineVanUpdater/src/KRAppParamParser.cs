@@ -115,8 +115,8 @@ public static class KRAppParamParser
             using var jsonDoc = JsonDocument.Parse(decodeDataStr);
             var root = jsonDoc.RootElement;
 
-            var path = ExtracStringFromObj(root, "path");
-            var name = ExtracStringFromObj(root, "name");
+            var path = ExtractStringFromObj(root, "path");
+            var name = ExtractStringFromObj(root, "name");
             return new KRFontParam()
             {
                 Name = name,
@@ -143,12 +143,12 @@ public static class KRAppParamParser
             using var jsonDoc = JsonDocument.Parse(decodeDataStr);
             var root = jsonDoc.RootElement;
 
-            var crashServerUrl = ExtracStringFromObj(root, "crashServerUrl");
-            var appId = ExtracStringFromObj(root, "appId");
-            var version = ExtracStringFromObj(root, "version");
-            var userId = ExtracStringFromObj(root, "userId");
-            var enableDebug = ExtracStringFromObj(root, "enableDebug");
-            var workspace = ExtracStringFromObj(root, "workspace");
+            var crashServerUrl = ExtractStringFromObj(root, "crashServerUrl");
+            var appId = ExtractStringFromObj(root, "appId");
+            var version = ExtractStringFromObj(root, "version");
+            var userId = ExtractStringFromObj(root, "userId");
+            var enableDebug = ExtractStringFromObj(root, "enableDebug");
+            var workspace = ExtractStringFromObj(root, "workspace");
             return new KRCrashSightParam()
             {
                 CrashServerUrl = crashServerUrl,
@@ -179,24 +179,24 @@ public static class KRAppParamParser
             using var jsonDoc = JsonDocument.Parse(decodeDataStr);
             var root = jsonDoc.RootElement;
 
-                KRTrackReportEvent.ShushuAppId = ExtracStringFromObj(root, "shushuAppId");
-                KRTrackReportEvent.ShushuServerUrl = ExtracStringFromObj(root, "shushuServerUrl");
-                KRTrackReportEvent.ShushuAccountId = ExtracStringFromObj(root, "shushuAccountId");
-                KRTrackReportEvent.ShushuPublicKey = ExtracStringFromObj(root, "shushuPublicKey");
-                KRTrackReportEvent.ShushuDataBaseDirPath = ExtracStringFromObj(root, "shushuDataBaseDirPath");
-                KRTrackReportEvent.IxvetoDataAppId = ExtracStringFromObj(root, "ixvetoDataAppId");
-                KRTrackReportEvent.IxvetoDataServerUrl = ExtracStringFromObj(root, "ixvetoDataServerUrl");
-                KRTrackReportEvent.IxvetoDataAccountId = ExtracStringFromObj(root, "ixvetoDataAccountId");
-                KRTrackReportEvent.IxvetoDataPublicKey = ExtracStringFromObj(root, "ixvetoDataPublicKey");
-                KRTrackReportEvent.IxvetoDataDataBaseDirPath = ExtracStringFromObj(root, "ixvetoDataDataBaseDirPath");
-                KRTrackReportEvent.AppId = ExtracStringFromObj(root, "appId");
-                KRTrackReportEvent.GameId = ExtracStringFromObj(root, "gameId");
-                KRTrackReportEvent.GameName = ExtracStringFromObj(root, "gameName");
-                KRTrackReportEvent.DeviceName = ExtracStringFromObj(root, "deviceName");
-                KRTrackReportEvent.Did = ExtracStringFromObj(root, "did");
-                KRTrackReportEvent.Uuid = ExtracStringFromObj(root, "uuid");
-                KRTrackReportEvent.WinUuid = ExtracStringFromObj(root, "winUuid");
-                KRTrackReportEvent.FirstDiskSerialNum = ExtracStringFromObj(root, "firstDiskSerialNum");
+                KRTrackReportEvent.ShushuAppId = ExtractStringFromObj(root, "shushuAppId");
+                KRTrackReportEvent.ShushuServerUrl = ExtractStringFromObj(root, "shushuServerUrl");
+                KRTrackReportEvent.ShushuAccountId = ExtractStringFromObj(root, "shushuAccountId");
+                KRTrackReportEvent.ShushuPublicKey = ExtractStringFromObj(root, "shushuPublicKey");
+                KRTrackReportEvent.ShushuDataBaseDirPath = ExtractStringFromObj(root, "shushuDataBaseDirPath");
+                KRTrackReportEvent.IxvetoDataAppId = ExtractStringFromObj(root, "ixvetoDataAppId");
+                KRTrackReportEvent.IxvetoDataServerUrl = ExtractStringFromObj(root, "ixvetoDataServerUrl");
+                KRTrackReportEvent.IxvetoDataAccountId = ExtractStringFromObj(root, "ixvetoDataAccountId");
+                KRTrackReportEvent.IxvetoDataPublicKey = ExtractStringFromObj(root, "ixvetoDataPublicKey");
+                KRTrackReportEvent.IxvetoDataDataBaseDirPath = ExtractStringFromObj(root, "ixvetoDataDataBaseDirPath");
+                KRTrackReportEvent.AppId = ExtractStringFromObj(root, "appId");
+                KRTrackReportEvent.GameId = ExtractStringFromObj(root, "gameId");
+                KRTrackReportEvent.GameName = ExtractStringFromObj(root, "gameName");
+                KRTrackReportEvent.DeviceName = ExtractStringFromObj(root, "deviceName");
+                KRTrackReportEvent.Did = ExtractStringFromObj(root, "did");
+                KRTrackReportEvent.Uuid = ExtractStringFromObj(root, "uuid");
+                KRTrackReportEvent.WinUuid = ExtractStringFromObj(root, "winUuid");
+                KRTrackReportEvent.FirstDiskSerialNum = ExtractStringFromObj(root, "firstDiskSerialNum");
         }
         catch (Exception e)
         {
@@ -208,7 +208,7 @@ public static class KRAppParamParser
     /// Throws when root is not an object, when the key is missing or not a string, and when the
     /// value is JSON null. Callers can then treat every malformed field through one catch.
     /// </summary>
-    private static string ExtracStringFromObj(JsonElement root, string key)
+    private static string ExtractStringFromObj(JsonElement root, string key)
     {
         var result = root.GetProperty(key).GetString();
         if (result == null)

@@ -432,7 +432,7 @@ internal class KRUpdateWorker
     private KRResult DownloadResourceImpl()
     {
         var file = ResourceData.Resource;
-        KRTaskBase uRLTask;
+        KRTaskBase downloadTask;
         if (_experimentParam.EnableCDNSelect)
         {
             _logger.LogInformation("Use CND select download");
@@ -454,41 +454,41 @@ internal class KRUpdateWorker
                     ["starter_update_disk_space"] = KRUtils.GetDiskFreeSpace(_cacheFilePath),
                 }));
             });
-            selectDownloadTask.SetDownloadEventCallback((KRCDNSelectDownloader.DownloadEvent eventType, Dictionary<string, object> eventPrams) =>
+            selectDownloadTask.SetDownloadEventCallback((KRCDNSelectDownloader.DownloadEvent eventType, Dictionary<string, object> eventParams) =>
             {
                 var eventID = 0;
-                var eventCode = "";
+                var eventName = "";
                 switch (eventType)
                 {
                     case KRCDNSelectDownloader.DownloadEvent.READ_BLOCK_TIMEOUT:
                         eventID = 50400;
-                        eventCode = "dev_download_launcher_read_block_timeout";
+                        eventName = "dev_download_launcher_read_block_timeout";
                         try
                         {
                             // Metadata lookups can throw. A failure is logged and reported as an
                             // empty version instead of dropping the timeout event.
-                            eventPrams["starter_version"] = KRUtils.GetExeMetadata("Version") ?? "";
+                            eventParams["starter_version"] = KRUtils.GetExeMetadata("Version") ?? "";
                         }
                         catch (Exception e)
                         {
-                            eventPrams["starter_version"] = "";
+                            eventParams["starter_version"] = "";
                             _logger.LogError("Get launcher version failed", null, null, e);
                         }
-                        eventPrams["starter_targetVersion"] = ResourceData.Resource.Version;
+                        eventParams["starter_targetVersion"] = ResourceData.Resource.Version;
                         break;
                     case KRCDNSelectDownloader.DownloadEvent.DOWNDLOAD_ERROR:
                         eventID = 40215;
-                        eventCode = "starter_update_down_error";
-                        eventPrams["starter_targetVersion"] = ResourceData.Resource.Version;
+                        eventName = "starter_update_down_error";
+                        eventParams["starter_targetVersion"] = ResourceData.Resource.Version;
                         break;
                     // Other downloader events are not reported.
                     default:
                         return;
                 }
 
-                KRTrackReport.Report(new KRTrackReportEvent(eventID, eventCode, eventPrams));
+                KRTrackReport.Report(new KRTrackReportEvent(eventID, eventName, eventParams));
             });
-            uRLTask = selectDownloadTask;
+            downloadTask = selectDownloadTask;
         }
         else
         {
@@ -503,10 +503,10 @@ internal class KRUpdateWorker
 
             string url = GetUrl(ResourceData.CdnList[_currCdnListIdx].Url, file.Path);
             _logger.LogInformation("Download url is " + url);
-            uRLTask = new KRFileDownloadTask(url, _cacheFilePath, file.Md5, file.Size);
+            downloadTask = new KRFileDownloadTask(url, _cacheFilePath, file.Md5, file.Size);
         }
 
-        return RunTask(uRLTask);
+        return RunTask(downloadTask);
     }
 
     private KRResult DecompressResource()
@@ -533,18 +533,18 @@ internal class KRUpdateWorker
         var versionDir = Path.Combine(ResourceData.UnzipPath, ResourceData.Resource.Version);
         // These are metadata keys whose values name the helper executables. A missing key skips
         // that helper, and the replace continues without it.
-        var fileArray = new string[]
+        var metadataKeys = new string[]
         {
                 "JumperAssemblyName",
                 "UninstallAssemblyName"
         };
 
-        foreach (var fileName in fileArray)
+        foreach (var metadataKey in metadataKeys)
         {
-            var assemblyName = KRUtils.GetExeMetadata(fileName);
+            var assemblyName = KRUtils.GetExeMetadata(metadataKey);
             if (assemblyName == null)
             {
-                _logger.LogWarning("Failed to get metadata: " + fileName);
+                _logger.LogWarning("Failed to get metadata: " + metadataKey);
                 continue;
             }
             var exeName = assemblyName + ".exe";

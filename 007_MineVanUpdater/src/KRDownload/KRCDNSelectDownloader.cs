@@ -29,7 +29,7 @@ namespace MineVanUpdater.KRDownload
         private readonly KRLogger _logger = KRLog.Factory.CreateLogger<KRCDNSelectDownloader>();
 
         private List<KRCdnInfo> _cdnInfo = new List<KRCdnInfo>();
-        private Dictionary<string, double> _cdnIdentityMap = new Dictionary<string, double>();
+        private Dictionary<string, double> _cdnScores = new Dictionary<string, double>();
 
         private CDN_SELECT_STATE _selectCdnState;
         private int _currentCDNIdx;
@@ -152,7 +152,7 @@ namespace MineVanUpdater.KRDownload
             // even after _currentCDNIdx has moved on.
             int id = _currentCDNIdx;
             bool isTestFinished = false;
-            var testTimer = new System.Threading.TimerCallback((_unused) => {
+            var onTestTimeout = new System.Threading.TimerCallback((_unused) => {
                 _logger.LogInformation($"CDN Test timeout, id: {id}");
                 lock (_lock) {
                     _testCDNTimer?.Change(Timeout.Infinite, Timeout.Infinite);
@@ -190,7 +190,7 @@ namespace MineVanUpdater.KRDownload
                 // A trial timer left over from the previous server is replaced here, so only one
                 // trial timer is ever armed.
                 _testCDNTimer?.Dispose();
-                _testCDNTimer = new System.Threading.Timer(testTimer);
+                _testCDNTimer = new System.Threading.Timer(onTestTimeout);
                 _testCDNTimer.Change(_testCDNDuration, Timeout.Infinite);
             }
 
@@ -249,7 +249,7 @@ namespace MineVanUpdater.KRDownload
             string? selectedUrl = null;
             // Sorted by descending score: the first entry becomes the main URL and the rest are
             // backups in ranked order.
-            foreach (var item in _cdnIdentityMap.OrderByDescending(pair => pair.Value)) {
+            foreach (var item in _cdnScores.OrderByDescending(pair => pair.Value)) {
                 if (selectedUrl == null) {
                     selectedUrl = item.Key;
                 } else {
@@ -273,7 +273,7 @@ namespace MineVanUpdater.KRDownload
             tb.WithBaseUrl(selectedUrl);
             tb.WithBackUpBaseUrls(backupUrl);
             // One retry per backup server, so each tested server can be tried once.
-            tb.WithMaxRetryCount(_cdnIdentityMap.Count - 1);
+            tb.WithMaxRetryCount(_cdnScores.Count - 1);
             _multiDownloadTask = tb.Build();
             _multiDownloadTask.DisableSpeedLimit();
             _multiDownloadTask.SetReadBlockTimeout(10);
@@ -303,8 +303,8 @@ namespace MineVanUpdater.KRDownload
                 return;
             }
 
-            var value = CalculateCNDValue(_cdnInfo[_currentCDNIdx], downloadBytes, time);
-            _cdnIdentityMap[_cdnInfo[_currentCDNIdx].Url] = value;
+            var value = CalculateCDNScore(_cdnInfo[_currentCDNIdx], downloadBytes, time);
+            _cdnScores[_cdnInfo[_currentCDNIdx].Url] = value;
             _logger.LogInformation($"Test CDN [{_cdnInfo[_currentCDNIdx].Url}] finished, it's value is {value}");
 
             // Servers are tested one after another in the shuffled order; each result chains the
@@ -313,7 +313,7 @@ namespace MineVanUpdater.KRDownload
             if (_currentCDNIdx < _cdnInfo.Count) {
                 StartTestCDN(_cdnInfo[_currentCDNIdx].Url);
             } else {
-                OnCDNTestFinished?.Invoke(_cdnIdentityMap.OrderByDescending(pair => pair.Value).First().Key);
+                OnCDNTestFinished?.Invoke(_cdnScores.OrderByDescending(pair => pair.Value).First().Key);
                 _selectCdnState = CDN_SELECT_STATE.COMPLETED;
                 StartDownload();
             }
@@ -324,7 +324,7 @@ namespace MineVanUpdater.KRDownload
         /// gives avgBytes 200, then 200*K1 - P*K2. Integer division drops the fraction, so under 1
         /// byte per ms gives 0.
         /// </summary>
-        private double CalculateCNDValue(KRCdnInfo cdnInfo, long downloadBytes, long time)
+        private double CalculateCDNScore(KRCdnInfo cdnInfo, long downloadBytes, long time)
         {
             // Clamped to 1 so a trial that ends in 0 ms does not divide by zero.
             if (time <= 0) {

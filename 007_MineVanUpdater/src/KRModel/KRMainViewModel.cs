@@ -202,7 +202,7 @@ namespace MineVanUpdater.KRModel
             {
                 // The result is truncated, not rounded: 999 of 1000 shows 99, and a zero Total
                 // shows 0.
-                Progress = (int)((double)(progressModelData.Current) / (double)(progressModelData.Total) * 100); // 计算进度百分比
+                Progress = (int)((double)progressModelData.Current / progressModelData.Total * 100); // 计算进度百分比
             }
             else
             {
@@ -243,7 +243,7 @@ namespace MineVanUpdater.KRModel
             {
                 // This assumes Speed is in Total/Current units per second. For example, 10000
                 // total, 4000 done, speed 3000 gives 2 seconds, shown as 00:00:02.
-                long totalSeconds = (long)Math.Round((double)(progressModelData.Total - progressModelData.Current) / (double)progressModelData.Speed);
+                long totalSeconds = (long)Math.Round((double)(progressModelData.Total - progressModelData.Current) / progressModelData.Speed);
                 if (totalSeconds == 0)
                 {
                     // With a positive speed the display never shows 00:00:00. For example, 400

@@ -44,7 +44,7 @@ internal class KRFileDecompressTask : KRTaskBase
         catch (IOException ioe)
         {
             // 0x80070070 is the HRESULT for a full disk, so it gets its own error code.
-            var error = ioe.HResult == (unchecked((int)0x80070070))
+            var error = ioe.HResult == (unchecked((int)SysErr.DISK_NOT_SPACE))
                 ? KRError.DISK_SPACE_INSUFFICIENT
                 : KRError.DECOMPRESS_FILE_ERROR;
             _logger.LogError("catch IOException", exception: ioe);

@@ -30,7 +30,7 @@ namespace MineVanUpdater.KRView
         /// </summary>
         void OnConfirmContentSizeChanged(object sender, SizeChangedEventArgs e)
         {
-            bool bUseSystemDefaultRetryBtnStyle = CultureInfo.CurrentCulture.TwoLetterISOLanguageName.Equals("zh", StringComparison.OrdinalIgnoreCase);
+            bool isChineseCulture = CultureInfo.CurrentCulture.TwoLetterISOLanguageName.Equals("zh", StringComparison.OrdinalIgnoreCase);
 
             // Two font sizes of height or more means the text wrapped onto several lines; wrapped
             // text always stays left-aligned.
@@ -41,7 +41,7 @@ namespace MineVanUpdater.KRView
             }
 
             // Single-line text is centred only when the current culture's language is Chinese.
-            ConfirmContent.TextAlignment = bUseSystemDefaultRetryBtnStyle ? TextAlignment.Center : TextAlignment.Left;
+            ConfirmContent.TextAlignment = isChineseCulture ? TextAlignment.Center : TextAlignment.Left;
         }
     }
 }

@@ -18,9 +18,7 @@ internal class KRProgressToPositionConverter : IValueConverter
         // The bound Progress value must be a boxed int, or this cast throws.
         var progress = (int)value!;
         // ActualWidth is 0 before layout, so the header sits at 0 until the next Progress change.
-        var barWidth = bar.ActualWidth;
-        var ret = progress / bar.Maximum * barWidth;
-        return ret;
+        return progress / bar.Maximum * bar.ActualWidth;
     }
 
     public object ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo? culture)
@@ -35,11 +33,9 @@ internal class KRProgressHeaderVisibilityConverter : IValueConverter
     public object Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo? culture)
     {
         // Non-int values also hide the header.
-        var retVisibility = value is int progress && (progress >= MinimumVisibleProgress)
+        return value is int progress && (progress >= MinimumVisibleProgress)
             ? Visibility.Visible
             : Visibility.Hidden;
-
-        return retVisibility;
     }
 
     public object ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo? culture)

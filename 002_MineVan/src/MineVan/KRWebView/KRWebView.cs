@@ -28,7 +28,7 @@ namespace MineVan.KRWebView
 
         private KRWebViewJSHandler? _krWebViewJSHandler;
 
-        private Dictionary<string, byte[]> _varH5MapResources = new Dictionary<string, byte[]>();
+        private Dictionary<string, byte[]> _h5Resources = new Dictionary<string, byte[]>();
 
         private string _entryLocalResource = "";
 
@@ -56,8 +56,7 @@ namespace MineVan.KRWebView
                     var configFilePath = PathUtils.Normalize(
                         PathUtils.Combine(MineVanAppInfo.Get().LauncherGameCacheDirPath, "webview_config.json")
                     );
-                    var config = JsonUtils.Serialize(this);
-                    File.WriteAllText(configFilePath, config);
+                    File.WriteAllText(configFilePath, JsonUtils.Serialize(this));
                 }
                 catch (Exception ex)
                 {
@@ -75,8 +74,7 @@ namespace MineVan.KRWebView
                     if (!File.Exists(configFilePath))
                         return null;
 
-                    var config = JsonUtils.Deserialize<WebView2InitConfig>(File.ReadAllText(configFilePath));
-                    return config;
+                    return JsonUtils.Deserialize<WebView2InitConfig>(File.ReadAllText(configFilePath));
                 }
                 catch (Exception ex)
                 {
@@ -247,19 +245,19 @@ namespace MineVan.KRWebView
                     )
                 );
 
-                var appInfo = MineVanConfig.Get();
+                var mineVanConfig = MineVanConfig.Get();
                 _logger.LogInformation(
                     $"Initialize WebView: " +
                     $"WebViewRunTimePath: {config.WebViewRunTimePath}, " +
                     $"DisableGpu: {config.DisableGpu}, " +
-                    $"webViewUserDataDirPath: {appInfo.LauncherWebViewUserDataDirPath}"
+                    $"webViewUserDataDirPath: {mineVanConfig.LauncherWebViewUserDataDirPath}"
                 );
 
                 // A hang in environment creation becomes a TimeoutException after 5 seconds. It
                 // then falls into the catch and triggers a runtime switch.
                 CoreWebView2Environment webViewEnv = await CoreWebView2Environment
                     .CreateAsync(config.WebViewRunTimePath,
-                        appInfo.LauncherWebViewUserDataDirPath, options)
+                        mineVanConfig.LauncherWebViewUserDataDirPath, options)
                     .WaitAsync(TimeSpan.FromSeconds(5));
                 webView2Version = webViewEnv.BrowserVersionString;
                 _logger.LogInformation("WebView version: {WebViewVer}", webView2Version);
@@ -304,8 +302,8 @@ namespace MineVan.KRWebView
                 string resFilePath = PathUtils.Normalize(
                     PathUtils.Combine(MineVanAppInfo.Get().ExeDirPath, _locaFileName));
 
-                bool checkValid = checkfeappResValid(resFilePath, appInfo.IsTestEnv);
-                _logger.LogInformation($"filePath:{resFilePath},checkValid:{checkValid}, isTestEnv:{appInfo.IsTestEnv}");
+                bool checkValid = checkfeappResValid(resFilePath, mineVanConfig.IsTestEnv);
+                _logger.LogInformation($"filePath:{resFilePath},checkValid:{checkValid}, isTestEnv:{mineVanConfig.IsTestEnv}");
                 // A missing or mismatching archive closes the main window and returns without
                 // calling the switch callback. Trying another runtime would not help here, and the
                 // config is not saved.
@@ -331,7 +329,7 @@ namespace MineVan.KRWebView
                 // The archive is loaded into memory before the request filter is attached and
                 // before Navigate. That ensures the entry page request can be answered from the
                 // map.
-                _varH5MapResources = ReadEncryptedZip(resFilePath, _passWord);
+                _h5Resources = ReadEncryptedZip(resFilePath, _passWord);
                 webView.CoreWebView2.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
                 webView.CoreWebView2.WebResourceRequested += CoreWebView2_WebResourceRequested;
 
@@ -799,13 +797,11 @@ namespace MineVan.KRWebView
                 }
 
                 // On a miss, e.Response stays unset and the request proceeds by default handling.
-                if (!string.IsNullOrEmpty(requestFileName) && _varH5MapResources.ContainsKey(requestFileName))
+                if (!string.IsNullOrEmpty(requestFileName) && _h5Resources.ContainsKey(requestFileName))
                 {
-                    string requestMimeTypeFinal = requestMimeType;
-                    MemoryStream stream = new MemoryStream(_varH5MapResources[requestFileName]);
-                    var response = webView.CoreWebView2.Environment.CreateWebResourceResponse(
-                        stream, 200, "OK", $"Content-Type: {requestMimeTypeFinal}");
-                    e.Response = response;
+                    MemoryStream stream = new MemoryStream(_h5Resources[requestFileName]);
+                    e.Response = webView.CoreWebView2.Environment.CreateWebResourceResponse(
+                        stream, 200, "OK", $"Content-Type: {requestMimeType}");
                 }
             }
             catch (Exception ex)

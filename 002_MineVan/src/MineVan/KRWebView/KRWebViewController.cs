@@ -406,8 +406,8 @@ namespace MineVan.KRWebView
             {
                 // Choosing to minimize hides the window and removes it from the taskbar, so only
                 // the tray keeps the app reachable.
-                var bExitAppValue = ResolveEffectiveExitPreference();
-                if (bExitAppValue == "true") // 退出客户端
+                var exitPreference = ResolveEffectiveExitPreference();
+                if (exitPreference == "true") // 退出客户端
                 {
                     ExitWebViewApp();
                 }
@@ -528,8 +528,7 @@ namespace MineVan.KRWebView
 
             if (kRResInfo.RHIConfigInfos != null)
             {
-                string rhiConfigInfos = System.Text.Json.JsonSerializer.Serialize(kRResInfo.RHIConfigInfos);
-                mapData["rhiConfigInfos"] = rhiConfigInfos;
+                mapData["rhiConfigInfos"] = System.Text.Json.JsonSerializer.Serialize(kRResInfo.RHIConfigInfos);
             }
             else
             {
@@ -595,8 +594,8 @@ namespace MineVan.KRWebView
                 // CreateResUpdateModule is used only to read the installed version. A non-empty
                 // version limits the check to 15 seconds; with none, the game cannot be entered
                 // directly and the flag is cleared.
-                var exist = _resUpdateModuleManager.CreateResUpdateModule(gameId, bundleName).GetUsingVersion();
-                if (!string.IsNullOrEmpty(exist))
+                var usingVersion = _resUpdateModuleManager.CreateResUpdateModule(gameId, bundleName).GetUsingVersion();
+                if (!string.IsNullOrEmpty(usingVersion))
                 {
                     bExistLocalVer = true;
                     effectiveTimeout = TimeSpan.FromSeconds(15);
@@ -675,7 +674,7 @@ namespace MineVan.KRWebView
                             // registered by GetOrCreateResUpdateModule before any check), when the
                             // state is 3, or on the first predownload with predownload enabled. In
                             // every other case the cached module and its flow state are kept.
-                            if (stateInfo != null && (previousResUpdateModule?.GetGameServerConfig() == null || stateInfo.State == 3 || (stateInfo.IsFirstPreDownload && stateInfo.EnablePreDownload)))
+                            if (stateInfo != null && (previousResUpdateModule?.GetGameServerConfig() == null || stateInfo.State == KRResState.UPDATE || (stateInfo.IsFirstPreDownload && stateInfo.EnablePreDownload)))
                             {
                                 // The replaced module's flows are reset before the swap, so no
                                 // flow keeps running on a module that is no longer reachable.
@@ -721,8 +720,8 @@ namespace MineVan.KRWebView
                             if (!kRResInfo.Succ && tryEnterGame)
                             {
                                 mapData["success"] = true;
-                                mapData["state"] = 5;
-                                SetCheckUpdateLastState(gameId, bundleName, 5);
+                                mapData["state"] = KRResState.ONLY_ENTER_GAME;
+                                SetCheckUpdateLastState(gameId, bundleName, KRResState.ONLY_ENTER_GAME);
                                 var rhiInfos = tmpNewModule?.GetRHIConfigInfos();
                                 mapData["rhiConfigInfos"] = System.Text.Json.JsonSerializer.Serialize(rhiInfos);
                             }
@@ -750,14 +749,14 @@ namespace MineVan.KRWebView
 
                         // The state-5 fallback is repeated only when the last remembered check
                         // ended in it and an installed version is still present.
-                        if (!kRResInfo.Succ && GetCheckUpdateLastState(gameId, bundleName) == 5)
+                        if (!kRResInfo.Succ && GetCheckUpdateLastState(gameId, bundleName) == KRResState.ONLY_ENTER_GAME)
                         {
-                            var existCheck = tempResUpdateModule?.GetUsingVersion();
+                            var usingVersion = tempResUpdateModule?.GetUsingVersion();
 
-                            if (!string.IsNullOrEmpty(existCheck))
+                            if (!string.IsNullOrEmpty(usingVersion))
                             {
                                 mapData["success"] = true;
-                                mapData["state"] = 5;
+                                mapData["state"] = KRResState.ONLY_ENTER_GAME;
                                 var rhiInfos = tempResUpdateModule?.GetRHIConfigInfos();
                                 mapData["rhiConfigInfos"] = System.Text.Json.JsonSerializer.Serialize(rhiInfos);
                             }
@@ -791,7 +790,7 @@ namespace MineVan.KRWebView
                     _resUpdateModuleManager.GetResUpdateModule(gameId, bundleName)?.ResetUpdateFlow();
                     var cancelData = new Dictionary<string, object>
                     {
-                        { "updateState", 10 },
+                        { "updateState", KRUpdateState.PENDING },
                         { "bundleName", bundleName }
                     };
                     HandleCallBackDataToH5(0, modelData, "success", cancelData);
@@ -908,7 +907,7 @@ namespace MineVan.KRWebView
                         
                         // State 6 marks a finished update here; it is the only result that raises
                         // the completion notice.
-                        if (updateResult.Success && updateResult.State == 6)
+                        if (updateResult.Success && updateResult.State == KRUpdateState.COMPLETE)
                         {
                             Dictionary<string, object> mapParams = new Dictionary<string, object>();
                             if (bLocalExistVer)
@@ -931,7 +930,7 @@ namespace MineVan.KRWebView
                             // Environment detection runs only after a first install (no earlier
                             // local version), when the module's switch is on, and when the last
                             // check state was 0 or 1.
-                            if ((checkState == 0 || checkState == 1) && !bLocalExistVer && detect)
+                            if ((checkState == KRResState.DOWNLOAD || checkState == KRResState.CONTINUE_DOWNLOAD) && !bLocalExistVer && detect)
                             {
                                 currentResUpdateModule?.DetectEnvironment();
                             }
@@ -1015,7 +1014,7 @@ namespace MineVan.KRWebView
                     _resUpdateModuleManager.GetResUpdateModule(gameId, bundleName)?.ResetRepairFlow();
                     var cancelData = new Dictionary<string, object>
                     {
-                        { "updateState", 10 },
+                        { "updateState", KRRepairState.PENDING },
                         { "bundleName", bundleName }
                     };
                     HandleCallBackDataToH5(0, modelData, "success", cancelData);
@@ -1123,7 +1122,7 @@ namespace MineVan.KRWebView
                         data["updateResult"] = updateData;
                         HandleCallBackDataToH5(0, modelData, "success", data);
 
-                        if (updateResult.Success && updateResult.State == 6)
+                        if (updateResult.Success && updateResult.State == KRRepairState.COMPLETE)
                         {
                             Dictionary<string, object> mapParams = new Dictionary<string, object>();
                             mapParams["content"] = KRLanguageManager.Instance["GameRepairCompleted"];
@@ -1309,7 +1308,7 @@ namespace MineVan.KRWebView
                     _resUpdateModuleManager.GetResUpdateModule(gameId, bundleName)?.ResetPredownloadFlow();
                     var cancelData = new Dictionary<string, object>
                     {
-                        { "updateState", 10 },
+                        { "updateState", KRPreDownloadState.PENDING },
                         { "bundleName", bundleName }
                     };
                     HandleCallBackDataToH5(0, modelData, "success", cancelData);
@@ -2097,10 +2096,10 @@ namespace MineVan.KRWebView
 
                 // A cached module gives the full resource context. Without one, a context with no
                 // packs is built from the game config alone.
-                var moduleContext = _resUpdateModuleManager.GetResUpdateModule(gameId, normalizedBundleName);
-                if (moduleContext != null)
+                var resUpdateModule = _resUpdateModuleManager.GetResUpdateModule(gameId, normalizedBundleName);
+                if (resUpdateModule != null)
                 {
-                    return KRTrackGameContextFactory.FromResourceConfig(moduleContext.GetResourceConfig());
+                    return KRTrackGameContextFactory.FromResourceConfig(resUpdateModule.GetResourceConfig());
                 }
 
                 return new KRTrack.KRTrackGameContext
@@ -2122,9 +2121,9 @@ namespace MineVan.KRWebView
             }
         }
 
-        private static string ReadOptionalStringProperty(JsonElement mapParams, string propertyName)
+        private static string ReadOptionalStringProperty(JsonElement element, string propertyName)
         {
-            if (!mapParams.TryGetProperty(propertyName, out var property))
+            if (!element.TryGetProperty(propertyName, out var property))
             {
                 return string.Empty;
             }
@@ -2167,7 +2166,7 @@ namespace MineVan.KRWebView
                 var resourcesStr = KRUserPreference.Instance.ReadUserPreference(PREF_KEY_RESOURCES);
                 if (configInstance != null && !string.IsNullOrEmpty(resourcesStr))
                 {
-                    var lResources = JsonUtils.SafeDeserialize<List<KRResUserCache>>(resourcesStr) as List<KRResUserCache>;
+                    var lResources = JsonUtils.SafeDeserialize<List<KRResUserCache>>(resourcesStr);
                     if (lResources != null)
                     {
                         foreach (var resource in lResources)
@@ -2314,8 +2313,7 @@ namespace MineVan.KRWebView
                     {
                         if (config.SupportLanguagesArray != null)
                         {
-                            var strSupportLanguageArray = System.Text.Json.JsonSerializer.Serialize(config.SupportLanguagesArray);
-                            mapLanguageData["support_languages"] = strSupportLanguageArray;
+                            mapLanguageData["support_languages"] = System.Text.Json.JsonSerializer.Serialize(config.SupportLanguagesArray);
                         }
                         mapLanguageData["sel_language"] = curSelLanguage;
                     }
@@ -2331,16 +2329,13 @@ namespace MineVan.KRWebView
                     mapData["launcher_ver"] = appInfo.Version;
 
                     //用户协议
-                    string termsofservice_url = config?.TermsOfServiceUrl[curSelLanguage] ?? "";
-                    mapData["termsofservice_url"] = termsofservice_url;
+                    mapData["termsofservice_url"] = config?.TermsOfServiceUrl[curSelLanguage] ?? "";
 
                     //隐私政策url
-                    string privacy_url = config?.PrivacyUrl[curSelLanguage] ?? "";
-                    mapData["privacy_url"] = privacy_url;
+                    mapData["privacy_url"] = config?.PrivacyUrl[curSelLanguage] ?? "";
 
                     //儿童个人信息保护规则url
-                    string childPrivacy_url = config?.ChildPrivacyUrl?.TryGetValue(curSelLanguage, out var cu) == true ? cu : "";
-                    mapData["childPrivacy_url"] = childPrivacy_url;
+                    mapData["childPrivacy_url"] = config?.ChildPrivacyUrl?.TryGetValue(curSelLanguage, out var cu) == true ? cu : "";
 
                     // 限速
                     var speedlimit = KRUserPreference.Instance.ReadUserPreference(PREF_KEY_SPEED_LIMIT);
@@ -2354,8 +2349,8 @@ namespace MineVan.KRWebView
                     mapData["exit"] = ResolveEffectiveExitPreference()!;
 
                     //点击退出游戏，启动器窗口隐藏或显示设置
-                    var bHide = KRUserPreference.Instance.ReadUserPreference("hideLauncherAfterExitGame");
-                    mapData["hideLauncherAfterExitGame"] = bHide ?? "0";
+                    var hideLauncherAfterExitGame = KRUserPreference.Instance.ReadUserPreference("hideLauncherAfterExitGame");
+                    mapData["hideLauncherAfterExitGame"] = hideLauncherAfterExitGame ?? "0";
 
                     //是否屏蔽 Steam Deck 的相关入口
                     var isSteamDeckEnv = IsSteamDeckEnv() ? "1" : "0";
@@ -2520,8 +2515,8 @@ namespace MineVan.KRWebView
                             {
                                 if (double.TryParse(effectiveSpeedLimit, out var limitSpeedValue))
                                 {
-                                    double limitKPerSec = limitSpeedValue / 1024;
-                                    KRDownloader.KRDownloader.GetInstance().SetLimitSpeed(limitKPerSec);
+                                    double limitInMB = limitSpeedValue / 1024;
+                                    KRDownloader.KRDownloader.GetInstance().SetLimitSpeed(limitInMB);
                                 }
                                 else
                                 {
@@ -2614,7 +2609,7 @@ namespace MineVan.KRWebView
                                         // Entries without a gameIdentity and repeated ones are
                                         // dropped, keeping the first occurrence in order. A
                                         // missing or unparsable list clears the sidebar.
-                                        var entries = JsonUtils.SafeDeserialize<List<Dictionary<string, string>>>(sidebarGamesValue) as List<Dictionary<string, string>>;
+                                        var entries = JsonUtils.SafeDeserialize<List<Dictionary<string, string>>>(sidebarGamesValue);
                                         if (entries != null)
                                         {
                                             var seenIdentities = new HashSet<string>(StringComparer.Ordinal);
@@ -2647,17 +2642,17 @@ namespace MineVan.KRWebView
                                     var mapScopeValue = new Dictionary<string, object>();
                                     if (!string.IsNullOrEmpty(strGameScopeValue))
                                     {
-                                        var parsed = JsonUtils.SafeDeserialize<Dictionary<string, object>>(strGameScopeValue) as Dictionary<string, object>;
+                                        var parsed = JsonUtils.SafeDeserialize<Dictionary<string, object>>(strGameScopeValue);
                                         if (parsed != null)
                                         {
-                                            if (parsed.TryGetValue("gameIdentity", out var giv) && giv != null)
+                                            if (parsed.TryGetValue("gameIdentity", out var gameIdentityObj) && gameIdentityObj != null)
                                             {
-                                                string sv = giv.ToString();
-                                                if (!string.IsNullOrEmpty(sv))
+                                                string gameIdentity = gameIdentityObj.ToString();
+                                                if (!string.IsNullOrEmpty(gameIdentity))
                                                 {
-                                                    mapScopeValue["gameIdentity"] = sv;
-                                                    mapScopeValue["gameId"] = parsed.TryGetValue("gameId", out var gv) ? gv?.ToString() ?? "" : "";
-                                                    mapScopeValue["bundleName"] = parsed.TryGetValue("bundleName", out var bv) ? bv?.ToString() ?? "" : "";
+                                                    mapScopeValue["gameIdentity"] = gameIdentity;
+                                                    mapScopeValue["gameId"] = parsed.TryGetValue("gameId", out var gameIdObj) ? gameIdObj?.ToString() ?? "" : "";
+                                                    mapScopeValue["bundleName"] = parsed.TryGetValue("bundleName", out var bundleNameObj) ? bundleNameObj?.ToString() ?? "" : "";
                                                 }
                                             }
                                         }
@@ -2673,22 +2668,22 @@ namespace MineVan.KRWebView
                                     // 同步更新 RecentGames 映射，以原始 gameIdentity 作为键写入
                                     if (mapScopeValue.TryGetValue("gameIdentity", out var gi) && gi != null)
                                     {
-                                        string giStr = gi.ToString()!;
-                                        if (!string.IsNullOrEmpty(giStr))
+                                        string gameIdentity = gi.ToString()!;
+                                        if (!string.IsNullOrEmpty(gameIdentity))
                                         {
-                                            string gidStr = mapScopeValue.TryGetValue("gameId", out var g) ? g?.ToString() ?? "" : "";
-                                            string bdnStr = mapScopeValue.TryGetValue("bundleName", out var b) ? b?.ToString() ?? "" : "";
+                                            string gameId = mapScopeValue.TryGetValue("gameId", out var gameIdObj) ? gameIdObj?.ToString() ?? "" : "";
+                                            string bundleName = mapScopeValue.TryGetValue("bundleName", out var bundleNameObj) ? bundleNameObj?.ToString() ?? "" : "";
                                             // RecentGames is written only when a gameId is
                                             // present, so a scope with only an identity does not
                                             // erase the last known ids for it.
-                                            if (!string.IsNullOrEmpty(gidStr))
+                                            if (!string.IsNullOrEmpty(gameId))
                                             {
-                                                platUiState.RecentGames[giStr] = new MineVan.KRConfig.KRPlatformUiState.RecentGame
+                                                platUiState.RecentGames[gameIdentity] = new MineVan.KRConfig.KRPlatformUiState.RecentGame
                                                 {
-                                                    GameId = gidStr,
-                                                    BundleName = bdnStr
+                                                    GameId = gameId,
+                                                    BundleName = bundleName
                                                 };
-                                                _logger.LogInformation($"recentGames updated for {giStr}");
+                                                _logger.LogInformation($"recentGames updated for {gameIdentity}");
                                             }
                                         }
                                     }
@@ -2861,7 +2856,7 @@ namespace MineVan.KRWebView
                     {
                         // The config is turned into a plain dictionary by a round trip through
                         // JSON, so the page sees its serialized property names.
-                        Dictionary<string,object>? mapKRConf = (Dictionary<string, object>?)System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(System.Text.Json.JsonSerializer.Serialize(config));
+                        Dictionary<string,object>? mapKRConf = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(System.Text.Json.JsonSerializer.Serialize(config));
                         HandleCallBackDataToH5(0, modelData, "success", mapKRConf);
                     }
                     
@@ -3566,8 +3561,8 @@ namespace MineVan.KRWebView
 
                     // The document is not disposed here, and a null or malformed Params is handled
                     // only by the catch.
-                    var mapParams = System.Text.Json.JsonDocument.Parse(modelData.Params!);
-                    var root = mapParams.RootElement;
+                    var paramsDoc = System.Text.Json.JsonDocument.Parse(modelData.Params!);
+                    var root = paramsDoc.RootElement;
                     if (root.TryGetProperty("cmdOption", out var cmdOptionElement) && cmdOptionElement.ValueKind == JsonValueKind.String
                         && root.TryGetProperty("value", out var valueElement) && valueElement.ValueKind == JsonValueKind.Number)
                     {
@@ -3608,15 +3603,15 @@ namespace MineVan.KRWebView
             var gameAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             // The cache sits in roaming AppData under
             // "KR_<gameId>\<PkgId>\KRSDKUserLauncherCache.json".
-            string curGameAppData = PathUtils.Normalize(PathUtils.Combine(PathUtils.Normalize(PathUtils.Combine(gameAppData, $"KR_{gameId}", gameConfig.PkgId)), "KRSDKUserLauncherCache.json"));
+            string cacheFilePath = PathUtils.Normalize(PathUtils.Combine(PathUtils.Normalize(PathUtils.Combine(gameAppData, $"KR_{gameId}", gameConfig.PkgId)), "KRSDKUserLauncherCache.json"));
 
 
-            if (!File.Exists(curGameAppData))
+            if (!File.Exists(cacheFilePath))
             {
                 errorCode = CACHE_FILE_INEXISTENCE;
                 errorMessage = "cache file is inexistence";
 
-                _logger.LogWarning("cache file is inexistence cacheFilePath: " + curGameAppData);
+                _logger.LogWarning("cache file is inexistence cacheFilePath: " + cacheFilePath);
             }
             else
             {
@@ -3624,7 +3619,7 @@ namespace MineVan.KRWebView
                 bool bReadSucceeded = false;
                 try
                 {
-                    json = File.ReadAllText(curGameAppData);
+                    json = File.ReadAllText(cacheFilePath);
                     bReadSucceeded = true;
                 }
                 catch (Exception readEx)
@@ -3694,8 +3689,8 @@ namespace MineVan.KRWebView
             {
                 var (gameId, bundleName) = GetGameAndBundleInfo(modelData);
                 var currentResUpdateModule = GetOrCreateResUpdateModule(gameId, bundleName);
-                var mapParams = System.Text.Json.JsonDocument.Parse(modelData.Params!);
-                var root = mapParams.RootElement;
+                var paramsDoc = System.Text.Json.JsonDocument.Parse(modelData.Params!);
+                var root = paramsDoc.RootElement;
                 if (root.TryGetProperty("extCmdId", out var extCmdIdElement) && extCmdIdElement.ValueKind == JsonValueKind.String
                     && root.TryGetProperty("enable", out var enableElement) && enableElement.ValueKind == JsonValueKind.Number)
                 {
@@ -4026,7 +4021,7 @@ namespace MineVan.KRWebView
                 _logger.LogError($"OnUninstallGame exception {ex}");
                 // 7005005 is the same code MapUninstallErrorCode uses for unknown or exception
                 // errors. isLastBundle is false here because preparation may not have run.
-                ReplyUninstall(modelData, 7005005, ex.Message, false, null);
+                ReplyUninstall(modelData, KRWebViewError.UNINSTALL_ERR_EXCEPTION, ex.Message, false, null);
             }
         }
 
@@ -4093,7 +4088,7 @@ namespace MineVan.KRWebView
             // reject is checked before the running-process scan, which is slower.
             if (KRTaskStack.Instance.GetBusyBundleNames(gameId).Contains(bundleName))
             {
-                result.RejectErrorCode = 7005001;
+                result.RejectErrorCode = KRWebViewError.UNINSTALL_ERR_TASK_RUNNING;
                 result.RejectMessage = "bundle has running task";
                 return result;
             }
@@ -4115,7 +4110,7 @@ namespace MineVan.KRWebView
 
             if (IsGameRunningUnderDirs(dirsToCheck, gameConfig))
             {
-                result.RejectErrorCode = 7005002;
+                result.RejectErrorCode = KRWebViewError.UNINSTALL_ERR_GAME_RUNNING;
                 result.RejectMessage = "game is running";
                 return result;
             }
@@ -4150,12 +4145,12 @@ namespace MineVan.KRWebView
         {
             switch (type)
             {
-                case KRUninstallErrorType.Success: return 0;
-                case KRUninstallErrorType.TaskRunning: return 7005001;
-                case KRUninstallErrorType.GameRunning: return 7005002;
-                case KRUninstallErrorType.ConfigMissing: return 7005003;
-                case KRUninstallErrorType.PartialFail: return 7005004;
-                default: return 7005005;
+                case KRUninstallErrorType.Success: return KRWebViewError.UNINSTALL_SUCCESS;
+                case KRUninstallErrorType.TaskRunning: return KRWebViewError.UNINSTALL_ERR_TASK_RUNNING;
+                case KRUninstallErrorType.GameRunning: return KRWebViewError.UNINSTALL_ERR_GAME_RUNNING;
+                case KRUninstallErrorType.ConfigMissing: return KRWebViewError.UNINSTALL_ERR_CONFIG_MISSING;
+                case KRUninstallErrorType.PartialFail: return KRWebViewError.UNINSTALL_ERR_PARTIAL_FAIL;
+                default: return KRWebViewError.UNINSTALL_ERR_EXCEPTION;
             }
         }
 
@@ -4301,7 +4296,7 @@ namespace MineVan.KRWebView
         {
             try
             {
-                var appInfo = MineVan.KRConfig.MineVanConfig.Get();
+                var config = MineVan.KRConfig.MineVanConfig.Get();
                 var mapData = new Dictionary<string, object>();
                 mapData["is_first_open"] = "true";
 
@@ -4309,24 +4304,24 @@ namespace MineVan.KRWebView
                 mapData["starter_language_before"] = curSelLanguage;
                 mapData["starter_language_after"] = curSelLanguage;
 
-                string autostartRegName = appInfo?.LauncherAutoStartRegName ?? "";
+                string autostartRegName = config?.LauncherAutoStartRegName ?? "";
                 // On first open each setting is reported with equal before and after values.
-                string bAutoStart = MineVan.MineVanSettings.MineVanSettings.Instance.IsLauncherAutoStartExisted(autostartRegName) ? "true" : "false";
-                mapData["autostart_before"] = bAutoStart;
-                mapData["autostart_after"] = bAutoStart;
+                string autoStart = MineVan.MineVanSettings.MineVanSettings.Instance.IsLauncherAutoStartExisted(autostartRegName) ? "true" : "false";
+                mapData["autostart_before"] = autoStart;
+                mapData["autostart_after"] = autoStart;
 
-                string bExit = KRUserPreference.Instance.ReadUserPreference("exit");
-                string bExitEffective = string.Empty;
+                string exitPreference = KRUserPreference.Instance.ReadUserPreference("exit");
+                string exitBehavior = string.Empty;
                 // An unset exit preference reports an empty string, not "minimize".
-                if (!string.IsNullOrEmpty(bExit))
+                if (!string.IsNullOrEmpty(exitPreference))
                 {
-                    if (bExit.Equals("true", StringComparison.OrdinalIgnoreCase))
-                        bExitEffective = "quitapp";
-                    else if (bExit.Equals("false", StringComparison.OrdinalIgnoreCase))
-                        bExitEffective = "minimize";
+                    if (exitPreference.Equals("true", StringComparison.OrdinalIgnoreCase))
+                        exitBehavior = "quitapp";
+                    else if (exitPreference.Equals("false", StringComparison.OrdinalIgnoreCase))
+                        exitBehavior = "minimize";
                 }
-                mapData["close_maininterface_before"] = bExitEffective;
-                mapData["close_maininterface_after"] = bExitEffective;
+                mapData["close_maininterface_before"] = exitBehavior;
+                mapData["close_maininterface_after"] = exitBehavior;
 
                 string? speedLimit = KRUserPreference.Instance.ReadUserPreference(PREF_KEY_SPEED_LIMIT);
                 string? speedLimitEnabled = KRUserPreference.Instance.ReadUserPreference(PREF_KEY_SPEED_LIMIT_ENABLED);

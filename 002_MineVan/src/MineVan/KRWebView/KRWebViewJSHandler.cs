@@ -31,51 +31,50 @@ namespace MineVan.KRWebView
 
                 // Values deserialize as JsonElement, so ToString() below yields the raw JSON text
                 // for objects and the unquoted text for strings.
-                var tmpJsonObj = JsonSerializer.Deserialize<Dictionary<string, object>>(strJsonData);
-                if (tmpJsonObj != null)
+                var jsonObj = JsonSerializer.Deserialize<Dictionary<string, object>>(strJsonData);
+                if (jsonObj != null)
                 {
-                    KRH5CallClientModel tmpModel = new KRH5CallClientModel();
-                    if (tmpJsonObj.ContainsKey("event_id"))
+                    KRH5CallClientModel model = new KRH5CallClientModel();
+                    if (jsonObj.ContainsKey("event_id"))
                     {
-                        tmpModel.EventId = tmpJsonObj["event_id"].ToString() ?? "";
+                        model.EventId = jsonObj["event_id"].ToString() ?? "";
                     }
 
-                    if (tmpJsonObj.ContainsKey("cb_id"))
+                    if (jsonObj.ContainsKey("cb_id"))
                     {
                         // Int64.Parse throws on a missing-digit or fractional cb_id; when the key
                         // is absent CbId keeps its default of -1.
-                        tmpModel.CbId = Int64.Parse(tmpJsonObj["cb_id"].ToString());
+                        model.CbId = Int64.Parse(jsonObj["cb_id"].ToString());
                     }
 
 
                     /* kr_get_device_info 接口为V2版本 ,params必须为JSON字符串*/
-                    if (tmpModel.EventId == "kr_get_device_info")
+                    if (model.EventId == "kr_get_device_info")
                     {
                         // Passed through as raw text so the handler receives params exactly as
                         // sent, whether an object or a string.
-                        tmpModel.Params = tmpJsonObj.TryGetValue("params", out var tmpParamsObj)
-                            ? tmpParamsObj?.ToString() ?? ""
+                        model.Params = jsonObj.TryGetValue("params", out var paramsObj)
+                            ? paramsObj?.ToString() ?? ""
                             : "";
                     }
                     else
                     {
                         { // 兼容旧版本，将params 转为JSON字符串
-                            if (tmpJsonObj.ContainsKey("params"))
+                            if (jsonObj.ContainsKey("params"))
                             {
                                 // Re-parsing and re-serializing normalizes params to a JSON object
                                 // string; a params value that is not a JSON object throws here and
                                 // the command is dropped.
-                                var tmpParams = JsonSerializer.Deserialize<Dictionary<string, object>>(
-                                    tmpJsonObj["params"].ToString() ?? "");
-                                var strParams = KRSharedUtils.JsonUtils.SafeSerialize(tmpParams);
-                                tmpModel.Params = strParams;
+                                var paramsMap = JsonSerializer.Deserialize<Dictionary<string, object>>(
+                                    jsonObj["params"].ToString() ?? "");
+                                model.Params = KRSharedUtils.JsonUtils.SafeSerialize(paramsMap);
                             }
                         }
                     }
 
                     // Callers get no result here; any reply to the page goes back through the
                     // controller using CbId.
-                    _webViewVM?.AddEventMsg(tmpModel);
+                    _webViewVM?.AddEventMsg(model);
                 }
             }
             catch (Exception ex)

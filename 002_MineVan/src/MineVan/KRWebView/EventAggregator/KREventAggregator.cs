@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Windows;
@@ -15,7 +14,7 @@ namespace MineVan.KRWebView.EventAggregator
         /// <summary>
         /// 消息队列
         /// </summary>
-        BlockingCollection<KREventData> _sEventQueue = new BlockingCollection<KREventData>();
+        BlockingCollection<KREventData> _eventQueue = new BlockingCollection<KREventData>();
         /// <summary>
         /// logger
         /// </summary>
@@ -66,7 +65,7 @@ namespace MineVan.KRWebView.EventAggregator
             {
                 // One background thread drains events and hands each to the UI dispatcher, so
                 // subscribers always run on the UI thread.
-                while (_sEventQueue.TryTake(out var eventData, -1))
+                while (_eventQueue.TryTake(out var eventData, -1))
                 {
                     try
                     {
@@ -125,7 +124,7 @@ namespace MineVan.KRWebView.EventAggregator
             try
             {
                 // Returns at once; the subscriber runs later on the UI thread.
-                _sEventQueue.Add(eventData);
+                _eventQueue.Add(eventData);
             }
             catch (Exception ex)
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using System.Collections.Concurrent;
 using MineVan.KRWebView.Model;
 using System.IO.Compression;
 using ICSharpCode.SharpZipLib.Zip;
@@ -35,7 +34,7 @@ namespace MineVan.KRWebView.ViewModel
         /// <summary>
         /// Unbounded queue; producers never block, and a single background thread drains it.
         /// </summary>
-        BlockingCollection<KRH5CallClientModel> _sMsgQueue = new BlockingCollection<KRH5CallClientModel>();
+        BlockingCollection<KRH5CallClientModel> _msgQueue = new BlockingCollection<KRH5CallClientModel>();
 
         KRLogModule.KRLogger _logger = KRLogModule.KRLog.Factory.CreateLogger<KRWebViewVM>();
 
@@ -69,7 +68,7 @@ namespace MineVan.KRWebView.ViewModel
             {
                 try
                 {
-                    while (_sMsgQueue.TryTake(out var eventData, -1))
+                    while (_msgQueue.TryTake(out var eventData, -1))
                     {
                         var curModelData = eventData;
                         // Each command is posted to the UI dispatcher through a separate task,
@@ -140,26 +139,26 @@ namespace MineVan.KRWebView.ViewModel
         /// </summary>
         public class KRDownloadLoggerCB : IKRLogCallback
         {
-            private KRLogModule.KRLogger alm;
+            private KRLogModule.KRLogger _launcherLogger;
             public KRDownloadLoggerCB(KRLogModule.KRLogger logger)
             {
-                alm = logger;
+                _launcherLogger = logger;
             }
             public void Log(KR_LOG_LEVEL level, string tag, string message)
             {
                 switch (level)
                 {
                     case KR_LOG_LEVEL.DEBUG:
-                        alm.LogDebug(message, logKey: tag);
+                        _launcherLogger.LogDebug(message, logKey: tag);
                         break;
                     case KR_LOG_LEVEL.INFO:
-                        alm.LogInformation(message, logKey: tag);
+                        _launcherLogger.LogInformation(message, logKey: tag);
                         break;
                     case KR_LOG_LEVEL.WARN:
-                        alm.LogWarning(message, logKey: tag);
+                        _launcherLogger.LogWarning(message, logKey: tag);
                         break;
                     case KR_LOG_LEVEL.ERROR:
-                        alm.LogError(message, logKey: tag);
+                        _launcherLogger.LogError(message, logKey: tag);
                         break;
                 }
             }
@@ -237,7 +236,7 @@ namespace MineVan.KRWebView.ViewModel
         {
             try
             {
-                _sMsgQueue.Add(model);
+                _msgQueue.Add(model);
             }
             catch (Exception ex)
             {
