@@ -213,13 +213,11 @@ namespace MineVan
             }
 
             InitTrackReport();
-            ResourceDictionary resDic = _resourceInst.CreateResDict();
-            Current.Resources.MergedDictionaries.Add(resDic);
+            Current.Resources.MergedDictionaries.Add(_resourceInst.CreateResDict());
 
             // 加载更新器皮肤资源
             var updaterSkin = MineVanUpdater.SkinRes.KRResourceFactory.Create(KRUpdaterSkinResolver.Resolve());
-            var updaterResDic = updaterSkin.CreateResDict();
-            Current.Resources.MergedDictionaries.Add(updaterResDic);
+            Current.Resources.MergedDictionaries.Add(updaterSkin.CreateResDict());
             // WPF searches merged dictionaries from the last added to the first, so for any key
             // both define, this launcher dictionary wins over the updater skin added just before
             // it.
@@ -633,8 +631,8 @@ namespace MineVan
                     return;
                 }
 
-                var uriString = new Uri(fontPath);
-                var fontList = PathUtils.Combine(uriString.AbsoluteUri, fontFamilyName);
+                var fontDirUri = new Uri(fontPath);
+                var fontList = PathUtils.Combine(fontDirUri.AbsoluteUri, fontFamilyName);
 
                 // 按语言拼接指定的字体
                 var selectLanguage = KRLanguage.Instance.getSelLanguageCode();
@@ -647,7 +645,7 @@ namespace MineVan
                     if (!string.IsNullOrEmpty(selectFamilyName) && !string.IsNullOrEmpty(selectFontFileName) && Path.Exists(PathUtils.Combine(fontPath, selectFontFileName)))
                     {
                         // 将对应语言的字体放到最前面
-                        fontList = PathUtils.Combine(uriString.AbsoluteUri, selectFamilyName) + ", " + fontList;
+                        fontList = PathUtils.Combine(fontDirUri.AbsoluteUri, selectFamilyName) + ", " + fontList;
                     }
                 }
 

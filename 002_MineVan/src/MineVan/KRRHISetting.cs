@@ -31,8 +31,7 @@ namespace MineVan
 
             try
             {
-                var KRRHISetting = JsonUtils.SafeDeserialize<KRRHISetting>(File.ReadAllText(cacheFilePath));
-                return KRRHISetting;
+                return JsonUtils.SafeDeserialize<KRRHISetting>(File.ReadAllText(cacheFilePath));
             }
             catch (Exception ex)
             {

@@ -15,24 +15,24 @@ namespace MineVan
         /// </summary>
         public static Func<string, string> SelectRedirectGameInstallDirOverrideForTest;
 
-        public static string SelectGameInstallDir(string initialDirector, string gameId)
+        public static string SelectGameInstallDir(string initialDirectory, string gameId)
         {
             try
             {
                 // Falls back only one level. For example, if "D:\Games\X" is missing but
                 // "D:\Games" exists, the dialog opens at "D:\Games". Otherwise it opens at the
                 // launcher root.
-                if (!Directory.Exists(initialDirector))
+                if (!Directory.Exists(initialDirectory))
                 {
-                    string parentDir = PathUtils.GetParentDir(initialDirector);
-                    initialDirector = Directory.Exists(parentDir) ? parentDir : MineVanAppInfo.Get().LauncherRootDirPath;
+                    string parentDir = PathUtils.GetParentDir(initialDirectory);
+                    initialDirectory = Directory.Exists(parentDir) ? parentDir : MineVanAppInfo.Get().LauncherRootDirPath;
                 }
-                initialDirector = PathUtils.Normalize(initialDirector);
+                initialDirectory = PathUtils.Normalize(initialDirectory);
 
                 OpenFolderDialog openFolderDialog = new OpenFolderDialog
                 {
                     AddToRecent = false, // 不添加最近使用的文件夹
-                    InitialDirectory = initialDirector // 设置文件夹
+                    InitialDirectory = initialDirectory // 设置文件夹
                 };
 
                 // ShowDialog returns bool?, and only an explicit false counts as cancel.
@@ -79,26 +79,26 @@ namespace MineVan
             }
         }
 
-        public static string SelectRedirectGameInstallDir(string initialDirector)
+        public static string SelectRedirectGameInstallDir(string initialDirectory)
         {
             if (SelectRedirectGameInstallDirOverrideForTest != null)
             {
-                return SelectRedirectGameInstallDirOverrideForTest(initialDirector);
+                return SelectRedirectGameInstallDirOverrideForTest(initialDirectory);
             }
 
             try
             {
-                if (!Directory.Exists(initialDirector))
+                if (!Directory.Exists(initialDirectory))
                 {
-                    string parentDir = PathUtils.GetParentDir(initialDirector);
-                    initialDirector = Directory.Exists(parentDir) ? parentDir : MineVanAppInfo.Get().LauncherRootDirPath;
+                    string parentDir = PathUtils.GetParentDir(initialDirectory);
+                    initialDirectory = Directory.Exists(parentDir) ? parentDir : MineVanAppInfo.Get().LauncherRootDirPath;
                 }
-                initialDirector = PathUtils.Normalize(initialDirector);
+                initialDirectory = PathUtils.Normalize(initialDirectory);
 
                 OpenFolderDialog openFolderDialog = new OpenFolderDialog
                 {
                     AddToRecent = false, // 不添加最近使用的文件夹
-                    InitialDirectory = initialDirector // 设置文件夹
+                    InitialDirectory = initialDirectory // 设置文件夹
                 };
 
                 if (openFolderDialog.ShowDialog() == false)

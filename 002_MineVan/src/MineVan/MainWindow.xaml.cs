@@ -49,7 +49,7 @@ namespace MineVan
             krWebView.WebViewLoadComplete += OnWebViewLoadCompleted;
             KREventAggregator.Instance.SubscribeEvent(KREventAggregator.EVENT_CHANGE_LANGUAGE, HandleChangeLanguage);
             KREventAggregator.Instance.SubscribeEvent(KREventAggregator.EVENT_MINIMIZED_AND_HIDDEN_IN_TASKBAR, HandleMinimizedAndHiddenInTaskBar);
-            KREventAggregator.Instance.SubscribeEvent(KREventAggregator.EVENT_RESTORE_WND, HandleRestorWnd);
+            KREventAggregator.Instance.SubscribeEvent(KREventAggregator.EVENT_RESTORE_WND, HandleRestoreWnd);
             // Fallback for the splash image: after 3 seconds the image is swapped for the shadow
             // even if the web page has not reported loading. The timer is never stopped, so the
             // tick repeats, setting the same values each time.
@@ -225,9 +225,9 @@ namespace MineVan
             try
             {
                 DoShowWindow();
-                var fromH5Params = new Dictionary<string, object>();
-                fromH5Params["event_id"] = "kr_notify_exit_launcher";
-                KRWebViewController.Instance.HandleClientCallH5JSFunction(fromH5Params);
+                var toH5Params = new Dictionary<string, object>();
+                toH5Params["event_id"] = "kr_notify_exit_launcher";
+                KRWebViewController.Instance.HandleClientCallH5JSFunction(toH5Params);
             }
             catch (Exception ex)
             {
@@ -288,7 +288,7 @@ namespace MineVan
             _logger.LogInformation($"HandleMinimizedAndHiddenInTaskBar");
         }
 
-        private void HandleRestorWnd(Dictionary<string, object> mapParams)
+        private void HandleRestoreWnd(Dictionary<string, object> mapParams)
         {
             
             // A missing preference counts as "0", so by default the window comes back after a game
@@ -312,19 +312,19 @@ namespace MineVan
                 {
                     Dictionary<string, object> evtParams = new Dictionary<string, object>();
                     evtParams["state"] = (int)WindowState.Minimized;
-                    Dictionary<string, object> fromH5Params = new Dictionary<string, object>();
-                    fromH5Params["event_id"] = "kr_window_state";
-                    fromH5Params["params"] = evtParams;
-                    KRWebViewController.Instance.HandleClientCallH5JSFunction(fromH5Params);
+                    Dictionary<string, object> toH5Params = new Dictionary<string, object>();
+                    toH5Params["event_id"] = "kr_window_state";
+                    toH5Params["params"] = evtParams;
+                    KRWebViewController.Instance.HandleClientCallH5JSFunction(toH5Params);
                 }
                 else if (this.WindowState == WindowState.Normal)
                 {
                     Dictionary<string, object> evtParams = new Dictionary<string, object>();
                     evtParams["state"] = (int)WindowState.Normal;
-                    Dictionary<string, object> fromH5Params = new Dictionary<string, object>();
-                    fromH5Params["event_id"] = "kr_window_state";
-                    fromH5Params["params"] = evtParams;
-                    KRWebViewController.Instance.HandleClientCallH5JSFunction(fromH5Params);
+                    Dictionary<string, object> toH5Params = new Dictionary<string, object>();
+                    toH5Params["event_id"] = "kr_window_state";
+                    toH5Params["params"] = evtParams;
+                    KRWebViewController.Instance.HandleClientCallH5JSFunction(toH5Params);
                 }
                 _logger.LogInformation($"Window_StateChanged WindowState:{this.WindowState}");
             }

@@ -44,11 +44,11 @@ namespace MineVan.KRComponentUpdate
         public KRUpdateWorker(KRUpdateParam? resourceData)
         {
             ResourceData = resourceData;
-            var curAssembly = Assembly.GetExecutingAssembly().Location;
+            var assemblyPath = Assembly.GetExecutingAssembly().Location;
 
             // The cache file is named by the package MD5, so a partial download of the same
             // package is found again after a restart and can be resumed.
-            _cacheFilePath = KRSharedUtils.PathUtils.Combine(Path.GetDirectoryName(curAssembly)!, "UpdaterCache", ResourceData!.Resource.Md5);
+            _cacheFilePath = KRSharedUtils.PathUtils.Combine(Path.GetDirectoryName(assemblyPath)!, "UpdaterCache", ResourceData!.Resource.Md5);
         }
 
         public Action? StartedAction;

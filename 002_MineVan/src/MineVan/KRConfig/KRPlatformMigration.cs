@@ -190,7 +190,7 @@ public static class KRPlatformMigration
             // 1. 加载可下载游戏配置表 & 多游戏遍历
             var games = launcherConfig.GameConfigArray;
 
-            // 2. 加载 marker（取代旧的 marker 短路判断）
+            // 2. 加载 marker
             MigrationMarker marker = LoadMarkerOrNew(markerPath);
             var pendingGames = GetPendingGames(marker, games);
             var pendingFirstCpsGames = GetPendingFirstCpsGames(marker, games, launcherConfig);

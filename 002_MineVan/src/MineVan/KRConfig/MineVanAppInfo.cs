@@ -111,7 +111,7 @@ namespace MineVan.KRConfig {
         public static MineVanAppInfo Get() {
             // Calling Get before Init throws error 7003021 instead of returning null.
             if (s_instance == null) {
-                throw new KRException.MineVanInvalidException(7003021, "MineVanAppInfo has not been initialized.");
+                throw new KRException.MineVanInvalidException(MineVanError.KR_APP_INFO_NOT_INIT, "MineVanAppInfo has not been initialized.");
             }
             return s_instance;
         }
@@ -130,7 +130,7 @@ namespace MineVan.KRConfig {
             // is used to build the crash report version string.
             var version = Assembly.GetExecutingAssembly().GetName().Version?.ToString();
             if (string.IsNullOrWhiteSpace(version)) {
-                throw new KRException.MineVanInvalidException(7003024, "Assembly version is not set.");
+                throw new KRException.MineVanInvalidException(MineVanError.KR_APP_INFO_ASSEMBLY_VERSION_EMPTY, "Assembly version is not set.");
             }
             // ProcessPath can be null. An empty string is used then, so the paths below are built
             // from an empty folder.
@@ -141,11 +141,11 @@ namespace MineVan.KRConfig {
             // missing, error 7003023 is thrown.
             var updaterExePath = PathUtils.Normalize(PathUtils.Combine(exeDirPath, NullableConvert(
                 GetExeMetadata("UpdaterAssemblyName"),
-                    new KRException.MineVanInvalidException(7003023, "Meta property UpdaterAssemblyName is invalid.")
+                    new KRException.MineVanInvalidException(MineVanError.KR_APP_INFO_ASSEMBLY_METADATA_INVALID, "Meta property UpdaterAssemblyName is invalid.")
                 )) + ".exe");
             var hPatchZExePath = PathUtils.Normalize(PathUtils.Combine(exeDirPath, NullableConvert(
                 GetExeMetadata("HPatchZAssemblyName"),
-                    new KRException.MineVanInvalidException(7003023, "Meta property HPatchZAssemblyName is invalid.")
+                    new KRException.MineVanInvalidException(MineVanError.KR_APP_INFO_ASSEMBLY_METADATA_INVALID, "Meta property HPatchZAssemblyName is invalid.")
                 )) + ".exe");
 
             // With no root given, the parent of the exe folder is used. Example: exe at
@@ -156,7 +156,7 @@ namespace MineVan.KRConfig {
             // The root must already exist; it is never created here, and a missing root throws
             // error 7003022.
             if (!Directory.Exists(launcherRootDir)) {
-                throw new KRException.MineVanInvalidException(7003022, "Launcher root dir is not exist: " + launcherRootDir);
+                throw new KRException.MineVanInvalidException(MineVanError.KR_APP_INFO_LAUNCHER_ROOT_DIR_INVALID, "Launcher root dir is not exist: " + launcherRootDir);
             }
 
             var launcherGameCacheDirPath = PathUtils.Normalize(PathUtils.Combine(launcherRootDir, "kr_game_cache"));
@@ -164,7 +164,7 @@ namespace MineVan.KRConfig {
             // the exe.
             var launcherJumperExePath = PathUtils.Normalize(PathUtils.Combine(launcherRootDir, NullableConvert(
                 GetExeMetadata("JumperAssemblyName"),
-                    new KRException.MineVanInvalidException(7003023, "Meta property JumperAssemblyName is invalid.")
+                    new KRException.MineVanInvalidException(MineVanError.KR_APP_INFO_ASSEMBLY_METADATA_INVALID, "Meta property JumperAssemblyName is invalid.")
                 )) + ".exe");
             // WebView Runtime 位于 exe 同级的 "KRWebViewRuntime" 目录
             var launcherWebViewRuntimePath = PathUtils.Normalize(PathUtils.Combine(exeDirPath, "KRWebViewRuntime"));

@@ -29,10 +29,10 @@ namespace MineVan.KRConfig {
             try {
                 // A parse exception is reported with its HResult as the error code, so callers
                 // should treat any nonzero code as a failure.
-                MineVanExperimentConfig krSelfUpdateConfig = JsonUtils.Deserialize<MineVanExperimentConfig>(response.Data);
+                MineVanExperimentConfig experimentConfig = JsonUtils.Deserialize<MineVanExperimentConfig>(response.Data);
                 return new KRFetchResult<MineVanExperimentConfig> {
                     ErrorCode = 0,
-                    Data = krSelfUpdateConfig
+                    Data = experimentConfig
                 };
             } catch (Exception ex) {
                 Logger.LogError("Failed to parse launcher experimental config", exception: ex);

@@ -39,7 +39,7 @@ namespace MineVan.KRConfig {
             }
 
             try {
-                MineVanServerConfig krSelfUpdateConfig = JsonUtils.Deserialize<MineVanServerConfig>(response.Data);
+                MineVanServerConfig serverConfig = JsonUtils.Deserialize<MineVanServerConfig>(response.Data);
 
                 // The end event is sent only after deserialization succeeds, so a body that fails
                 // to parse is reported as a fail event.
@@ -47,7 +47,7 @@ namespace MineVan.KRConfig {
 
                 return new KRFetchResult<MineVanServerConfig> {
                     ErrorCode = 0,
-                    Data = krSelfUpdateConfig
+                    Data = serverConfig
                 };
             } catch (Exception ex) {
                 Logger.LogError("Failed to parse launcher server config", exception: ex);

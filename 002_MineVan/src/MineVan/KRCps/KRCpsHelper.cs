@@ -27,8 +27,8 @@ namespace MineVan.KRCps
 
             try
             {
-                var pkgId = JsonUtils.Deserialize<KRCpsId>(pkgContent);
-                return pkgId?.PkgId;
+                var cpsId = JsonUtils.Deserialize<KRCpsId>(pkgContent);
+                return cpsId?.PkgId;
             }
             catch (Exception ex)
             {
@@ -49,8 +49,8 @@ namespace MineVan.KRCps
 
             try
             {
-                var pkgId = JsonUtils.Deserialize<KRCpsId>(pkgContent);
-                return pkgId?.AdNumber;
+                var cpsId = JsonUtils.Deserialize<KRCpsId>(pkgContent);
+                return cpsId?.AdNumber;
             }
             catch (Exception ex)
             {
@@ -71,8 +71,8 @@ namespace MineVan.KRCps
 
             try
             {
-                var pkgId = JsonUtils.Deserialize<KRCpsId>(pkgContent);
-                return pkgId?.FirstGameId;
+                var cpsId = JsonUtils.Deserialize<KRCpsId>(pkgContent);
+                return cpsId?.FirstGameId;
             }
             catch (Exception ex)
             {
@@ -89,8 +89,8 @@ namespace MineVan.KRCps
 
             try
             {
-                var pkgId = JsonUtils.Deserialize<KRCpsId>(pkgContent);
-                return pkgId?.FirstPkgId;
+                var cpsId = JsonUtils.Deserialize<KRCpsId>(pkgContent);
+                return cpsId?.FirstPkgId;
             }
             catch (Exception ex)
             {
@@ -107,8 +107,8 @@ namespace MineVan.KRCps
 
             try
             {
-                var pkgId = JsonUtils.Deserialize<KRCpsId>(pkgContent);
-                return pkgId?.FirstAdNumber;
+                var cpsId = JsonUtils.Deserialize<KRCpsId>(pkgContent);
+                return cpsId?.FirstAdNumber;
             }
             catch (Exception ex)
             {

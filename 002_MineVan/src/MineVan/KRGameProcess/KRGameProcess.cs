@@ -68,7 +68,7 @@ public class KRGameProcess : IDisposable {
 		// Each instance starts at most one process; a second Start reports an error rather than
 		// launching again.
 		if (_process != null) {
-			errorCode = 7003041;
+			errorCode = MineVanError.KR_START_GAME_PROCESS_ALREADY_RUN;
 			errorMessage = "process already started";
 			_logger.LogWarning("start process failed: {startProcessFailedReason}", errorMessage);
 		} else {
@@ -100,7 +100,7 @@ public class KRGameProcess : IDisposable {
 					return;
 				};
 				if (_process.Start()==false) {
-					errorCode = 7003042;
+					errorCode = MineVanError.KR_START_GAME_PROCESS_FAILED;
 					errorMessage = "process start failed";
 					_logger.LogWarning("start process failed: {startProcessFailedReason}", errorMessage);
 				} else {

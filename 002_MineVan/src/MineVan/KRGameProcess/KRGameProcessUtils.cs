@@ -39,9 +39,9 @@ namespace MineVan.KRGameProcess
                                 {
                                     ProcessUtils.KillProcess(PathUtils.Normalize(exefilepath));
                                 }
-                                catch (System.Exception e8)
+                                catch (System.Exception ex)
                                 {
-                                    _logger.LogWarning("Kill Process Exception, Process: " + key + ", ErrorCode: " + e8.HResult + ", ErrorMessage: " + e8.Message);
+                                    _logger.LogWarning("Kill Process Exception, Process: " + key + ", ErrorCode: " + ex.HResult + ", ErrorMessage: " + ex.Message);
                                 }
                             }
                         }
@@ -52,9 +52,9 @@ namespace MineVan.KRGameProcess
                     _logger.LogWarning("GameServerConfig Is Empty, Skip Kill Game Process");
                 }
             }
-            catch (System.Exception e09)
+            catch (System.Exception ex)
             {
-                _logger.LogError("Kill Game Process Exception, ErrorCode: " + e09.HResult + ", ErrorMessage: " + e09.Message);
+                _logger.LogError("Kill Game Process Exception, ErrorCode: " + ex.HResult + ", ErrorMessage: " + ex.Message);
             }
         }
 
@@ -95,9 +95,9 @@ namespace MineVan.KRGameProcess
                     }
                 }
             }
-            catch (System.Exception e09)
+            catch (System.Exception ex)
             {
-                _logger.LogError("Kill Game Process Exception, ErrorCode: " + e09.HResult + ", ErrorMessage: " + e09.Message);
+                _logger.LogError("Kill Game Process Exception, ErrorCode: " + ex.HResult + ", ErrorMessage: " + ex.Message);
             }
             return retList;
         }

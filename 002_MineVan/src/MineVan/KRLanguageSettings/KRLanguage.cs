@@ -44,13 +44,13 @@ namespace MineVan.KRLanguageSettings
                     if(File.Exists(this._languageFilePath))
                     {
                         string jsonContent = File.ReadAllText(this._languageFilePath);
-                        var curLanguageSetDoubleDict = JsonSerializer.Deserialize<Dictionary<string, Object>>(jsonContent, (JsonSerializerOptions?)null);
-                        if(curLanguageSetDoubleDict != null && curLanguageSetDoubleDict.ContainsKey("language"))
+                        var languageSettings = JsonSerializer.Deserialize<Dictionary<string, Object>>(jsonContent, (JsonSerializerOptions?)null);
+                        if(languageSettings != null && languageSettings.ContainsKey("language"))
                         {
                             // The value deserialises as a JsonElement, so ToString yields the raw
                             // text of a string value, or the JSON text for any other kind of
                             // value.
-                            _strSelLanguageCode = curLanguageSetDoubleDict["language"].ToString()??"";
+                            _strSelLanguageCode = languageSettings["language"].ToString()??"";
                         }
                         _logger.LogInformation("_strSelLanguageCode:" + _strSelLanguageCode);
                     }
@@ -145,13 +145,13 @@ namespace MineVan.KRLanguageSettings
                     if(File.Exists(this._languageFilePath))
                     {
                         string jsonContent = File.ReadAllText(this._languageFilePath);
-                        var curLanguageSetDoubleDict = JsonSerializer.Deserialize<Dictionary<string, Object>>(jsonContent, (JsonSerializerOptions?)null);
-                        if(curLanguageSetDoubleDict != null)
+                        var languageSettings = JsonSerializer.Deserialize<Dictionary<string, Object>>(jsonContent, (JsonSerializerOptions?)null);
+                        if(languageSettings != null)
                         {
                             // Other keys in the file are kept; only the language entry is
                             // replaced.
-                            curLanguageSetDoubleDict["language"] = strLanguageCode;
-                            string modifiedJSON = JsonSerializer.Serialize(curLanguageSetDoubleDict);
+                            languageSettings["language"] = strLanguageCode;
+                            string modifiedJSON = JsonSerializer.Serialize(languageSettings);
                             byte[] buffer = System.Text.Encoding.UTF8.GetBytes(modifiedJSON);
 
                             // 覆盖并写入更新后的字符串；不使用截短文件时使用File.WriteAllText会在后面留有原文件内容
@@ -182,9 +182,9 @@ namespace MineVan.KRLanguageSettings
 														"language",
                                                         strLanguageCode
 													};
-                        var curLanguageSetDoubleDict = new Dictionary<string, Object>();
-                        curLanguageSetDoubleDict.Add(languageJsonItem[0], languageJsonItem[1]);
-                        string modifiedJSON = JsonSerializer.Serialize(curLanguageSetDoubleDict);
+                        var languageSettings = new Dictionary<string, Object>();
+                        languageSettings.Add(languageJsonItem[0], languageJsonItem[1]);
+                        string modifiedJSON = JsonSerializer.Serialize(languageSettings);
                         byte[] buffer = System.Text.Encoding.UTF8.GetBytes(modifiedJSON);
 
                         // 覆盖并写入更新后的字符串；不使用截短文件时使用File.WriteAllText会在后面留有原文件内容

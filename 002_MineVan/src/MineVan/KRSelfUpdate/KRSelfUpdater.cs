@@ -184,17 +184,17 @@ public class KRSelfUpdater
 
             // add font param
             var fontRootPath = MineVanAppInfo.Get().FontFilePath;
-            string fontCode = KRLanguage.Instance.getSelLanguageCode();
-            if (!string.IsNullOrEmpty(fontCode))
+            string languageCode = KRLanguage.Instance.getSelLanguageCode();
+            if (!string.IsNullOrEmpty(languageCode))
             {
                 // Metadata keys use the language code with '-' turned into '_', e.g. "zh-CN" looks
                 // up "FontFileName_zh_CN" and "FontName_zh_CN".
-                var fontName = MineVanAppInfo.GetExeMetadata("FontFileName_" + fontCode.Replace('-', '_'));
-                var fontFamilyName = MineVanAppInfo.GetExeMetadata("FontName_" + fontCode.Replace('-', '_'));
+                var fontFileName = MineVanAppInfo.GetExeMetadata("FontFileName_" + languageCode.Replace('-', '_'));
+                var fontFamilyName = MineVanAppInfo.GetExeMetadata("FontName_" + languageCode.Replace('-', '_'));
                 // The updater receives --font only if both metadata entries exist and the font
                 // file is present under the font root.
-                if (!string.IsNullOrEmpty(fontFamilyName) && !string.IsNullOrEmpty(fontName) &&
-                    Path.Exists(PathUtils.Combine(fontRootPath, fontName)))
+                if (!string.IsNullOrEmpty(fontFamilyName) && !string.IsNullOrEmpty(fontFileName) &&
+                    Path.Exists(PathUtils.Combine(fontRootPath, fontFileName)))
                 {
                     processBuilder.AddFontParam(fontRootPath, fontFamilyName ?? string.Empty);
                 }
@@ -204,8 +204,7 @@ public class KRSelfUpdater
             var langSetting = new KRLanguage();
             processBuilder.AddLanguageParam(langSetting.getSelLanguageCode());
             // add skin param
-            string skinName = KRUpdaterSkinResolver.Resolve();
-            processBuilder.AddSkinParam(skinName);
+            processBuilder.AddSkinParam(KRUpdaterSkinResolver.Resolve());
 
             // add track report
             processBuilder.AddTrackReportParam();

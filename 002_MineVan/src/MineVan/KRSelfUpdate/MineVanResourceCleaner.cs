@@ -19,7 +19,7 @@ public static class MineVanResourceCleaner
     /// 移除小于当前版本的冗余文件夹
     /// 1、在删除前,确认当前版本可用
     /// 2、可能因权限问题全部删除或部分删除,影响切换下个版本时开发的磁盘空间
-    /// OPS-3749 清理启动器包
+    /// 清理启动器包
     /// </summary>
     public static void RemoveOldVersionResource()
     {

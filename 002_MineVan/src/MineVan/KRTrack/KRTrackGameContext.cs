@@ -90,13 +90,12 @@ public static class KRTrackVersionResolver
         }
         catch (System.FormatException)
         {
-            // Despite the names, these are true when the string is non-empty; a non-empty version
-            // outranks an empty one, e.g. "1.0" beats "".
-            var leftEmpty = !string.IsNullOrEmpty(left);
-            var rightEmpty = !string.IsNullOrEmpty(right);
-            if (leftEmpty != rightEmpty)
+            // A non-empty version outranks an empty one, e.g. "1.0" beats "".
+            var leftHasValue = !string.IsNullOrEmpty(left);
+            var rightHasValue = !string.IsNullOrEmpty(right);
+            if (leftHasValue != rightHasValue)
             {
-                return leftEmpty ? 1 : -1;
+                return leftHasValue ? 1 : -1;
             }
 
             // Two non-empty or two empty strings fall back to case-insensitive ordinal order.

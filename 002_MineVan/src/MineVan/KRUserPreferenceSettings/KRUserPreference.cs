@@ -28,7 +28,7 @@ public class KRUserPreference
         _UserPreferenceFilePath = Path.Combine(MineVanAppInfo.Get().LauncherGameCacheDirPath, "kr_game_temp.bin");
         if (string.IsNullOrEmpty(_UserPreferenceFilePath))
         {
-            throw new KRUnknownException(7003100, "Get Exe Parent Dir Path Fail");
+            throw new KRUnknownException(MineVanError.GET_EXE_DIR_PATH_FAIL, "Get Exe Parent Dir Path Fail");
         }
     }
 
@@ -68,13 +68,13 @@ public class KRUserPreference
                 {
                     try
                     {
-                        byte[] strOriData = Convert.FromBase64String(jsonBin);
-                        byte[]? strData = XORByte(strOriData);
-                        if(strData == null)
+                        byte[] encodedBytes = Convert.FromBase64String(jsonBin);
+                        byte[]? decodedBytes = XORByte(encodedBytes);
+                        if(decodedBytes == null)
                         {
                             return false;
                         }
-                        dictionary = JsonSerializer.Deserialize<Dictionary<string, object>>(System.Text.Encoding.UTF8.GetString(strData));
+                        dictionary = JsonSerializer.Deserialize<Dictionary<string, object>>(System.Text.Encoding.UTF8.GetString(decodedBytes));
                     }
                     catch (FormatException fEx)
                     {
@@ -172,13 +172,13 @@ public class KRUserPreference
                 {
                     try
                     {
-                        byte[] strOriData = Convert.FromBase64String(jsonBin);
-                        byte[]? strData = XORByte(strOriData);
-                        if (strData == null)
+                        byte[] encodedBytes = Convert.FromBase64String(jsonBin);
+                        byte[]? decodedBytes = XORByte(encodedBytes);
+                        if (decodedBytes == null)
                         {
                             return null;
                         }
-                        Dictionary<string, object>? dictionary = JsonSerializer.Deserialize<Dictionary<string, object>>(System.Text.Encoding.UTF8.GetString(strData));
+                        Dictionary<string, object>? dictionary = JsonSerializer.Deserialize<Dictionary<string, object>>(System.Text.Encoding.UTF8.GetString(decodedBytes));
                         if (dictionary != null)
                         {
                             if (dictionary.ContainsKey(strKey))
@@ -232,13 +232,13 @@ public class KRUserPreference
         {
             lock (_lockObject)
             {
-                byte[] strOriData = Convert.FromBase64String(File.ReadAllText(_UserPreferenceFilePath));
-                byte[]? strData = XORByte(strOriData);
-                if (strData == null)
+                byte[] encodedBytes = Convert.FromBase64String(File.ReadAllText(_UserPreferenceFilePath));
+                byte[]? decodedBytes = XORByte(encodedBytes);
+                if (decodedBytes == null)
                 {
                     return null;
                 }
-                using JsonDocument jsonDocument = JsonDocument.Parse(strData);
+                using JsonDocument jsonDocument = JsonDocument.Parse(decodedBytes);
                 if (jsonDocument.RootElement.ValueKind != JsonValueKind.Object ||
                         !jsonDocument.RootElement.TryGetProperty(key, out var element))
                     return null;

@@ -27,10 +27,8 @@ namespace MineVan.KRUtils
                 // system DPI rather than a per-monitor value.
                 using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
                 {
-                    float dpiX = graphics.DpiX;
-                    float dpiY = graphics.DpiY;
                     // Only horizontal DPI is returned; callers assume square pixels.
-                    return dpiX;
+                    return graphics.DpiX;
                 }
             }
             catch (Exception ex)

@@ -38,8 +38,8 @@ namespace MineVan.KRUtils
                 // The 32-bit registry view is read here, so on 64-bit Windows the key sits under
                 // WOW6432Node. Writing under HKLM normally needs elevation, which is why access
                 // errors are caught below.
-                using var classesRoot = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                using var uninstallKey = classesRoot.OpenSubKey(subKeyPath, true);
+                using var localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                using var uninstallKey = localMachineKey.OpenSubKey(subKeyPath, true);
                 if (uninstallKey == null)
                 {
                     logger.LogWarning("Uninstall registry key not found: {SubKeyPath}", new object[] { subKeyPath });

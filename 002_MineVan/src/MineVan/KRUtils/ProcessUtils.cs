@@ -71,8 +71,8 @@ public class ProcessUtils
 
             // Processes are first found by file name without extension, then narrowed down to the
             // exact path.
-            var multiExpProcess = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(procPath));
-            multiExpProcess = multiExpProcess.Where((proc) =>
+            var matchedProcesses = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(procPath));
+            matchedProcesses = matchedProcesses.Where((proc) =>
             {
                 // Reading MainModule can throw for processes this one cannot inspect. Such
                 // processes are skipped as non-matching.
@@ -87,14 +87,14 @@ public class ProcessUtils
                 }
             }).ToArray();
             
-            if (multiExpProcess.Length == 0)
+            if (matchedProcesses.Length == 0)
             {
                 return false;
             }
-            _logger.LogInformation("match Kill Process num: {ProcNum}", new object[] { multiExpProcess.Length });
+            _logger.LogInformation("match Kill Process num: {ProcNum}", new object[] { matchedProcesses.Length });
 
             var successKill = true;
-            foreach (var procObj in multiExpProcess)
+            foreach (var procObj in matchedProcesses)
             {
                 try
                 {
@@ -134,8 +134,8 @@ public class ProcessUtils
             if (!File.Exists(procPath)) return false;
 
             var procName = Path.GetFileNameWithoutExtension(procPath);
-            var multiExpProcess = Process.GetProcessesByName(procName);
-            multiExpProcess = multiExpProcess.Where((proc) =>
+            var matchedProcesses = Process.GetProcessesByName(procName);
+            matchedProcesses = matchedProcesses.Where((proc) =>
             {
                 try
                 {
@@ -161,13 +161,13 @@ public class ProcessUtils
                 return false;
             }).ToArray();
 
-            if (multiExpProcess.Length == 0)
+            if (matchedProcesses.Length == 0)
             {
                 return false;
             }
-            _logger.LogInformation("match Kill Process num: {ProcNum}", new object[] { multiExpProcess.Length });
+            _logger.LogInformation("match Kill Process num: {ProcNum}", new object[] { matchedProcesses.Length });
 
-            foreach (var procObj in multiExpProcess)
+            foreach (var procObj in matchedProcesses)
             {
                 try
                 {

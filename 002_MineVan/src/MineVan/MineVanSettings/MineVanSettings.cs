@@ -24,7 +24,7 @@ namespace MineVan.MineVanSettings
         /// <summary>
         /// Per-user Run key: every value here is started by Windows at user logon.
         /// </summary>
-        private const string Name = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
         private readonly object _lockObject = new object();
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace MineVan.MineVanSettings
                 }
                 lock (_lockObject)
                 {
-                    RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Name, true);
+                    RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RunKeyPath, true);
                     if (key == null)
                     {
                         return false;
@@ -86,7 +86,7 @@ namespace MineVan.MineVanSettings
                 }
                 lock (_lockObject)
                 {
-                    RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Name, false);
+                    RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RunKeyPath, false);
                     if (key == null)
                     {
                         return false;

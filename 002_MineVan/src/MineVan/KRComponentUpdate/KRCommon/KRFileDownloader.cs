@@ -164,7 +164,7 @@ internal class KRFileDownloader
         {
             // HRESULT 0x80070070 matches SysErr.DISK_NOT_SPACE and maps to insufficient disk
             // space; any other IO failure counts as a network error.
-            KRError error = e.HResult == unchecked((int)0x80070070) ? KRError.DISK_SPACE_INSUFFICIENT : KRError.NETWORK_ERROR;
+            KRError error = e.HResult == unchecked((int)SysErr.DISK_NOT_SPACE) ? KRError.DISK_SPACE_INSUFFICIENT : KRError.NETWORK_ERROR;
             _logger.LogError("catch IOException",ex: e);
             return new KRResult
             {

@@ -45,10 +45,9 @@ namespace MineVan.KRComponentUpdate.KRTask
                 };
             }
             catch(System.IO.IOException ioEx) {
-                //DISK_FULL_ERROR = -2147024784,
-                KRError error = ioEx.HResult == -2147024784 ? KRError.DISK_SPACE_INSUFFICIENT : KRError.DECOMPRESS_FILE_ERROR;
-                // DISK_FULL_ERROR is picked by this HResult value and lets the caller tell a full
-                // disk apart from a damaged archive.
+                KRError error = ioEx.HResult == unchecked((int)SysErr.DISK_NOT_SPACE) ? KRError.DISK_SPACE_INSUFFICIENT : KRError.DECOMPRESS_FILE_ERROR;
+                // DISK_SPACE_INSUFFICIENT is picked by this HResult value and lets the caller tell a
+                // full disk apart from a damaged archive.
                 _logger.LogError("catch IOException", null, null, ioEx);
                 return new KRResult
                 {

@@ -16,9 +16,7 @@ namespace MineVan.KRComponentUpdate.KRView
             {
                 // The value must be a boxed int, or the cast throws.
                 var data = (int)value;
-                var width = progress.ActualWidth;
-                var result = (double)data / progress.Maximum * width;
-                return result;
+                return data / progress.Maximum * progress.ActualWidth;
             }
             // Without a ProgressBar parameter the offset stays at the left edge.
             return 0;

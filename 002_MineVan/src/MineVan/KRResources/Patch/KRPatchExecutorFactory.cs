@@ -14,13 +14,13 @@ namespace MineVan.KRResources.Patch
 
         public static KRResourcePatchExecutor Create()
         {
-            KRResourcePatchExecutor r = new KRResourcePatchExecutor();
-            int hashCode = r.GetHashCode();
+            KRResourcePatchExecutor executor = new KRResourcePatchExecutor();
+            int hashCode = executor.GetHashCode();
             lock (_lock)
             {
-                _patchExecutorDict[hashCode] = r;
+                _patchExecutorDict[hashCode] = executor;
             }
-            return r;
+            return executor;
         }
 
         /// <summary>

@@ -29,10 +29,10 @@ public partial class KRDiskSpaceInsufficientTipDlg : Window
     {
         // Opens the root of the drive that holds the launcher, e.g. "D:\". It does nothing when no
         // root can be derived.
-        var rootDriver = Path.GetPathRoot(MineVanAppInfo.Get().LauncherRootDirPath);
-        if (!string.IsNullOrEmpty(rootDriver))
+        var rootDrive = Path.GetPathRoot(MineVanAppInfo.Get().LauncherRootDirPath);
+        if (!string.IsNullOrEmpty(rootDrive))
         {
-            ProcessUtils.OpenFold(rootDriver);
+            ProcessUtils.OpenFold(rootDrive);
         }
     }
 
