@@ -56,6 +56,26 @@ public sealed class KRDownloaderTests : IClassFixture<KRTestServer>, IDisposable
     }
 
     [Fact]
+    public void RangeTask_WithTheWholeRangeAlreadyOnDisk_Completes()
+    {
+        var data = _server.AddFile("files/range.bin", 300);
+        var filePath = Path.Combine(_dest, "range.bin");
+        File.WriteAllBytes(filePath, data[100..200]);
+        var task = new KRDownloadTaskBuilder(Url("files/range.bin"), filePath)
+            .WithRangeBegin(100)
+            .WithRangeEnd(199)
+            .WithMaxRetryCount(0)
+            .Build();
+        task.UseSyncContext = false;
+        var recorder = new KREventRecorder();
+
+        task.Enqueue(recorder.OnProgressChanged, recorder.OnState);
+
+        Assert.Equal(KRDownloadState.COMPLETE, recorder.WaitFinal().State);
+        Assert.Equal(data[100..200], File.ReadAllBytes(filePath));
+    }
+
+    [Fact]
     public void SingleFile_WrongMd5_FailsAndDeletesFile()
     {
         var data = _server.AddFile("files/md5.bin", 100_000);

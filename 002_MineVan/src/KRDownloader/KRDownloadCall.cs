@@ -132,11 +132,12 @@ namespace KRDownloader
                 // 文件存在，且文件大小小于范围，使用Header的Range，继续下载
                 if (existLength > 0)
                 {
-                    // A partial file longer than the range cannot be resumed, so it is deleted and
-                    // the full range is requested. A delete failure propagates to the caller.
-                    if (existLength > rangeLength)
+                    // A file as long as the range leaves nothing to resume, and a longer one cannot
+                    // be resumed, so it is deleted and the full range is requested. A delete
+                    // failure propagates to the caller.
+                    if (existLength >= rangeLength)
                     {
-                        // 存在的文件大小超过Range，说明MD5不对，删除后使用原始Range下载
+                        // 存在的文件大小不小于Range，删除后使用原始Range下载
                         File.Delete(filePath);
                         return new(rangeBegin, rangeEnd);
                     }
